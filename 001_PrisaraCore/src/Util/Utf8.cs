@@ -1,0 +1,7 @@
+namespace Prisara.Core.Util;
+
+using System.Text;
+
+public static class Utf8 {
+    public static byte[] B(string value) => Encoding.UTF8.GetBytes(value);
+}
