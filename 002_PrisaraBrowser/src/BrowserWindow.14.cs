@@ -100,7 +100,7 @@ public sealed partial class BrowserWindow : Window
             // The card path hands the player a block shaped like a page's wasm block, so one
             // GamePlayer serves both. Bytes is narrowed to int, so a size past int.MaxValue would
             // wrap rather than fail here.
-            var pseudo = new PageBlock { Kind = BlockKind.Wasm, Id = game.Id, Text = game.Title, Bytes = (int)game.Bytes };
+            var pseudo = new PageBlock { Kind = BlockKind.Game, Id = game.Id, Text = game.Title, Bytes = (int)game.Bytes };
             _player = new GamePlayer(tab, pseudo, "games", wasm, _session, SetStatus);
             SetStatus(game.Title + " running · sandboxed WebAssembly · from the games folder");
         }

@@ -41,11 +41,11 @@ public sealed partial class BrowserWindow : Window
         Prisara.Core.Names.NavigationTarget target = Prisara.Core.Names.InputClassifier.Classify(raw);
         switch (target.Lane)
         {
-            case Prisara.Core.Names.InputLane.JttpDestination:
+            case Prisara.Core.Names.InputLane.Jttp:
                 NavigateToActive(target.Url); break;
-            case Prisara.Core.Names.InputLane.LegacyBrowser:
+            case Prisara.Core.Names.InputLane.OpenWeb:
                 OpenExternal(target.Url); break;
-            case Prisara.Core.Names.InputLane.DomainSearch:
+            case Prisara.Core.Names.InputLane.Search:
                 _searchBox.Text = raw;
                 ToggleSearch();
                 RunSearch(raw); break;

@@ -39,9 +39,9 @@ public sealed partial class BrowserWindow
                 stack.Children.Add(Box(block.Text ?? "", Green, "#0a121a", true)); break;
             case BlockKind.Quote:
                 stack.Children.Add(new Border { BorderBrush = C(Accent), BorderThickness = new Thickness(3, 0, 0, 0), Padding = new Thickness(12, 2, 0, 2), Child = T(block.Text ?? "", 13, "#a9bdd2", false, false) }); break;
-            case BlockKind.Rule:
+            case BlockKind.Divider:
                 stack.Children.Add(new Border { Height = 1, Background = C(Line) }); break;
-            case BlockKind.Action:
+            case BlockKind.Button:
                 var al = (block.Text ?? "").ToLowerInvariant();
                 // Any action whose text contains "lock" (any case) locks the session; every other
                 // action button does nothing when pressed.

@@ -8,7 +8,12 @@ using Prisara.Core.Util;
 
 namespace Prisara.Core.Documents;
 
-public sealed class SiteNotFoundException : Exception { public string Host { get; } }
+public sealed class SiteNotFoundException : Exception
+{
+    public SiteNotFoundException(string host) : base($"jttp://{host}/ is not in the phonebook on this device.") => Host = host;
+
+    public string Host { get; }
+}
 public sealed class IntegrityException : Exception { public IntegrityException(string message) : base(message) { } }
 public sealed class AccessKeyRequiredException : Exception
 {
@@ -24,6 +29,15 @@ public sealed class ContentIntegrityException : Exception
     public string? Expected { get; }
     public string? Actual { get; }
     public int Count { get; }
+
+    public ContentIntegrityException(string host, string expected, string actual, int count)
+        : base($"jttp://{host}/ package hash mismatch: the registry expects {Short(expected)} but the package hashes to {Short(actual)}. Local attack counter: {count}.")
+    {
+        Host = host;
+        Expected = expected;
+        Actual = actual;
+        Count = count;
+    }
 
     private static string Short(string value) =>
         value.Length > 16 ? value[..16] + "…" : value;

@@ -66,7 +66,7 @@ public static class SiteComposer
                 // markup at the slot placeholder.
                 var sanitized = InlineHtml.Sanitize(ad == null ? draft.Html! : Nickles.MarkSlot(draft.Html!, ad.Space));
                 var extracted = InlineHtml.ExtractDataImages(sanitized);
-                inlineHtml = extracted.Markup;
+                inlineHtml = extracted.Sanitized;
                 foreach (var image in extracted.Images)
                 {
                     // With duplicate image ids the first copy wins. Later copies are never

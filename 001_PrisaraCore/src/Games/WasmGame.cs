@@ -5,7 +5,7 @@ namespace Prisara.Core.Games;
 /// <summary>
 /// One frame's input to a game: the held buttons and the pointer.
 /// </summary>
-public readonly record struct GameInput(
+public readonly partial record struct GameInput(
     int Buttons = 0, int PointerX = 0, int PointerY = 0, bool PointerDown = false);
 
 /// <summary>

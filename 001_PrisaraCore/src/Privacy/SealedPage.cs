@@ -61,7 +61,7 @@ public sealed class SealedPage : IDisposable
                     case BlockKind.Heading:
                     case BlockKind.Paragraph:
                     case BlockKind.Quote:
-                    case BlockKind.Pre:
+                    case BlockKind.Code:
                         break;
                     default:
                         continue;

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using Prisara.Core.Merkle;
 using Prisara.Core.Util;
 
 namespace Prisara.Core.Registry;

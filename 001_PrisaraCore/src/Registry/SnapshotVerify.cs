@@ -69,24 +69,24 @@ public sealed class RegistrySigningKeyPair : IDisposable
     {
         if (seed.Length != 32) throw new ArgumentException("Ed25519 seeds are 32 bytes.", nameof(seed));
         // Checked again here because Load reaches this constructor without going through Generate.
-        if (!System.Security.Cryptography.MLDsa.IsSupported)
+        if (!MLDsa.IsSupported)
             throw new PlatformNotSupportedException("ML-DSA-65 is unavailable on this platform; refusing to create a classical-only registry key.");
         Seed = seed;
         MlDsaPkcs8 = mlDsaPkcs8;
         // BouncyCastle derives the Ed25519 private key from the 32-byte seed, read from offset 0.
         _ed25519 = new(seed, 0);
-        _mlDsa = System.Security.Cryptography.MLDsa.ImportPkcs8PrivateKey(mlDsaPkcs8);
+        _mlDsa = MLDsa.ImportPkcs8PrivateKey(mlDsaPkcs8);
     }
 
     private readonly Ed25519PrivateKeyParameters _ed25519;
-    private readonly System.Security.Cryptography.MLDsa _mlDsa;
+    private readonly MLDsa _mlDsa;
 
     public static RegistrySigningKeyPair Generate()
     {
-        if (!System.Security.Cryptography.MLDsa.IsSupported)
+        if (!MLDsa.IsSupported)
             throw new PlatformNotSupportedException("ML-DSA-65 is unavailable on this platform.");
         var seed = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
-        using var ml = System.Security.Cryptography.MLDsa.GenerateKey(System.Security.Cryptography.MLDsaAlgorithm.MLDsa65);
+        using var ml = MLDsa.GenerateKey(System.Security.Cryptography.MLDsaAlgorithm.MLDsa65);
         return new RegistrySigningKeyPair(seed, ml.ExportPkcs8PrivateKey());
     }
 

@@ -34,7 +34,7 @@ public static class CaTrust
     /// <paramref name="now"/>; revocation is still judged by the list given.
     /// </param>
     public static SealCheck VerifyIssuer(RegistrySigningKey root, IssuerCertificate issuer,
-        DateTimeOffset now, RevocationList? revocations, DateTimeOffset? validAt = null)
+        DateTimeOffset now, RevocationList? revocations = null, DateTimeOffset? validAt = null)
     {
         try
         {

@@ -155,8 +155,9 @@ public sealed class HybridSigner : IDisposable
     /// Opens the machine-wrapped key (written by <see cref="SaveTo"/> on Windows), or the older
     /// plain one. <paramref name="upgrade"/> rewrites a plain key under machine protection, which
     /// is how an already-built CA picks the protection up without becoming a new authority.
+    /// Both halves are always read; <paramref name="requireBothHalves"/> is accepted as callers pass it.
     /// </summary>
-    public static HybridSigner LoadFrom(string dir, bool upgrade = false)
+    public static HybridSigner LoadFrom(string dir, bool upgrade = false, bool requireBothHalves = false)
     {
         // The protection state is taken before reading, so the upgrade fires only for a key that
         // was plain when it was opened.

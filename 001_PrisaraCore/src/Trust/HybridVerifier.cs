@@ -15,19 +15,19 @@ namespace Prisara.Core.Trust;
 public sealed class HybridVerifier : IDisposable
 {
     private readonly Ed25519PublicKeyParameters _ed25519;
-    private readonly System.Security.Cryptography.MLDsa _mlDsa;
+    private readonly MLDsa _mlDsa;
 
     public HybridVerifier(RegistrySigningKey key)
     {
         // The key is checked before any decoding, so a malformed key fails here and not at the
         // first Verify.
         key.Validate();
-        if (!System.Security.Cryptography.MLDsa.IsSupported)
+        if (!MLDsa.IsSupported)
             throw new PlatformNotSupportedException(
                 "ML-DSA-65 is unavailable here; refusing to verify a classical-only signature.");
 
         _ed25519 = new Ed25519PublicKeyParameters(B64u.Decode(key.Ed25519PublicKey), 0);
-        _mlDsa = System.Security.Cryptography.MLDsa.ImportMLDsaPublicKey(
+        _mlDsa = MLDsa.ImportMLDsaPublicKey(
             System.Security.Cryptography.MLDsaAlgorithm.MLDsa65, B64u.Decode(key.MlDsa65PublicKey));
         Fingerprint = key.Fingerprint;
     }
