@@ -7,9 +7,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Svg.Skia;
 using Avalonia.Threading;
-using Prisara.Core.Protocol;
 using Prisara.Core.Session;
-using Prisara.Core.Svg;
 using SkiaSharp;
 using Svg.Skia;
 using Avalonia.Interactivity;
@@ -89,7 +87,7 @@ public sealed partial class BrowserWindow : Window
         p.Children.Add(Field("PAGE · INLINE HTML / SVG, or a <shop> to sell for Bitcoin · no CSS, no scripts, no external requests", visual));
         p.Children.Add(Field("PREVIEW · change the code and this updates", new Border { Background = C("#0b1219"), BorderBrush = C(Line), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(14), Child = _pagePreview }));
         p.Children.Add(T("A <shop> lists products with a price in satoshis and the Bitcoin address that gets paid; the address checksum is checked before you can publish. A working example is already here: change the drawing and text to learn the format. Pasted data-URL images are extracted and sealed; a sealed image shows an unlock button until clicked. Scripts, forms, event handlers, stylesheets, and remote URLs are removed before rendering.", 9, Muted).WithWrap());
-        var tags = Input(string.Join(", ", draft.Tags), "tags · comma separated, at least one"); tags.TextChanged += (_, _) => tab.Draft!.Tags = SplitTags(tags.Text ?? "").ToList();
+        var tags = Input(string.Join(", ", draft.Tags), "tags · comma separated, at least one"); tags.TextChanged += (_, _) => tab.Draft!.Tags = SplitTags(tags.Text ?? "");
         p.Children.Add(Field("TAGS", tags));
         var body = Input(draft.Body, "optional text below the page"); body.AcceptsReturn = true; body.TextWrapping = TextWrapping.Wrap; body.FontFamily = Mono; body.FontSize = 12; body.Height = 150; body.TextChanged += (_, _) => tab.Draft!.Body = body.Text ?? "";
         p.Children.Add(Field("TEXT · optional", body));
@@ -103,6 +101,27 @@ public sealed partial class BrowserWindow : Window
         p.Children.Add(T(draft.IsRss ? "rss xml: item title · author · pubDate · location · description · category · enclosure" : "example page: headline · tags · inline HTML/SVG · optional text and image", 9, Muted, true));
         return new Border { Child = p };
     }
+
+    private ContentControl? _pagePreview;
+
+    /// <summary>Draws the active draft's page box into the editor's preview: a shop as its cards, anything else as the sealed surface renders it.</summary>
+    private void ApplyPagePreview()
+    {
+        if (_pagePreview is null || Active?.Draft is not { } draft) return;
+        var html = draft.Html?.Trim() ?? "";
+        _pagePreview.Content = html.StartsWith("<shop", StringComparison.OrdinalIgnoreCase)
+            ? ShopPreview(html, draft.Host)
+            : _sealedSurface.RenderInlineFragment(html, C(Text), C(Muted), C(Accent), Sans, Mono, 12);
+    }
+
+    /// <summary>Replaces the page box with a starter: "pagebox" for the example page, "shop" for the shop.</summary>
+    private void LoadDraftTemplate(BrowserTab tab, string kind)
+    {
+        if (tab.Draft is not { } draft) return;
+        draft.Html = kind == "shop" ? Prisara.Core.Documents.SiteStarter.ShopExample(draft.Host) : Prisara.Core.Documents.SiteStarter.Example(draft.Host);
+        RenderAll();
+    }
+
     private void PublishDraft(BrowserTab tab)
     {
         var draft = tab.Draft; if (draft is null) return;

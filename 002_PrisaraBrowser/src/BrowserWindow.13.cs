@@ -7,7 +7,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Prisara.Core.Crypto;
 using Prisara.Core.Markup;
-using Prisara.Core.Node;
 using Prisara.Core.Registry;
 using Prisara.Core.Session;
 using Prisara.Core.Util;
@@ -183,7 +182,7 @@ public sealed partial class BrowserWindow : Window
             {
                 var fixture = Path.Combine(root, "sites", host);
                 if (File.Exists(Path.Combine(fixture, "site.kml")))
-                    Prisara.Core.Documents.DocumentStore.Publish(paths, fixture, host, key, extraIdentity: host == "btcshop.com" ? "demo-paid" : null);
+                    Prisara.Core.Documents.DocumentStore.Publish(paths, fixture, host, key);
             }
         }
         finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(key); }
@@ -299,8 +298,9 @@ public sealed partial class BrowserWindow : Window
     { pill.Background = C(background); pill.BorderBrush = C(color); pill.Child = T(text, 8.5, color, bold: true); }
     static Border Box(string text, string color, string background, bool mono = false) => new()
     { Background = C(background), BorderBrush = C(Line), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(7), Padding = new Thickness(12, 9), Child = new TextBlock { Text = text, FontFamily = mono ? Mono : Sans, FontSize = 11.5, Foreground = C(color), TextWrapping = TextWrapping.Wrap } };
-    static Button Btn(string text, Action action, bool accent = false)
+    static Button Btn(string text, Action action, bool accent = false, bool primary = false)
     {
+        accent |= primary;
         var button = new Button { Content = text, FontSize = 10, FontFamily = Mono, Background = C(accent ? "#132b44" : "#151f2b"), Foreground = C(accent ? "#9ecbff" : Text), BorderBrush = C(accent ? "#2f6b9a" : "#2a3a4c"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(5), Padding = new Thickness(9, 3), VerticalContentAlignment = VerticalAlignment.Center, HorizontalContentAlignment = HorizontalAlignment.Center, Cursor = new Cursor(StandardCursorType.Hand) };
         button.Click += (_, _) => action();
         return button;

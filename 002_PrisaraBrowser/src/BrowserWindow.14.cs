@@ -68,7 +68,7 @@ public sealed partial class BrowserWindow : Window
     {
         // Stopped before the lock check so a locked profile never leaves a previous game running
         // behind the overlay.
-        StopAllGames(announce: false);
+        StopAllGames();
         if (!_session.IsUnlocked) { _lockOverlay.IsVisible = true; SetStatus("unlock the profile to play"); return; }
         tab.Game = LibraryPrefix + game.Id;
         tab.Page = null;
@@ -90,7 +90,7 @@ public sealed partial class BrowserWindow : Window
         // Only one running at a time: starting a second one while the first
         // is still reachable would mean two drawing into the same window
         // and a Stop that only stopped one of them.
-        StopAllGames(announce: false);
+        StopAllGames();
         try
         {
             var wasm = _session.LoadLibraryGame(game);
@@ -192,6 +192,32 @@ public sealed partial class BrowserWindow : Window
             File.WriteAllBytes(ArcadePrefsPath, _session.ProtectProfileData("arcade-prefs", body));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+    }
+
+    /// <summary>
+    /// The profile's game sharing, made on first use while unlocked together with its registry
+    /// client; the saved SHARING preference is read then and seeding resumes. Null while locked.
+    /// </summary>
+    GameSharing? EnsureSharing()
+    {
+        if (!_session.IsUnlocked) return null;
+        if (_sharing is not null) return _sharing;
+        _gameRegistry = new GameRegistryClient();
+        _sharing = new GameSharing(_session, _gameRegistry);
+        _shareGames = LoadArcadePrefs();
+        if (_shareGames) StartServing();
+        return _sharing;
+    }
+
+    bool LoadArcadePrefs()
+    {
+        try
+        {
+            if (!File.Exists(ArcadePrefsPath)) return false;
+            byte[] body = _session.OpenProfileData("arcade-prefs", File.ReadAllBytes(ArcadePrefsPath));
+            return System.Text.Json.Nodes.JsonNode.Parse(body)?["share"]?.GetValue<bool>() == true;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or System.Security.Cryptography.CryptographicException or InvalidOperationException) { return false; }
     }
 
     void StartServing()
@@ -442,7 +468,7 @@ public sealed partial class BrowserWindow : Window
         // The log is cleared before the sheet is built so it never shows lines from a previous
         // download.
         _gameLog.Clear();
-        RebuildGameSheet(remote, finished: false);
+        RebuildGameSheet(remote, downloading: false);
         _gameOverlay.IsVisible = true;
     }
 }

@@ -134,7 +134,7 @@ public sealed partial class BrowserWindow : Window
         if (w.Problem != null) _gameBody.Children.Add(T(w.Problem, 10.5, Red).WithWrap());
 
         var nav = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7, Margin = new Thickness(0, 4, 0, 0) };
-        nav.Children.Add(Btn("BACK", () => { w.Step = 1; RebuildWizard(); }));
+        nav.Children.Add(Btn("BACK", () => { w.Step = 0; RebuildWizard(); }));
         nav.Children.Add(Btn("NEXT", () => NextFromDetails(), primary: true));
         nav.Children.Add(Btn("CANCEL", CloseWizard));
         _gameBody.Children.Add(nav);
@@ -144,7 +144,7 @@ public sealed partial class BrowserWindow : Window
         // so the folder line always matches the current text.
         void UpdateFolder()
         {
-            var id = GameImport.SuggestId(w.Author, w.Title);
+            var id = GameImport.SuggestId(w.Title);
             // An empty id means the title and author have nothing usable for a folder name, so the
             // note asks for letters or numbers instead of naming a path.
             if (id.Length == 0)
@@ -154,9 +154,9 @@ public sealed partial class BrowserWindow : Window
             }
             else
             {
-                folder.Text = $"stored as  arcade/games/{id}/";
+                folder.Text = $"stored as  games/{id}/";
                 // This assumes a session is open; _session is dereferenced without a check.
-                note.Text = GameRegistry.FindById(id, _session!.Paths.Root) != null ? $"You already have a game like that; adding this will replace {w.Title.Trim()} if it is yours." : "";
+                note.Text = GameLibrary.Scan(GameLibrary.DefaultRoots(_session!.Paths.Root)).Any(g => g.Id == id) ? $"You already have a game like that; adding this will replace {w.Title.Trim()} if it is yours." : "";
             }
         }
 
@@ -176,12 +176,27 @@ public sealed partial class BrowserWindow : Window
                     Background = C(c),
                     BorderBrush = C(chosen ? Bg : "#3a4d63"), BorderThickness = new Thickness(chosen ? 2 : 1),
                     Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand),
-                    ToolTip = c,
                 };
+                ToolTip.SetTip(sw, c);
                 sw.PointerPressed += (_, _) => { w.Accent = c; AddSwatches(); };
                 swatches.Children.Add(sw);
             }
         }
+    }
+
+    /// <summary>Checks the card's text as GameImport will, then moves on to the share step or shows why not.</summary>
+    private void NextFromDetails()
+    {
+        var w = _wizard;
+        if (w is null) return;
+        try
+        {
+            GameImport.CheckText(GameImport.SuggestId(w.Title), w.Title, w.Tagline, w.Author, w.Accent);
+            w.Step = 2;
+            w.Problem = null;
+        }
+        catch (GameCardException e) { w.Problem = e.Message; }
+        RebuildWizard();
     }
 
     private void BuildStepShare(Wizard w)
@@ -276,7 +291,7 @@ public sealed partial class BrowserWindow : Window
 
             w.Step = 4;
             // The arcade is refreshed in full so the new or replaced game appears on its card.
-            RefreshArcadeSoon(full: true);
+            RefreshArcadeSoon(force: true);
             RenderAll();
             RebuildWizard();
         }
@@ -369,7 +384,7 @@ public sealed partial class BrowserWindow : Window
     {
         public PageView Page { get; set; } = null!;
         public bool Verified { get; set; }
-        public OwnershipStatus Ownership { get; set; } = OwnershipStatus.Verified;
+        public OwnershipStatus? Ownership { get; set; }
         public string? Transport { get; set; }
         public string? TransportFingerprint { get; set; }
         public StoryDraft? Draft { get; set; }

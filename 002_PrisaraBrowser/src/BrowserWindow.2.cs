@@ -15,20 +15,12 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using SkiaSharp;
-using Prisara.Core.Catalog;
-using Prisara.Core.Books;
 using Prisara.Core.FreeChat;
 using Prisara.Core.Games;
-using Prisara.Core.Games.Crafting;
-using Prisara.Core.Games.Maze;
-using Prisara.Core.Launch;
 using Prisara.Core.Mail;
-using Prisara.Core.Media;
 using Prisara.Core.News;
 using Prisara.Core.Session;
-using Prisara.Core.Site;
 using Prisara.Core.Storage;
-using Prisara.Core.Story;
 
 namespace Prisara.Browser;
 
@@ -65,7 +57,7 @@ public sealed partial class BrowserWindow : Window
         var host = tab.EditGate;
         // A failed import leaves the gate open; re-rendering shows whatever note the import left
         // in _gateNote.
-        if (!await ImportCertificate(host))
+        if (!await ImportCertificate(host, false))
         {
             RenderAll();
             return;

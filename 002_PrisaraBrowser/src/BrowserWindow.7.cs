@@ -15,23 +15,15 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Prisara.Core.FreeChat;
 using Prisara.Core;
-using Prisara.Core.Content.Html;
 using Prisara.Core.Crypto;
 using Prisara.Core.Games;
 using Prisara.Core.Mail;
-using Prisara.Core.Mls;
 using Prisara.Core.News;
 using Prisara.Core.Names;
-using Prisara.Core.P2p;
 using Prisara.Core.Registry;
-using Prisara.Core.Search;
 using Prisara.Core.Session;
 using Prisara.Core.Storage;
-using Prisara.Core.Tabs;
-using Prisara.Core.Update;
-using Prisara.Core.Wire;
 using Prisara.Core.Util;
-using Prisara.Core.Wallet;
 using SkiaSharp;
 
 namespace Prisara.Browser;
@@ -276,7 +268,7 @@ public sealed partial class BrowserWindow : Window
                 return;
             }
             var path = ChatPrefsPath;
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
             var prefs = new ChatPrefs
             {
                 Username = _chatSavedUser, Pin = _chatSavedPin,
@@ -486,7 +478,7 @@ public sealed partial class BrowserWindow : Window
 
     private void NewTab(string address)
     {
-        StopAllGames(saveStatistics: false);
+        StopAllGames();
         _tabs.Add(new BrowserTab());
         _active = _tabs.Count - 1;
         NavigateToActive(address, true, true);
@@ -505,7 +497,7 @@ public sealed partial class BrowserWindow : Window
 
     private void OpenHome(BrowserTab tab, bool resetSearch = true)
     {
-        StopAllGames(saveStatistics: false);
+        StopAllGames();
         tab.Page = null; tab.Draft = null; tab.Error = null; tab.Game = null; tab.BuiltIn = null; tab.Address = ""; tab.Title = "home";
         tab.Verified = false; tab.Ownership = null; tab.ContentHash = ""; tab.Transport = null;
         tab.TransportFingerprint = null; tab.Unlocked.Clear(); tab.Texts.Clear(); if (resetSearch) { tab.HomeQuery = ""; tab.HomeResults.Clear(); tab.HomeHint = DefaultHomeHint; }
@@ -527,7 +519,7 @@ public sealed partial class BrowserWindow : Window
 
     private void CloseTab(int index)
     {
-        StopAllGames(saveStatistics: false);
+        StopAllGames();
         if (index < 0 || index >= _tabs.Count) return;
         _lastClosedAddress = string.IsNullOrWhiteSpace(_tabs[index].Address)
             ? null : _tabs[index].Address;
@@ -552,7 +544,7 @@ public sealed partial class BrowserWindow : Window
 
     private void SelectTab(int oneBasedIndex) // Ctrl+9 means the last tab.
     {
-        StopAllGames(saveStatistics: false);
+        StopAllGames();
         if (_tabs.Count == 0) return;
         // Keys 1-8 select by position; an index past the end is ignored, not clamped.
         var index = oneBasedIndex == 9 ? _tabs.Count - 1 : oneBasedIndex - 1;

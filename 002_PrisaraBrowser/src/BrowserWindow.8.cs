@@ -227,7 +227,7 @@ public sealed partial class BrowserWindow : Window
         // Bumping the epoch on lock marks any profile work already in progress as belonging to the
         // old session.
         _profileEpoch++;
-        StopAllGames(serialized: false);
+        StopAllGames();
         // The session keys are erased before the per-tab caches are cleared below, and both happen
         // before RenderAll, so nothing decrypted remains to be drawn under the overlay.
         _session.Lock(); _pinBox.Text = ""; _confirmPinBox.Text = ""; _sources.Clear(); _rssNews.Clear();
@@ -236,7 +236,7 @@ public sealed partial class BrowserWindow : Window
         foreach (BrowserTab tab in _tabs) { tab.Unlocked.Clear(); tab.Texts.Clear(); ClearImages(tab); }
         _searchOverlay.IsVisible = false; _confirmOverlay.IsVisible = false; _lockOverlay.IsVisible = true;
         Dispatcher.UIThread.Post(() => _pinBox.Focus());
-        RefreshNewsView(forceProfile: true);
+        RefreshNewsView(force: true);
         SetPill(_sessionPill, "LOCKED", Amber, "#241f0d"); SetStatus("locked · master, session, document and blob keys erased"); RenderAll();
     }
 
@@ -295,8 +295,9 @@ public sealed partial class BrowserWindow : Window
     }
 
     // ---------------------------------------------------------- rendering
-    void RenderAll(bool resetScroll = false)
+    void RenderAll(bool resetScroll = false, bool navigated = false, bool fresh = false, bool persist = false)
     {
+        resetScroll |= navigated || fresh;
         RenderTabs();
         BrowserTab tab = Active;
         if (tab != null)

@@ -8,14 +8,9 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using Prisara.Browser.Rendering;
-using Prisara.Core.Content;
-using Prisara.Core.Jttp;
 using Prisara.Core.News;
-using Prisara.Core.Profile;
 using Prisara.Core.Registry;
 using Prisara.Core.Session;
-using Prisara.Core.Updates;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -322,9 +317,9 @@ public sealed partial class BrowserWindow
         }
         // Inserted at the front only when the file exists and is not already listed, compared
         // case-insensitively, so repeated loads add no duplicate.
-        if (File.Exists(DalralioRssFile) && !_sources.Any(source =>
-                string.Equals(source.FilePath, DalralioRssFile, StringComparison.OrdinalIgnoreCase)))
-            _sources.Insert(0, new FeedSource { FilePath = DalralioRssFile, Name = "dalralio.com" });
+        if (File.Exists(SecupgradeRssFile) && !_sources.Any(source =>
+                string.Equals(source.FilePath, SecupgradeRssFile, StringComparison.OrdinalIgnoreCase)))
+            _sources.Insert(0, new FeedSource { FilePath = SecupgradeRssFile, Name = "dalralio.com" });
     }
 
     private string SourcesPath => Path.Combine(_session.Paths.ProfileRoot, "private", "news-sources.kpf");
@@ -440,7 +435,7 @@ public sealed partial class BrowserWindow
         var footerHost = T((isSiteAddition ? "jttp://" : "") + item.Host + (otherMeta.Length > 0 ? " · " + otherMeta : ""),
             8.5, Muted, true);
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
-        var visit = Btn(isSiteAddition ? "OPEN" : "VISIT", () => NewTab("jttp://" + item.Host + "/"), true); visit.Height = 24; visit.FontSize = 9;
+        var visit = Btn(isSiteAddition ? "OPEN" : "VISIT", () => OpenNewsItem(item), true); visit.Height = 24; visit.FontSize = 9;
         actions.Children.Add(visit);
         var save = Btn(saved ? "SAVED" : "SAVE", () => ToggleSavedItem(item)); save.Height = 24; save.FontSize = 9;
         actions.Children.Add(save);
@@ -472,6 +467,21 @@ public sealed partial class BrowserWindow
         card.PointerExited += (_, _) => { card.Background = C(isNew ? "#12202a" : Panel2); card.BorderBrush = C(isNew ? "#2d5b6e" : "#1a2838"); };
         card.KeyDown += (_, e) => { if (e.Key is Key.Enter or Key.Return) OpenNewsItem(item); };
         return card;
+    }
+
+    /// <summary>A site addition or story opens in a new tab; an RSS item goes to the system browser after a confirmation.</summary>
+    private void OpenNewsItem(NewsItem item)
+    {
+        if (item.IsSiteAddition) NewTab("jttp://" + item.Host + "/");
+        else PromptExternal(item);
+    }
+
+    private void ToggleSavedItem(NewsItem item)
+    {
+        if (_savedItems is null || !_session.IsUnlocked) { _lockOverlay.IsVisible = true; return; }
+        var saved = _savedItems.Toggle(item);
+        RefreshNewsView(force: true);
+        SetStatus((saved ? "saved · " : "removed from saved · ") + item.Title);
     }
 
     private void SetNewsMode(bool saved)
