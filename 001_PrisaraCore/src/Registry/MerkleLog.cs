@@ -155,9 +155,10 @@ public static class MerkleLog
             secondHash = HashNode(secondHash, sibling);
         }
 
-        // Both roots must be reproduced, and every proof element must be used. An unused trailing
-        // element leaves a mismatched hash.
-        return CryptographicOperations.FixedTimeEquals(secondHash, secondRoot) &&
+        // Both roots must be reproduced, and every proof element must be used, so a proof with
+        // unused trailing elements is refused.
+        return index == proof.Count &&
+               CryptographicOperations.FixedTimeEquals(secondHash, secondRoot) &&
                CryptographicOperations.FixedTimeEquals(firstHash, firstRoot);
     }
 
