@@ -48,9 +48,9 @@ public sealed class KeystrokeShield : IDisposable
         ObjectDisposedException.ThrowIf(_disposed, this);
         // Taken before sealing, so a failed seal still uses up its counter.
         var counter = _nextCounter++;
-        // A char is one UTF-16 unit, so a surrogate pair arrives as two cells and each encodes on
-        // its own.
-        var bytes = System.Text.Encoding.UTF8.GetBytes(c.ToString());
+        // A char is one UTF-16 unit, so a surrogate pair arrives as two cells; each keeps its raw
+        // code unit, because a lone surrogate has no UTF-8 form of its own.
+        var bytes = BitConverter.GetBytes(c);
         // A copy, so it can be cleared without touching the session's buffer.
         var key = _session.Key.ToArray();
         try
@@ -95,9 +95,9 @@ public sealed class KeystrokeShield : IDisposable
             var pt = Aead.Open(_session.Key, cell.Nonce, cell.Ciphertext, Aad(counter));
             try
             {
-                // Each cell holds one char, so taking index 0 rebuilds the value. The caller owns
+                // Each cell holds one char, so its code unit rebuilds the value. The caller owns
                 // the returned array and is expected to clear it.
-                chars[i] = System.Text.Encoding.UTF8.GetString(pt)[0];
+                chars[i] = BitConverter.ToChar(pt);
             }
             finally
             {
