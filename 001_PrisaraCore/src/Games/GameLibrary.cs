@@ -90,6 +90,10 @@ public static class GameLibrary
         return sha;
     }
 
+    /// <summary>The game with this id in the data root's games folders, if any.</summary>
+    public static GameEntry? FindById(string id, string dataRoot) =>
+        Scan(DefaultRoots(dataRoot)).FirstOrDefault(g => g.Id == id);
+
     /// <summary>The playable game whose module has this hash, if any.</summary>
     public static GameEntry? FindBySha(IReadOnlyList<GameEntry> games, string sha) =>
         games.FirstOrDefault(g => g.Error is null && string.Equals(Sha256Of(g), sha, StringComparison.OrdinalIgnoreCase));
