@@ -64,6 +64,18 @@ public class GameTests
     }
 
     [Fact]
+    public void ImportRefusesAGameWhoseAbiProbeSpins()
+    {
+        using var dir = new TempDir();
+        var spinning = Wasmtime.Module.ConvertText(Wat.Replace("(result i32) (i32.const 1)", "(result i32) (loop $spin (br $spin)) (i32.const 1)"));
+
+        var inspection = GameImport.Inspect(spinning);
+        Assert.False(inspection.Ok);
+        Assert.StartsWith("The game could not start", inspection.Error);
+        Assert.Throws<GameRejectedException>(() => GameImport.Add(dir.Path, "spin", spinning, "Spin", "", "tester", "#ff0000"));
+    }
+
+    [Fact]
     public void InstallKeepsOnlyTheCardsOwnModule()
     {
         using var dir = new TempDir();

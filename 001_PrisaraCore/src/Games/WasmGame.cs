@@ -86,9 +86,12 @@ public sealed class WasmGame : IDisposable
         // Even the version probe runs under a fuel budget — a game must not be able
         // to stall loading by spinning inside it.
         _store.Fuel = limits.InitFuel;
-        // The probe runs under InitFuel, so a spinning prisara_abi throws a fuel trap out of the
-        // constructor instead of hanging the load.
-        if (abi() != Abi)
+        // The probe runs under InitFuel, so a spinning prisara_abi runs dry and is refused, like a
+        // trapping one, instead of hanging the load.
+        int abiVersion;
+        try { abiVersion = abi(); }
+        catch (WasmtimeException ex) { throw new GameRejectedException("The game could not start: " + ex.Message); }
+        if (abiVersion != Abi)
         {
             // The message calls abi() a second time, which spends more of the same fuel.
             throw new GameRejectedException($"This game speaks prisara-game ABI {abi()}; the browser only runs ABI {Abi}.");
