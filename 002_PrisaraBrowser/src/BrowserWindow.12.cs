@@ -54,6 +54,8 @@ public sealed partial class BrowserWindow
 
     private Control BuildPublisherConsole(BrowserTab tab)
     {
+        // Placements are sealed under the profile, so the console needs it unlocked.
+        if (!_session.IsUnlocked) return T("Unlock the profile to mint and list NCKL placements.", 11, Amber).WithWrap();
         var stack = new StackPanel { Spacing = 10 };
 
         // Empty or whitespace-only fields are filled with defaults on every build, so the inputs

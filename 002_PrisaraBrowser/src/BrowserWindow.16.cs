@@ -156,7 +156,7 @@ public sealed partial class BrowserWindow : Window
             {
                 folder.Text = $"stored as  games/{id}/";
                 // This assumes a session is open; _session is dereferenced without a check.
-                note.Text = GameLibrary.Scan(GameLibrary.DefaultRoots(_session!.Paths.Root)).Any(g => g.Id == id) ? $"You already have a game like that; adding this will replace {w.Title.Trim()} if it is yours." : "";
+                note.Text = GameLibrary.FindById(id, _session!.Paths.Root) != null ? $"You already have a game like that; adding this will replace {w.Title.Trim()} if it is yours." : "";
             }
         }
 

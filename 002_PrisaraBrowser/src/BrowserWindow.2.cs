@@ -37,6 +37,8 @@ public sealed partial class BrowserWindow : Window
         card.Children.Add(T("jttp://" + host + "/ has been claimed, so editing it needs the ownership " +
             "certificate the owner downloaded from the BTC shop. Choose that file to continue.", 12, Muted));
         card.Children.Add(T("If you sealed this name with an owner passphrase, enter it first:", 10.5, Muted));
+        // The one passphrase box also sits in the claim overlay; a control has one parent at a time.
+        (_ownerPassBox.Parent as Panel)?.Children.Remove(_ownerPassBox);
         card.Children.Add(_ownerPassBox);
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7 };
         actions.Children.Add(Btn("CHOOSE OWNERSHIP CERTIFICATE…", () => PresentCertificate(tab), true));

@@ -47,7 +47,7 @@ public sealed partial class BrowserWindow : Window
                 OpenExternal(target.Url); break;
             case Prisara.Core.Names.InputLane.Search:
                 _searchBox.Text = raw;
-                ToggleSearch();
+                if (!_searchOverlay.IsVisible) ToggleSearch();
                 RunSearch(raw); break;
             default:
                 SetStatus(target.Reason ?? "Invalid address."); break;
@@ -86,7 +86,7 @@ public sealed partial class BrowserWindow : Window
             tab.Page = page; tab.Address = canonical; tab.Title = page.Title;
             tab.Verified = _session.IsNameVerified(page.Site);
             tab.Ownership = _session.OwnershipOf(page.Site);
-            tab.ContentHash = _session.Document?.Integrity ?? ""; tab.Transport = _session.LastTransport; tab.TransportFingerprint = _session.LastTransportFingerprint; tab.Error = null; tab.Draft = null;
+            tab.ContentHash = _session.Document?.Integrity ?? ""; tab.Transport = _session.LastTransport; tab.TransportFingerprint = _session.LastTransportFingerprint; tab.Error = null; tab.Draft = null; tab.Game = null; tab.BuiltIn = null;
             // Unlocked items, texts and images belong to the previous page; they are dropped on
             // every open, and on every failure path too, so nothing from an old site leaks onto
             // the new one.
@@ -259,8 +259,9 @@ public sealed partial class BrowserWindow : Window
             SetPill(_sessionPill, "UNLOCKED · PFS", Green, "#102118"); SetStatus("session unlocked · keys live in RAM only");
             // The active tab is reopened without a history entry because it was opened, or failed
             // to open, while the keys were absent; opening it again now verifies it with the keys
-            // held.
-            if (Active != null) NavigateToActive(Active.Address, false);   // re-open + verify now that we hold keys
+            // held. A home or game tab has no address to reopen and is redrawn instead.
+            if (Active is { Address.Length: > 0 }) NavigateToActive(Active.Address, false);   // re-open + verify now that we hold keys
+            else RenderAll();
         }
         catch (Exception ex) { SetStatus("unlock failed · " + ex.Message); _pinBox.SelectAll(); }
     }

@@ -386,6 +386,7 @@ public sealed partial class BrowserWindow : Window
         }
         _claimBody.Children.Add(new Border { Height = 1, Background = C(Line) });
         _claimBody.Children.Add(T("Owner passphrase: sealed into your claim by the CA, so the certificate file alone cannot edit this name. Enter it before SEND TO CA (first seal only) and to unlock the name later:", 9.5, Muted));
+        (_ownerPassBox.Parent as Panel)?.Children.Remove(_ownerPassBox);
         _claimBody.Children.Add(_ownerPassBox);
         _claimBody.Children.Add(T("Passphrase for certificate copies (protects a saved copy; needed to import one):", 9.5, Muted));
         _claimBody.Children.Add(_certPassBox);
