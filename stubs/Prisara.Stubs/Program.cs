@@ -21,6 +21,7 @@ namespace Prisara.Stubs
             builder.WebHost.UseUrls(urls ?? Arg(args, "--urls") ?? "http://127.0.0.1:5080");
             var app = builder.Build();
             GameRegistryStandIn.Map(app.MapGroup("/games"));
+            ChatStandIn.Map(app, "/freechat");
             return app;
         }
 
