@@ -151,7 +151,7 @@ public sealed class CaService
         // The one check that cannot live in the shop: an entry for the same name and claim
         // number already carries a sealed claim, and signing a different one would give two
         // verified owners.
-        var existing = _store.Entries.Where(e => e.Site == receipt.Site).ToList();
+        var existing = _store.Entries.Where(e => string.Equals(e.Site, receipt.Site, StringComparison.OrdinalIgnoreCase)).ToList();
         // Any higher claim number for the site means this receipt has been superseded, even if
         // that later claim was never sealed here.
         if (existing.Any(e => e.Seq > receipt.Seq))

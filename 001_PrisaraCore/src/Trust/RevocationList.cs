@@ -50,5 +50,5 @@ public sealed class RevocationList
     /// </summary>
     public bool Revokes(long issuerSerial) => RevokedIssuerSerials.Contains(issuerSerial);
     public bool Revokes(string site, int seq)
-        => RevokedSeals.Any(r => r.Site == site && r.Seq == seq);
+        => RevokedSeals.Any(r => string.Equals(r.Site, site, System.StringComparison.OrdinalIgnoreCase) && r.Seq == seq);
 }
