@@ -24,8 +24,10 @@ public static class CaStandIn
         var shopKey = StandIns.Arg(args, "--ca-shop-key");
         if (shopKey is not null && File.Exists(shopKey)) shopKey = File.ReadAllText(shopKey).Trim();
 
-        var setup = CaOps.Setup(caDir, new CaConfig(), rootDir, null, shopKey, DateTimeOffset.UtcNow);
         var l = new CaLayout(caDir);
+        // A CA set up before keeps its own settings.
+        var config = File.Exists(l.Config) ? Read<CaConfig>(l.Config) : new CaConfig();
+        var setup = CaOps.Setup(caDir, config, rootDir, null, shopKey, DateTimeOffset.UtcNow);
         var root = Read<RegistrySigningKey>(l.RootPublic);
         var shopKeys = File.ReadAllLines(l.ShopKeys).Select(k => k.Trim()).Where(k => k.Length > 0).ToList();
         var issuerKey = HybridSigner.LoadFrom(l.IssuerDir);
