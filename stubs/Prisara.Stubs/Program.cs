@@ -22,6 +22,7 @@ namespace Prisara.Stubs
             var app = builder.Build();
             GameRegistryStandIn.Map(app.MapGroup("/games"));
             ChatStandIn.Map(app, "/freechat");
+            CaStandIn.Map(app, args);
             return app;
         }
 
