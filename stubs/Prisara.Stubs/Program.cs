@@ -20,6 +20,7 @@ namespace Prisara.Stubs
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.WebHost.UseUrls(urls ?? Arg(args, "--urls") ?? "http://127.0.0.1:5080");
             var app = builder.Build();
+            MailDirectoryStandIn.Map(app, "/mail/apicalls");
             return app;
         }
 

@@ -30,6 +30,9 @@ namespace Prisara.Core.Mail
         public const string DefaultBase = "https://mail.example/apicalls";
         internal const int MaxAttempts = 4;
 
+        /// <summary>The Pinwheel base a client uses when none is given; points mail at another directory.</summary>
+        public static string BaseUrl { get; set; } = DefaultBase;
+
         // A short connect timeout treats a hang as a failure (and a retry) rather than a wait.
         private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(3);
 
@@ -51,7 +54,7 @@ namespace Prisara.Core.Mail
                 PooledConnectionLifetime = TimeSpan.FromMinutes(2),
             }) { Timeout = TimeSpan.FromSeconds(60) }, 8 * 1024 * 1024);
             _http.DefaultRequestHeaders.UserAgent.ParseAdd("PrisaraMail/0.1");
-            var b = baseUrl ?? DefaultBase;
+            var b = baseUrl ?? BaseUrl;
             // A trailing slash is added so relative paths like "v1/mail/identity" append to the
             // base path rather than replacing its last segment.
             _baseUri = new Uri(b.EndsWith('/') ? b : b + "/", UriKind.Absolute);

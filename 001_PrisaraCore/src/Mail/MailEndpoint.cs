@@ -62,6 +62,8 @@ public static class MailEndpoint
     /// <summary>Pins a mail endpoint: the same host and port, with the key pin as its fragment.</summary>
     public static string WithPin(string endpoint, string pin)
     {
+        // The endpoint box asks for host:port, which has no scheme yet.
+        if (!endpoint.Contains("://", StringComparison.Ordinal)) endpoint = "https://" + endpoint.Trim();
         // Trim is applied both here and below, so surrounding whitespace never reaches the
         // authority check.
         if (!Uri.TryCreate(endpoint.Trim(), UriKind.Absolute, out var uri) ||
@@ -138,8 +140,8 @@ public static class MailEndpoint
         if (!Uri.TryCreate(endpoint, UriKind.Absolute, out var uri))
             throw new FormatException("The recipient mail endpoint is invalid.");
 
-        var uriBuilder = new UriBuilder(uri) { Host = "127.0.0.1" };
-        return uriBuilder.Uri.ToString().TrimEnd('/');
+        // Written as WithPin writes an endpoint (no "/" before the fragment), so the two compare.
+        return $"{uri.Scheme}://127.0.0.1:{uri.Port}{uri.Fragment}";
     }
 
     /// <summary>The full delivery URL for a pinned mail endpoint.</summary>
