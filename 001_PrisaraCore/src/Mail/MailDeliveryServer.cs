@@ -22,7 +22,9 @@ public sealed class MailDeliveryServer
     public MailDeliveryServer(MailService service, string endpoint, X509Certificate2 certificate)
     {
         _service = service;
-        _certificate = certificate;
+        // A copy of its own: locking the vault disposes the identity's certificate, and a delivery
+        // that still arrives must get its 503, not a broken handshake.
+        _certificate = MailTls.Import(MailTls.Export(certificate));
         Port = MailEndpoint.PortOf(endpoint);
     }
 
@@ -37,6 +39,7 @@ public sealed class MailDeliveryServer
         if (_app is not { } app) return;
         _app = null;
         TlsHost.Stop(app);
+        _certificate.Dispose();
     }
 
     private async Task<IResult> DeliverAsync(HttpContext context)

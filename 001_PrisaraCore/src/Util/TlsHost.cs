@@ -4,6 +4,8 @@ using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Connections;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace Prisara.Core.Util;
@@ -20,6 +22,8 @@ internal static class TlsHost
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
+        // The default lifetime would take the process's Ctrl+C and SIGTERM for this host alone.
+        builder.Services.AddSingleton<IHostLifetime, NoSignals>();
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenAnyIP(port, listen =>
             listen.UseHttps(certificate, https => https.SslProtocols = SslProtocols.Tls13)));
         var app = builder.Build();
@@ -42,5 +46,11 @@ internal static class TlsHost
         using var grace = new CancellationTokenSource(TimeSpan.FromSeconds(2));
         app.StopAsync(grace.Token).GetAwaiter().GetResult();
         ((IDisposable)app).Dispose();
+    }
+
+    private sealed class NoSignals : IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     }
 }
