@@ -268,7 +268,7 @@ public sealed class MailStore : IDisposable
         return command.ExecuteScalar();
     }
 
-    /// <summary>The reader owns its command; disposing the reader with the connection is enough.</summary>
+    /// <summary>The command is released with the connection, which every caller disposes.</summary>
     private static SqliteDataReader Query(SqliteConnection db, string sql, params (string, object)[] values) =>
         Command(db, sql, values).ExecuteReader();
 }
