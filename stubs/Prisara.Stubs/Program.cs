@@ -23,6 +23,7 @@ namespace Prisara.Stubs
             GameRegistryStandIn.Map(app.MapGroup("/games"));
             ChatStandIn.Map(app, "/freechat");
             CaStandIn.Map(app, args);
+            MailDirectoryStandIn.Map(app, "/mail/apicalls");
             return app;
         }
 
