@@ -1,11 +1,8 @@
 using System.Net.Sockets;
-using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Connections;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
+using Prisara.Core.Util;
 
 namespace Prisara.Core.Games;
 
@@ -23,35 +20,13 @@ public sealed class GameSeedServer(X509Certificate2 certificate, int port, Func<
     public bool IsRunning => _app is not null;
 
     /// <exception cref="SocketException">The port is taken.</exception>
-    public void Start()
-    {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenAnyIP(port, listen => listen.UseHttps(https =>
-        {
-            https.ServerCertificate = certificate;
-            https.SslProtocols = SslProtocols.Tls13;
-        })));
-        var app = builder.Build();
+    public void Start() => _app ??= TlsHost.Start(certificate, port, app =>
         app.MapGet("/v1/game/{sha}", (string sha) =>
-            serveBySha(sha) is { } module ? Results.Bytes(module, "application/wasm") : Results.NotFound());
-        try
-        {
-            app.StartAsync().GetAwaiter().GetResult();
-        }
-        catch (IOException ex) when (ex.InnerException is AddressInUseException)
-        {
-            app.DisposeAsync().AsTask().GetAwaiter().GetResult();
-            throw new SocketException((int)SocketError.AddressAlreadyInUse);
-        }
-        _app = app;
-    }
+            serveBySha(sha) is { } module ? Results.Bytes(module, "application/wasm") : Results.NotFound()));
 
     public void Dispose()
     {
         var app = Interlocked.Exchange(ref _app, null);
-        if (app is null) return;
-        app.StopAsync().GetAwaiter().GetResult();
-        app.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        if (app is not null) TlsHost.Stop(app);
     }
 }
