@@ -16,6 +16,12 @@ static class Program
         App.DemoMode = HasFlag(args, "--demo");
         App.StartUrl = Arg(args, "--open") ?? "";
         App.StartSearch = Arg(args, "--search");
+        // Where the outside services answer, so they can point at stand-ins on this machine; each
+        // keeps the address the code names unless one is given.
+        Prisara.Core.Trust.CaPins.BaseUrl = Arg(args, "--ca-url") ?? Prisara.Core.Trust.CaPins.BaseUrl;
+        Prisara.Core.Mail.MailClient.BaseUrl = Arg(args, "--mail-directory") ?? Prisara.Core.Mail.MailClient.BaseUrl;
+        Prisara.Core.FreeChat.FreeChatClient.BaseUrl = Arg(args, "--chat-url") ?? Prisara.Core.FreeChat.FreeChatClient.BaseUrl;
+        Prisara.Core.Games.GameRegistryClient.BaseUrl = Arg(args, "--games-registry") ?? Prisara.Core.Games.GameRegistryClient.BaseUrl;
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
         {
             if (e.ExceptionObject is Exception ex) CrashLog.Write(App.DataRoot, "appdomain", ex);
