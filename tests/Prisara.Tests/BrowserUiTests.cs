@@ -83,8 +83,8 @@ public class BrowserUiTests
         window.Type("tags · comma separated, at least one", "garden, svg");
         window.Click("CREATE NAME");
 
-        Assert.True(window.Shows("published jttp://fresh.custom/"), string.Join("\n", window.Texts()));
-        Assert.True(window.Shows("Fresh from the editor"), string.Join(" | ", window.Texts()));
+        Assert.True(window.Shows("published jttp://fresh.custom/"));
+        Assert.True(window.Shows("Fresh from the editor"));
 
         window.Click("⌂");
         window.Type("tags · e.g. svg, news, demo", "garden");
