@@ -91,4 +91,127 @@ public class BrowserUiTests
         window.Click("SEARCH");
         Assert.True(window.Shows("fresh.custom"));
     }
+
+    [AvaloniaFact]
+    public async Task NewsPaneShowsSiteAdditionsAndAnRssFeedAndKeepsASavedItem()
+    {
+        using var dir = new TempDir();
+        PublishSite(dir.Path, "quiet.custom", "Quiet Lab", "svg");
+        await using var feed = Microsoft.AspNetCore.Builder.WebApplication.CreateSlimBuilder().Build();
+        feed.Urls.Add("http://127.0.0.1:0");
+        Microsoft.AspNetCore.Builder.EndpointRouteBuilderExtensions.MapGet(feed, "/feed.xml", () => Microsoft.AspNetCore.Http.Results.Text(
+            "<rss version=\"2.0\"><channel><title>Wire</title><item><title>Loopback story</title><link>https://example.org/story</link>" +
+            "<pubDate>Tue, 10 Jun 2025 04:00:00 GMT</pubDate></item></channel></rss>", "application/rss+xml"));
+        await feed.StartAsync();
+        var window = SignedIn(dir.Path).Window;
+        Assert.True(window.Shows("SITE ADDITION · PINWHEEL"));
+
+        window.Type("add RSS/Atom URL (https://…)", feed.Urls.First() + "/feed.xml");
+        window.Enter("add RSS/Atom URL (https://…)");
+        Assert.True(window.WaitFor("Loopback story"));
+
+        window.Click("SAVE");
+        window.Click("SAVED");
+        Assert.True(window.Shows("1 saved"));
+    }
+
+    [AvaloniaFact]
+    public void TabsOpenCloseReopenAndWalkTheirHistory()
+    {
+        using var dir = new TempDir();
+        PublishSite(dir.Path, "one.custom", "Page One", "svg");
+        PublishSite(dir.Path, "two.custom", "Page Two", "svg");
+        var window = SignedIn(dir.Path, "jttp://one.custom/").Window;
+        window.Type("jttp://name.tld/path or search", "two.custom");
+        window.Enter("jttp://name.tld/path or search");
+        Assert.True(window.Shows("Hello from two.custom."));
+
+        window.Click("‹");
+        Assert.True(window.Shows("Hello from one.custom."));
+        window.Click("›");
+        Assert.True(window.Shows("Hello from two.custom."));
+
+        window.Click("+");
+        Assert.False(window.Shows("Hello from two.custom."));
+        window.Press(Avalonia.Input.Key.D1, Avalonia.Input.KeyModifiers.Control);
+        Assert.True(window.Shows("Hello from two.custom."));
+        window.Press(Avalonia.Input.Key.W, Avalonia.Input.KeyModifiers.Control);
+        Assert.False(window.Shows("Hello from two.custom."));
+        window.Press(Avalonia.Input.Key.T, Avalonia.Input.KeyModifiers.Control | Avalonia.Input.KeyModifiers.Shift);
+        Assert.True(window.Shows("Hello from two.custom."));
+    }
+
+    [AvaloniaFact]
+    public void LockingAndSwitchingProfileKeepsEachProfileToItsOwnKey()
+    {
+        using var dir = new TempDir();
+        Keystore.Create(new DataPaths(dir.Path, "bob"), "bob's own key");
+        var window = Ui.Open(dir.Path);
+        window.Click("CREATE NEW PROFILE");
+        window.CreateProfileAndSignIn("Alice", Key);
+        Assert.True(window.Shows("UNLOCKED · PFS"));
+
+        window.Click("LOCK");
+        var picker = Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(window).OfType<Avalonia.Controls.ComboBox>().First(c => c.IsEffectivelyVisible);
+        picker.SelectedItem = picker.Items.OfType<string>().First(i => i.Equals("bob", StringComparison.OrdinalIgnoreCase));
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        window.Type("user key", Key);
+        window.Click("SIGN IN");
+        Assert.True(window.Shows("unlock failed"));
+        window.Type("user key", "bob's own key");
+        window.Click("SIGN IN");
+        Assert.True(window.Shows("UNLOCKED · PFS"));
+    }
+
+    [AvaloniaFact]
+    public void ShieldListsRegistryPinsAndApprovesAChangedKey()
+    {
+        using var dir = new TempDir();
+        PublishSite(dir.Path, "quiet.custom", "Quiet Lab", "svg");
+        var paths = new DataPaths(dir.Path, "alice");
+        var state = new Prisara.Core.Registry.MirrorState { Version = 3, RootHash = new string('a', 64) };
+        state.Pins["quiet.custom"] = new Prisara.Core.Registry.RegistryPin { Name = "quiet.custom", OwnerFingerprint = "f1", PendingFingerprint = "f2" };
+        Prisara.Core.Registry.RegistryStateStore.Save(paths, state);
+        var window = SignedIn(dir.Path).Window;
+
+        window.Click("SHIELD");
+        Assert.True(window.Shows("REGISTRY TRUST · v3"));
+        Assert.True(window.Shows("quiet.custom"));
+        window.Click("APPROVE");
+        Assert.True(window.Shows("owner key approved · quiet.custom"));
+        Assert.Equal("f2", Prisara.Core.Registry.RegistryStateStore.Load(paths).Pins["quiet.custom"].OwnerFingerprint);
+    }
+
+    [AvaloniaFact]
+    public void PublisherConsoleMintsAPlacementForASite()
+    {
+        using var dir = new TempDir();
+        PublishSite(dir.Path, "quiet.custom", "Quiet Lab", "svg");
+        var window = Ui.Open(dir.Path, "jttp://secupgrade.com/adnetworking/publisher");
+        Assert.True(window.Shows("Unlock the profile to mint and list NCKL placements."));
+        window.Type("user key", Key);
+        window.Click("SIGN IN");
+
+        window.Type("your-name.custom or your-name.com", "quiet.custom");
+        window.Click("MINT NCKL.JS");
+        Assert.True(window.Shows("minted · the token is bound to quiet.custom / site.inline"));
+        Assert.Single(Prisara.Core.Ads.Nickles.Publishers(new DataPaths(dir.Path, "alice"), Keystore.Unlock(new DataPaths(dir.Path, "alice"), Key)));
+    }
+
+    [AvaloniaFact]
+    public void ShopBlockShowsItsProductsAndThePaymentDetails()
+    {
+        using var dir = new TempDir();
+        var paths = new DataPaths(dir.Path, "alice");
+        Keystore.Create(paths, Key);
+        DocumentStore.PublishMarkup(paths, "shop.custom",
+            $"<kml v=\"1\"><head><title>Shop</title><meta name=\"headline\" content=\"Stickers\"/><meta name=\"tags\" content=\"shop\"/></head><body>{SiteStarter.ShopExample("shop.custom")}</body></kml>", Keystore.Unlock(paths, Key));
+        var window = SignedIn(dir.Path, "jttp://shop.custom/").Window;
+
+        Assert.True(window.Shows("Sticker pack"));
+        Assert.True(window.Shows("Poster print"));
+        Assert.True(window.Shows("TESTNET · NO REAL MONEY"));
+        window.Click("BUY");
+        Assert.True(window.Shows("tb1qw508d6qejxtdg4y5r3zarvary0c5xw7kxpjzsx"));
+    }
 }

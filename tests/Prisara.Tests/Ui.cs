@@ -60,6 +60,25 @@ static class Ui
 
     public static bool Shows(this Window window, string text) => window.Texts().Any(t => t.Contains(text, StringComparison.Ordinal));
 
+    /// <summary>Pumps the UI thread until <paramref name="text"/> shows, for work that awaits I/O.</summary>
+    public static bool WaitFor(this Window window, string text, int seconds = 10)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!window.Shows(text))
+        {
+            if (DateTime.UtcNow > until) return false;
+            Thread.Sleep(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+        return true;
+    }
+
+    public static void Press(this Window window, Key key, KeyModifiers modifiers = KeyModifiers.None)
+    {
+        window.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = modifiers });
+        Dispatcher.UIThread.RunJobs();
+    }
+
     /// <summary>Creates a profile on the first-run gate and signs in to it.</summary>
     public static void CreateProfileAndSignIn(this Window window, string name, string key)
     {
