@@ -201,7 +201,7 @@ public sealed partial class BrowserWindow : Window
         foreach (var game in HomeGames) grid.Children.Add(GameCard(game));
         s.Children.Add(grid);
 
-        var open = Btn("OPEN FEATURED · jttp://featured.example/", () => NewTab(HomeUrl));
+        var open = Btn("OPEN FEATURED · " + HomeUrl, () => NewTab(HomeUrl));
         open.HorizontalAlignment = HorizontalAlignment.Left;
         open.Height = 30; open.FontSize = 9.5;
         s.Children.Add(open);

@@ -71,6 +71,7 @@ public sealed partial class BrowserWindow : Window
         StopAllGames();
         if (!_session.IsUnlocked) { _lockOverlay.IsVisible = true; SetStatus("unlock the profile to play"); return; }
         tab.Game = LibraryPrefix + game.Id;
+        tab.EditGate = null;
         tab.Page = null;
         tab.Draft = null;
         tab.Error = null;

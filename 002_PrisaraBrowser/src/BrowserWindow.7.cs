@@ -498,7 +498,7 @@ public sealed partial class BrowserWindow : Window
     private void OpenHome(BrowserTab tab, bool resetSearch = true)
     {
         StopAllGames();
-        tab.Page = null; tab.Draft = null; tab.Error = null; tab.Game = null; tab.BuiltIn = null; tab.Address = ""; tab.Title = "home";
+        tab.Page = null; tab.Draft = null; tab.Error = null; tab.EditGate = null; tab.Game = null; tab.BuiltIn = null; tab.Address = ""; tab.Title = "home";
         tab.Verified = false; tab.Ownership = null; tab.ContentHash = ""; tab.Transport = null;
         tab.TransportFingerprint = null; tab.Unlocked.Clear(); tab.Texts.Clear(); if (resetSearch) { tab.HomeQuery = ""; tab.HomeResults.Clear(); tab.HomeHint = DefaultHomeHint; }
         ClearImages(tab);
@@ -512,7 +512,7 @@ public sealed partial class BrowserWindow : Window
     {
         if (gameId == "tic-tac-toe") { tab.TttBoard = new char[9]; tab.TttMessage = "Your turn."; }
         else if (gameId == "memory") ResetMemoryGame(tab);
-        tab.Game = gameId; tab.Page = null; tab.Draft = null; tab.Error = null; tab.BuiltIn = null; tab.Address = "";
+        tab.Game = gameId; tab.Page = null; tab.Draft = null; tab.Error = null; tab.EditGate = null; tab.BuiltIn = null; tab.Address = "";
         tab.Title = "arcade · " + gameId; tab.Unlocked.Clear(); tab.Texts.Clear(); ClearImages(tab);
         RenderAll(fresh: true);
     }

@@ -165,6 +165,7 @@ public sealed partial class BrowserWindow : Window
     void OpenBuiltIn(BrowserTab tab, string route, string canonical, bool addHistory, bool resetScroll)
     {
         tab.BuiltIn = route;
+        tab.EditGate = null;
         tab.Page = null;
         tab.Draft = null;
         tab.Error = null;
@@ -307,7 +308,9 @@ public sealed partial class BrowserWindow : Window
             _titleText.Text = tab.Title;
             // Precedence matters here: an edit gate wins over a draft, a draft over an error, and
             // only then is the page itself built. Each open path clears the fields it does not
-            // use, so a stale draft or error does not mask a newer page.
+            // use, so a stale draft or error does not mask a newer page. The home ad shows only
+            // when BuildPage draws home.
+            _homeAdOverlay.IsVisible = false;
             _pageHost.Child = tab.EditGate != null ? BuildEditGate(tab) : tab.Draft != null ? BuildEditor(tab) : tab.Error != null ? BuildError(tab) : BuildPage(tab);
             // Any render while the session is locked brings the lock overlay back, so a tab switch
             // cannot expose content behind it.

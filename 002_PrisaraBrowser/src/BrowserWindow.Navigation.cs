@@ -366,6 +366,9 @@ public sealed partial class BrowserWindow
         foreach (var item in fromSites)
             if (!isBaseline && _seenSiteIds.Add(item.Id)) _newIds.Add(item.Id);
             else _seenSiteIds.Add(item.Id);
+        // An id no item has marks the baseline as taken, so a first site published into an
+        // empty registry still counts as new.
+        _seenSiteIds.Add("");
         _siteNews.Clear(); _siteNews.AddRange(NewsFeed.Merge(fromSites, _rssNews, 200));
         RefreshNewsView();
     }

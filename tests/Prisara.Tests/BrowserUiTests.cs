@@ -84,6 +84,7 @@ public class BrowserUiTests
         window.Click("CREATE NAME");
 
         Assert.True(window.Shows("published jttp://fresh.custom/"));
+        Assert.True(window.Shows("NEW · SITE ADDITION · PINWHEEL"));
         Assert.True(window.Shows("Fresh from the editor"));
 
         window.Click("⌂");

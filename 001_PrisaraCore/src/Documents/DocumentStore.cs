@@ -529,6 +529,8 @@ public static class DocumentStore
         ".html" => "text/html",
         ".png" => "image/png",
         ".jpg" or ".jpeg" => "image/jpeg",
+        ".gif" => "image/gif",
+        ".webp" => "image/webp",
         ".svg" => "image/svg+xml",
         ".json" => "application/json",
         ".wasm" => "application/wasm",
