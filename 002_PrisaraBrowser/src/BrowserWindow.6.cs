@@ -357,6 +357,7 @@ public sealed partial class BrowserWindow : Window
             // A guest session is never saved, so any stored login is forgotten here.
             _chatSavedUser = null;
             _chatSavedPin = null;
+            SaveChatPrefs();
             ShowChatRoom();
             await ConnectChatAsync();
         }

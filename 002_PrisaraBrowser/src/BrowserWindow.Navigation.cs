@@ -128,6 +128,7 @@ public sealed partial class BrowserWindow
         // while two mismatched cards are still showing.
         tab.MemoryResolving = true;
         RenderAll(persist: false);
+        var faceUp = tab.MemoryFaceUp;
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(850) };
         EventHandler? onTick = null;
         // The handler unsubscribes itself and stops the timer, so each mismatch flips its two
@@ -135,14 +136,10 @@ public sealed partial class BrowserWindow
         onTick = (_, _) =>
         {
             timer.Stop(); timer.Tick -= onTick;
-            // A restart during the delay replaces MemoryFaceUp with a new array; the length check
-            // only skips an empty array, so the tick may still hide those two positions on the new
-            // deck and then clears the lock.
-            if (tab.MemoryFaceUp is { } visible && visible.Length > 0)
-            {
-                visible[first] = false;
-                visible[index] = false;
-            }
+            // A restart during the delay deals a new deck, which this tick leaves alone.
+            if (!ReferenceEquals(tab.MemoryFaceUp, faceUp)) return;
+            faceUp[first] = false;
+            faceUp[index] = false;
             tab.MemoryFirstCard = -1;
             tab.MemoryResolving = false;
             RenderAll(persist: false);
