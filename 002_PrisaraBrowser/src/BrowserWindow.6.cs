@@ -81,12 +81,14 @@ public sealed partial class BrowserWindow : Window
     {
         var pages = new List<string>();
         var sb = new System.Text.StringBuilder();
+        var lines = 0;
         foreach (var raw in body.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n'))
         {
             // Flush the current page before a line would push it past 2400 characters, counting
             // the newline AppendLine adds. A page can still run a little over, since on Windows
-            // AppendLine writes two newline characters.
-            if (sb.Length > 0 && sb.Length + raw.Length + 1 > 2400) { pages.Add(sb.ToString()); sb.Clear(); }
+            // AppendLine writes two newline characters. A page also ends at 50 lines, since the
+            // page image has room for about 80 drawn lines and drops the rest.
+            if (sb.Length > 0 && (sb.Length + raw.Length + 1 > 2400 || lines == 50)) { pages.Add(sb.ToString()); sb.Clear(); lines = 0; }
             // A single line longer than a page is cut into 2400-character slices and never merged
             // into the builder. For example, a 5000-character line gives pages of 2400, 2400 and
             // 200.
@@ -94,7 +96,7 @@ public sealed partial class BrowserWindow : Window
             {
                 for (var i = 0; i < raw.Length; i += 2400) pages.Add(raw.Substring(i, Math.Min(2400, raw.Length - i)));
             }
-            else sb.AppendLine(raw);
+            else { sb.AppendLine(raw); lines++; }
         }
         if (sb.Length > 0) pages.Add(sb.ToString());
         // An empty body still yields one blank page, so the reader always has a page 0 to show and
