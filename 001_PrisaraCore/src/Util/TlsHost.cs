@@ -40,11 +40,14 @@ internal static class TlsHost
         return app;
     }
 
-    /// <summary>Stops taking connections; requests still running get two seconds to finish.</summary>
+    /// <summary>
+    /// Stops taking connections; requests still running get two seconds to finish. The stop runs
+    /// off the caller's synchronization context, so a UI thread waiting here does not deadlock.
+    /// </summary>
     public static void Stop(WebApplication app)
     {
         using var grace = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-        app.StopAsync(grace.Token).GetAwaiter().GetResult();
+        Task.Run(() => app.StopAsync(grace.Token)).GetAwaiter().GetResult();
         ((IDisposable)app).Dispose();
     }
 
