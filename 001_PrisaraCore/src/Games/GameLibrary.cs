@@ -108,12 +108,7 @@ public static class GameLibrary
         if (!card.Matches(module))
             throw new GameRejectedException("The download does not match its card; it was not installed.");
         var entry = GameImport.Add(gamesRoot, card.Id, module, card.Title, card.Tagline, card.Author, card.Accent);
-        var manifestPath = Path.Combine(entry.Folder, "game.json");
-        var node = (JsonObject)JsonNode.Parse(File.ReadAllText(manifestPath))!;
-        var copy = GameCard.TryParse(card.ToJson())!;
-        copy.Sources = 0;
-        node["card"] = JsonNode.Parse(copy.ToJson());
-        File.WriteAllText(manifestPath, node.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        GameSharing.KeepCardBesideGame(entry, card);
         return Scan(gamesRoot).First(g => g.Id == card.Id);
     }
 }

@@ -284,7 +284,7 @@ public sealed partial class GameSharing : IDisposable
     }
 
     /// <summary>Embeds the card in <c>game.json</c> next to the module, unencrypted.</summary>
-    private static void KeepCardBesideGame(GameEntry entry, GameCard card)
+    internal static void KeepCardBesideGame(GameEntry entry, GameCard card)
     {
         var jsonPath = Path.Combine(entry.Folder, "game.json");
         var node = File.Exists(jsonPath)

@@ -7,12 +7,13 @@ namespace Prisara.Core.Storage;
 
 /// <summary>
 /// The news items a profile saved, sealed under the profile in <c>private/saved-items.kpf</c>.
-/// While the profile is locked the list reads as empty.
+/// The list is opened once per unlock and kept while unlocked; while locked it reads as empty.
 /// </summary>
 public sealed class SavedItemsStore
 {
     private const string Purpose = "saved-items";
     private readonly BrowserSession _session;
+    private List<NewsItem>? _items;
 
     public SavedItemsStore(string dataRoot, BrowserSession session)
     {
@@ -23,9 +24,11 @@ public sealed class SavedItemsStore
 
     public List<NewsItem> Load()
     {
-        if (!_session.IsUnlocked || !File.Exists(FilePath)) return [];
+        if (!_session.IsUnlocked) { _items = null; return []; }
+        if (_items is not null) return _items;
+        if (!File.Exists(FilePath)) return _items = [];
         var plain = _session.OpenProfileData(Purpose, File.ReadAllBytes(FilePath));
-        try { return JsonSerializer.Deserialize<List<NewsItem>>(plain) ?? []; }
+        try { return _items = JsonSerializer.Deserialize<List<NewsItem>>(plain) ?? []; }
         finally { CryptographicOperations.ZeroMemory(plain); }
     }
 
@@ -40,6 +43,8 @@ public sealed class SavedItemsStore
         Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
         var plain = JsonSerializer.SerializeToUtf8Bytes(items);
         try { File.WriteAllBytes(FilePath, _session.ProtectProfileData(Purpose, plain)); }
+        // The kept list is dropped when the write fails, so the next read shows what is on disk.
+        catch { _items = null; throw; }
         finally { CryptographicOperations.ZeroMemory(plain); }
         return saved;
     }
