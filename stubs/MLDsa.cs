@@ -2,7 +2,8 @@
 // on machines with OpenSSL 3.0. It has only the members the core calls and hands the work on to
 // BouncyCastle's ML-DSA (FIPS 204, pure mode, empty context unless one is given). It lives in
 // namespace Prisara.Core, which the core's files resolve before their using of
-// System.Security.Cryptography, so their calls reach it unchanged.
+// System.Security.Cryptography, so their calls reach it; only the eight lines of SnapshotVerify.cs
+// and HybridVerifier.cs that spelled System.Security.Cryptography.MLDsa in full now name it alone.
 using System.Security.Cryptography;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
@@ -27,9 +28,7 @@ public sealed class MLDsa : IDisposable
     public static bool IsSupported => true;
 
     private static MLDsaParameters ParametersOf(MLDsaAlgorithm algorithm) =>
-        algorithm.Name == MLDsaAlgorithm.MLDsa44.Name ? MLDsaParameters.ml_dsa_44
-        : algorithm.Name == MLDsaAlgorithm.MLDsa65.Name ? MLDsaParameters.ml_dsa_65
-        : algorithm.Name == MLDsaAlgorithm.MLDsa87.Name ? MLDsaParameters.ml_dsa_87
+        algorithm.Name == MLDsaAlgorithm.MLDsa65.Name ? MLDsaParameters.ml_dsa_65
         : throw new CryptographicException($"Unsupported ML-DSA algorithm {algorithm.Name}.");
 
     public static MLDsa GenerateKey(MLDsaAlgorithm algorithm)

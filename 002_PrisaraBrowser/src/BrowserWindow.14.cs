@@ -391,8 +391,7 @@ public sealed partial class BrowserWindow : Window
     Control? PublishButton(GameEntry game)
     {
         if (_sharing is null || game.Error != null || game.Card != null) return null;
-        // The compare ignores case, and a sibling folder whose name merely begins with the games
-        // root's name would also pass this prefix test.
+        // The compare ignores case.
         if (!Path.GetFullPath(game.Folder).StartsWith(Path.GetFullPath(_sharing.GamesRoot) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
         var button = Btn("SHARE THIS GAME", () => _ = PublishLibraryGameAsync(game), primary: true);
         button.FontSize = 7.5;

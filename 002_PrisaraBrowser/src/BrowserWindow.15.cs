@@ -128,6 +128,8 @@ public sealed partial class BrowserWindow : Window
         catch (Exception ex) when (ex is Prisara.Core.Games.GameCardException or Prisara.Core.Games.GameRegistryException
             or Prisara.Core.Games.GameRejectedException or HttpRequestException or IOException)
         {
+            // The download is over; a progress line still queued must not redraw it as running.
+            cts.Cancel();
             _gameLog.Add((ex.Message, Red));
             RebuildGameSheet(remote, downloading: false);
         }

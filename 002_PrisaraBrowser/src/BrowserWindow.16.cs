@@ -145,7 +145,7 @@ public sealed partial class BrowserWindow : Window
         void UpdateFolder()
         {
             var id = GameImport.SuggestId(w.Title);
-            // An empty id means the title and author have nothing usable for a folder name, so the
+            // An empty id means the title has nothing usable for a folder name, so the
             // note asks for letters or numbers instead of naming a path.
             if (id.Length == 0)
             {

@@ -212,6 +212,9 @@ public sealed partial class BrowserWindow : Window
         _lockOverlay.IsVisible = !_session.IsUnlocked;
         RefreshProfileGate();
         KeyDown += OnKeyDown;
+        // Focus navigation takes Tab before KeyDown handlers run, so Ctrl+Tab is passed on while the
+        // event tunnels down; every other key still reaches OnKeyDown after the focused control.
+        AddHandler(KeyDownEvent, (object? s, KeyEventArgs e) => { if (e.Key == Key.Tab && e.KeyModifiers.HasFlag(KeyModifiers.Control)) OnKeyDown(s, e); }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         Opened += (_, _) =>
         {
             // Sizing waits for Opened because the screen the window lands on is only known once it

@@ -111,6 +111,8 @@ public sealed partial class BrowserWindow : Window
         toolbarHost.Children.Add(suggestionsSurface);
         root.Children.Add(toolbarHost);
         Grid.SetRow(toolbarHost, 1);
+        // The page area is added later, so without this it would draw over the suggestions.
+        toolbarHost.ZIndex = 1;
 
         // PAGE AREA
         Grid pageArea = new();

@@ -505,8 +505,9 @@ public sealed partial class BrowserWindow : Window
         _address.Text = "";
         SetStatus("home · no address looked up · arcade array + PFS tag search");
         RenderAll(fresh: true);
-        // Focus the home search box once the rebuilt page has been attached.
-        Dispatcher.UIThread.Post(() => _homeSearchBox?.Focus());
+        // Focus the home search box once the rebuilt page has been attached, unless the lock
+        // overlay covers it: a key typed at start must reach the gate, not the tag search.
+        Dispatcher.UIThread.Post(() => { if (!_lockOverlay.IsVisible) _homeSearchBox?.Focus(); });
     }
     private void OpenGame(BrowserTab tab, string gameId)
     {

@@ -232,6 +232,7 @@ public sealed partial class BrowserWindow : Window
         // The session keys are erased before the per-tab caches are cleared below, and both happen
         // before RenderAll, so nothing decrypted remains to be drawn under the overlay.
         _session.Lock(); _pinBox.Text = ""; _confirmPinBox.Text = ""; _sources.Clear(); _rssNews.Clear();
+        _ownerPassBox.Text = ""; _certPassBox.Text = "";
         _homeAdCollapsed = false;
         _newsSignature = "";
         foreach (BrowserTab tab in _tabs) { tab.Unlocked.Clear(); tab.Texts.Clear(); ClearImages(tab); }

@@ -14,12 +14,12 @@ public static class CaStandIn
 {
     /// <summary>
     /// Sets up (or reuses) the CA in <c>--ca-dir</c> with <see cref="CaOps.Setup"/>, its root in
-    /// <c>--ca-root-dir</c> (default: the CA directory's name plus "-root"), and maps it under /ca.
+    /// the CA directory's name plus "-root", and maps it under /ca.
     /// </summary>
     public static void Map(WebApplication app, string[] args)
     {
         if (StandIns.Arg(args, "--ca-dir") is not { } caDir) return;
-        var rootDir = StandIns.Arg(args, "--ca-root-dir") ?? Path.GetFullPath(caDir).TrimEnd('/', '\\') + "-root";
+        var rootDir = Path.GetFullPath(caDir).TrimEnd('/', '\\') + "-root";
         // The shop key is its base64 SPKI, or a file holding it (such as a shop's shop-key.spki).
         var shopKey = StandIns.Arg(args, "--ca-shop-key");
         if (shopKey is not null && File.Exists(shopKey)) shopKey = File.ReadAllText(shopKey).Trim();

@@ -1,9 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Prisara.Core.Crypto;
 using Prisara.Core.Documents;
+using Prisara.Core.Games;
+using Prisara.Core.Mail;
 using Prisara.Core.Util;
 
 namespace Prisara.Tests;
@@ -11,6 +14,9 @@ namespace Prisara.Tests;
 public class BrowserUiTests
 {
     private const string Key = "correct horse";
+
+    /// <summary>The home page's arcade asks the game registry; here nothing answers it.</summary>
+    static BrowserUiTests() => GameRegistryClient.BaseUrl = "http://127.0.0.1:" + MailEndpoint.PickFreePort() + "/games";
 
     /// <summary>A profile "alice" with a site published by the core, as a first run would leave it.</summary>
     private static void PublishSite(string dataRoot, string host, string title, string tags)
@@ -140,6 +146,14 @@ public class BrowserUiTests
         Assert.False(window.Shows("Hello from two.custom."));
         window.Press(Avalonia.Input.Key.T, Avalonia.Input.KeyModifiers.Control | Avalonia.Input.KeyModifiers.Shift);
         Assert.True(window.Shows("Hello from two.custom."));
+
+        // Through the keyboard, where focus navigation would take Tab first.
+        window.KeyPress(Avalonia.Input.Key.Tab, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.Tab, null);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.False(window.Shows("Hello from two.custom."));
+        window.KeyPress(Avalonia.Input.Key.Tab, Avalonia.Input.RawInputModifiers.Control | Avalonia.Input.RawInputModifiers.Shift, Avalonia.Input.PhysicalKey.Tab, null);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.True(window.Shows("Hello from two.custom."));
     }
 
     [AvaloniaFact]
@@ -148,6 +162,8 @@ public class BrowserUiTests
         using var dir = new TempDir();
         Keystore.Create(new DataPaths(dir.Path, "bob"), "bob's own key");
         var window = Ui.Open(dir.Path);
+        // Keys typed at once go to the gate, not to the home page's tag search behind it.
+        Assert.True(window.Box("user key").IsFocused);
         window.Click("CREATE NEW PROFILE");
         window.CreateProfileAndSignIn("Alice", Key);
         Assert.True(window.Shows("UNLOCKED · PFS"));

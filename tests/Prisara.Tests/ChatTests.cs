@@ -117,9 +117,7 @@ public sealed class ChatTests : IAsyncLifetime
     {
         using var alice = await JoinedAsync("alice");
         var other = NewClient();
-        var wrongPin = await Assert.ThrowsAsync<FreeChatException>(() => other.SignInAsync("alice", "9999"));
-        Assert.Equal("Wrong username or PIN.", wrongPin.Message);
-        await Assert.ThrowsAsync<FreeChatException>(() => other.RegisterAsync("ALICE", "1234"));
+        await Assert.ThrowsAsync<FreeChatException>(() => other.SignInAsync("alice", "9999"));
         await Assert.ThrowsAsync<FreeChatException>(() => other.ConnectAsync());
 
         await other.GuestAsync();

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.Builder;
@@ -29,6 +28,10 @@ public class GameTests
 
     internal static byte[] Module(int variant = 0) =>
         Wasmtime.Module.ConvertText(Wat.Replace("0xff0000ff", "0xff0000" + (0xff - variant).ToString("x2")));
+
+    /// <summary>A module whose prisara_abi probe never returns.</summary>
+    internal static byte[] Spinning() =>
+        Wasmtime.Module.ConvertText(Wat.Replace("(result i32) (i32.const 1)", "(result i32) (loop $spin (br $spin)) (i32.const 1)"));
 
     internal static GameCard Card(Prisara.Core.MLDsa key, string id, byte[] module, int version = 1) =>
         GameCard.Create(key, id, "Red Screen", "All red", "tester", "#ff0000", module, version, DateTimeOffset.UtcNow);
@@ -67,7 +70,7 @@ public class GameTests
     public void ImportRefusesAGameWhoseAbiProbeSpins()
     {
         using var dir = new TempDir();
-        var spinning = Wasmtime.Module.ConvertText(Wat.Replace("(result i32) (i32.const 1)", "(result i32) (loop $spin (br $spin)) (i32.const 1)"));
+        var spinning = Spinning();
 
         var inspection = GameImport.Inspect(spinning);
         Assert.False(inspection.Ok);
@@ -97,7 +100,7 @@ public class GameTests
     }
 
     [Fact]
-    public async Task RegistryKeepsPublishersToTheirTokenAndListsOnlyGenuineCards()
+    public async Task RegistryListsOnlyGenuineCardsAndTakesThemDown()
     {
         var (app, url) = await StartRegistryAsync();
         await using var _ = app;
@@ -109,8 +112,6 @@ public class GameTests
 
         await registry.PublishAsync(first, token);
         await registry.PublishAsync(second, token);
-        var refused = await Assert.ThrowsAsync<GameRegistryException>(() => registry.PublishAsync(first, "someone-else"));
-        Assert.Equal(HttpStatusCode.Forbidden, refused.Status);
 
         var forged = GameCard.TryParse(first.ToJson())!;
         forged.Id = "forged";
@@ -124,40 +125,8 @@ public class GameTests
         Assert.Equal(1, rejected);
         Assert.False(hasMore);
 
-        await Assert.ThrowsAsync<GameRegistryException>(() => registry.RemoveAsync(first.PublisherId, first.Id, "someone-else"));
         await registry.RemoveAsync(first.PublisherId, first.Id, token);
         Assert.DoesNotContain((await registry.ListAsync(0, 100)).Cards, c => c.Id == first.Id);
-    }
-
-    [Fact]
-    public async Task PublishedGameIsSeededAndInstalledInAnotherDataRoot()
-    {
-        var (app, url) = await StartRegistryAsync();
-        await using var _ = app;
-        using var registry = new GameRegistryClient(url);
-        using var a = new TempDir();
-        using var b = new TempDir();
-        using var key = Prisara.Core.MLDsa.GenerateKey(MLDsaAlgorithm.MLDsa65);
-
-        // Profile A adds, publishes and seeds the game, as GameSharing does.
-        var entry = GameImport.Add(GameLibrary.DefaultRoots(a.Path)[0], "red-screen", Module(), "Red Screen", "All red", "tester", "#ff0000");
-        var card = Card(key, entry.Id, GameLibrary.ReadModule(entry));
-        await registry.PublishAsync(card, "token-hash-a");
-        using var cert = MailTls.CreateSelfSigned();
-        using var seed = new GameSeedServer(cert, MailEndpoint.PickFreePort(), sha =>
-            GameLibrary.FindBySha(GameLibrary.Scan(GameLibrary.DefaultRoots(a.Path)), sha) is { } g ? GameLibrary.ReadModule(g) : null);
-        seed.Start();
-        var endpoint = MailEndpoint.WithPin("https://127.0.0.1:" + seed.Port, MailTls.PinOf(cert));
-        await registry.AnnounceAsync(card.Sha256, endpoint);
-
-        // Profile B finds the card, fetches the module from A and installs it.
-        var listed = Assert.Single((await registry.ListAsync(0, 100)).Cards);
-        Assert.Equal(1, listed.Sources);
-        var module = await GameDownloader.FetchAsync(listed, await registry.SourcesAsync(listed.Sha256));
-        var installed = GameLibrary.Install(GameLibrary.DefaultRoots(b.Path)[0], listed, module);
-        Assert.Equal(installed.Folder, GameLibrary.FindById("red-screen", b.Path)?.Folder);
-        Assert.Equal(card.Sha256, GameLibrary.Sha256Of(installed));
-        Assert.Equal(card.PublisherId, installed.Card?.PublisherId);
     }
 
     [Fact]

@@ -74,6 +74,10 @@ public sealed class ServicesUiTests : IAsyncLifetime
         var window = SignedIn();
         window.Click("MAIL");
         window.Type("display handle", "alice");
+        window.Type("mail password (8+ chars)", "bob1");
+        window.Type("confirm mail password", "bob1");
+        window.Click("CREATE MAIL");
+        await window.WaitFor("Mail password must be at least 8 characters.");
         window.Type("mail password (8+ chars)", "mail-password");
         window.Type("confirm mail password", "mail-password");
         window.Click("CREATE MAIL");
@@ -136,12 +140,15 @@ public sealed class ServicesUiTests : IAsyncLifetime
         window.Type("jttp://name.tld/path or search", "claimed.custom/edit");
         window.Enter("jttp://name.tld/path or search");
         Assert.True(window.Shows("This site is owned") && window.Shows("CLAIMED"));
+        var ownerPassphrase = window.Shown<TextBox>().Single(b => b.PasswordChar == '●');
+        ownerPassphrase.Text = "alice's guess";
         window.Click("CLAIM THIS SITE");
         Assert.True(window.Shows("already has an active owner on this device"));
         Assert.DoesNotContain(window.Shown<Button>(), b => b.Content as string == "SEND TO CA");
         window.Click("CLOSE");
 
         window.Click("LOCK");
+        Assert.Equal("", ownerPassphrase.Text);
         window.Shown<ComboBox>().Single().SelectedItem = "owner";
         window.Type("user key", Key);
         window.Click("SIGN IN");
@@ -156,6 +163,16 @@ public sealed class ServicesUiTests : IAsyncLifetime
     public async Task GameAddedToTheGamesFolderPlaysFromItsArcadeTile()
     {
         GameImport.Add(GameLibrary.DefaultRoots(_dir.Path)[0], "red-screen", GameTests.Module(), "Red Screen", "All red", "tester", "#FF0000");
+        // Another computer shares a game whose module the sandbox refuses at install.
+        using var key = Prisara.Core.MLDsa.GenerateKey(MLDsaAlgorithm.MLDsa65);
+        var spinning = GameTests.Spinning();
+        var card = GameCard.Create(key, "spin", "Spinner", "Never starts", "tester", "#00ff00", spinning, 1, DateTimeOffset.UtcNow);
+        using var registry = new GameRegistryClient(GameRegistryClient.BaseUrl);
+        await registry.PublishAsync(card, "token-hash");
+        using var cert = MailTls.CreateSelfSigned();
+        using var seed = new GameSeedServer(cert, MailEndpoint.PickFreePort(), _ => spinning);
+        seed.Start();
+        await registry.AnnounceAsync(card.Sha256, MailEndpoint.WithPin("https://127.0.0.1:" + seed.Port, MailTls.PinOf(cert)));
         var window = SignedIn();
         Assert.True(window.Shows("PLAYABLE · wasm sandbox"));
 
@@ -170,6 +187,16 @@ public sealed class ServicesUiTests : IAsyncLifetime
         Assert.Contains("stopped", window.Texts());
         window.Click("BACK TO HOME");
         Assert.True(window.Shows("PLAYABLE · wasm sandbox"));
+
+        await window.WaitFor("Spinner");
+        window.Press(window.Shown<TextBlock>().First(t => t.Text == "Spinner"));
+        window.Click("DOWNLOAD");
+        await window.WaitFor("could not start");
+        // Progress lines still queued from the finished download draw nothing over the failure.
+        await Task.Delay(200);
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain("downloading …", window.Texts());
+        Assert.True(window.Button("TRY AGAIN").IsEffectivelyVisible);
         window.Close();
     }
 

@@ -18,8 +18,8 @@ public sealed class GameRegistryException(string message, HttpStatusCode? status
 /// </summary>
 public sealed class GameRegistryClient : IDisposable
 {
-    /// <summary>The registry's address; the stand-in program serves one here (see the README).</summary>
-    public static string BaseUrl { get; set; } = "http://127.0.0.1:5080/games";
+    /// <summary>The registry's address, a placeholder; a setting, so it can point at the stand-in's (see the README).</summary>
+    public static string BaseUrl { get; set; } = "https://games.example/registry";
 
     private readonly HttpClient _http;
     private readonly Uri _baseUri;

@@ -51,6 +51,7 @@ public sealed class MailStore : IDisposable
     public void CreateVault(string password)
     {
         if (HasVault) throw new InvalidOperationException("This profile already has a mail vault.");
+        if (password.Length < 8) throw new ArgumentException("Mail password must be at least 8 characters.");
         _paths.Ensure();
         var vaultKey = RandomNumberGenerator.GetBytes(Aead.KeySize);
         var salt = RandomNumberGenerator.GetBytes(16);

@@ -17,8 +17,8 @@ namespace Prisara.Core.Trust;
 /// </summary>
 public static class CaPins
 {
-    /// <summary>The CA's address. A setting, so it can point at a CA on this machine.</summary>
-    public static string BaseUrl { get; set; } = "https://dalralio.com/ca/";
+    /// <summary>The CA's address, a placeholder. A setting, so it can point at a CA on this machine.</summary>
+    public static string BaseUrl { get; set; } = "https://ca.example/ca/";
 
     public static string CaUrl() => BaseUrl;
 
