@@ -61,6 +61,9 @@ public class GameTests
         Assert.True(game.Frame(16, default));
         Assert.True(game.CopyFrame(frame));
         Assert.Equal([0xff, 0, 0, 0xff], frame[^4..]);
+        // A frame that spends its whole budget still hands over its picture.
+        using (var tight = WasmGame.Load(GameLibrary.ReadModule(entry), GameLimits.Unclaimed with { FrameFuel = game.LastFrameFuel }))
+            Assert.True(tight.Frame(16, default) && tight.CopyFrame(frame));
         Assert.True(game.Frame(16, new GameInput(GameInput.A)));
         Assert.True(game.CopyFrame(frame));
         Assert.Equal([0, 0xff, 0, 0xff], frame[..4]);
@@ -116,6 +119,7 @@ public class GameTests
         var forged = GameCard.TryParse(first.ToJson())!;
         forged.Id = "forged";
         await registry.PublishAsync(forged, token);
+        Assert.False(GameCard.TryParse(first.ToJson().Replace("\"Red Screen\"", "null"))!.TryVerify(out var nullTitle));
 
         var (page, next, hasMore, rejected) = await registry.ListAsync(0, 1);
         Assert.Equal(first.Sha256, Assert.Single(page).Sha256);

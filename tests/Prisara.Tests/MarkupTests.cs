@@ -48,6 +48,9 @@ public class MarkupTests
         Assert.Throws<KmlException>(() => Kml.Parse("<!DOCTYPE kml [<!ENTITY x \"y\">]><kml v=\"1\"><body><p>&x;</p></body></kml>", "lab.custom"));
         Assert.Throws<KmlException>(() => Kml.Parse("<kml v=\"1\"><body><script/></body></kml>", "lab.custom"));
         Assert.Throws<KmlException>(() => Kml.Parse("<kml v=\"1\"><body><shop address=\"1BoatSLRHtKNngkdXEeobR76b53LETtpyX\"/></body></kml>", "shop.custom"));
+        // An image outside svg loads like img, so a remote source leaves only its alt text.
+        var remote = Kml.Parse("<kml v=\"1\"><body><html>&lt;image src=\"https://example.org/cat.png\" alt=\"cat\"&gt;</html></body></kml>", "lab.custom");
+        Assert.Equal("cat", remote.Blocks.Single().Html);
     }
 
     [Fact]

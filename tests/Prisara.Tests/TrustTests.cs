@@ -240,6 +240,7 @@ public class TrustTests(TrustFixture f) : IClassFixture<TrustFixture>
         Assert.Equal(HealthLevel.Ok, renewed.Overall);
         Assert.StartsWith("#2 ", renewed.Items.Single(i => i.Name == "issuer").Detail);
         Assert.True(File.Exists(Path.Combine(l.Retired, "issuer-cert-1.json")));
+        File.WriteAllText(Path.Combine(l.Retired, "issuer-cert-1.json"), "{\"serial\":");   // a truncated copy
 
         // Near the key's end, maintenance renews it unattended with the root on this machine.
         var later = await CaOps.MaintainAsync(caDir, Now.AddDays(75));
@@ -258,6 +259,11 @@ public class TrustTests(TrustFixture f) : IClassFixture<TrustFixture>
         Assert.Throws<ArgumentException>(() => CaOps.Setup(caDir, new CaConfig { IssuerDays = 30, RenewBeforeDays = 30 }, rootDir, null, null, Now));
         CaOps.Setup(caDir, new CaConfig(), rootDir, null, f.ShopSpki, Now);
         Assert.Throws<InvalidOperationException>(() => CaOps.Setup(caDir, new CaConfig(), Path.Combine(dir.Path, "other-root"), null, null, Now));
+        // A root whose public file was lost keeps its private key.
+        var seed = File.ReadAllBytes(Path.Combine(rootDir, "ed25519.seed"));
+        File.Delete(Path.Combine(rootDir, "root-public.json"));
+        Assert.Throws<InvalidOperationException>(() => CaOps.Setup(caDir, new CaConfig(), rootDir, null, null, Now));
+        Assert.Equal(seed, File.ReadAllBytes(Path.Combine(rootDir, "ed25519.seed")));
 
         var request = CaOps.CreateRenewalRequest(caDir, Now);
         using var root = HybridSigner.LoadFrom(rootDir);

@@ -127,13 +127,14 @@ public sealed partial class GameCard
             throw new GameCardException("The card's version is out of range.");
         // These are lengths of base64url text, not raw byte counts. They reject absurd inputs
         // before decoding.
-        if (PublisherKey.Length is < 100 or > 4000 || Sig.Length is < 3000 or > 6000)
+        if (PublisherKey is null || Sig is null || PublisherKey.Length is < 100 or > 4000 || Sig.Length is < 3000 or > 6000)
             throw new GameCardException("The card's key or signature has the wrong size.");
     }
 
     private static void CheckText(string value, int min, int max, string name)
     {
-        if (value.Length < min || value.Length > max)
+        // A JSON null fails like a missing field.
+        if (value is null || value.Length < min || value.Length > max)
             throw new GameCardException($"The card's {name} must be {min}-{max} characters.");
         // Any control character fails, including newline and tab.
         if (value.Any(char.IsControl))

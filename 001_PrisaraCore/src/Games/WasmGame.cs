@@ -93,8 +93,7 @@ public sealed class WasmGame : IDisposable
         catch (WasmtimeException ex) { throw new GameRejectedException("The game could not start: " + ex.Message); }
         if (abiVersion != Abi)
         {
-            // The message calls abi() a second time, which spends more of the same fuel.
-            throw new GameRejectedException($"This game speaks prisara-game ABI {abi()}; the browser only runs ABI {Abi}.");
+            throw new GameRejectedException($"This game speaks prisara-game ABI {abiVersion}; the browser only runs ABI {Abi}.");
         }
     }
 
@@ -205,7 +204,8 @@ public sealed class WasmGame : IDisposable
             {
                 // A trap or fuel exhaustion here surfaces as WasmtimeException and becomes a
                 // rejection.
-                instance = new Linker(engine).Instantiate(store, module);
+                using var linker = new Linker(engine);
+                instance = linker.Instantiate(store, module);
             }
             catch (WasmtimeException ex)
             {
@@ -286,7 +286,9 @@ public sealed class WasmGame : IDisposable
         try
         {
             // The pointer is re-read on every copy because the game may move its buffer or shrink
-            // bounds. A bad one halts the game.
+            // bounds. A bad one halts the game. It runs on a fresh frame budget, not on what the
+            // last frame left.
+            _store.Fuel = _limits.FrameFuel;
             int pointer = CheckFrameBuffer();
             // The span is copied out at once; memory growth can invalidate spans.
             Span<byte> frame = _memory.GetSpan(pointer, FrameBytes);
@@ -309,6 +311,7 @@ public sealed class WasmGame : IDisposable
         }
         try
         {
+            _store.Fuel = _limits.FrameFuel;
             int pointer = _savePtr();
             // The game's length is capped at MaxSaveBytes. A negative length or pointer, or a
             // range past memory, yields an empty save.

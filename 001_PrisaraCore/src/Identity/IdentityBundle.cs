@@ -42,7 +42,8 @@ public sealed record IdentityBundle(byte[] SignPublicKey, byte[] KemPublicKey, s
         // Validation runs before sizing so over-long fields fail with FormatException and not as a
         // bad buffer.
         Validate();
-        var handleBytes = Encoding.UTF8.GetBytes(Handle);
+        // A bundle without a handle writes a zero-length handle field.
+        var handleBytes = Encoding.UTF8.GetBytes(Handle ?? "");
         var output = new byte[
             1 + 2 + SignPublicKey.Length +
             2 + KemPublicKey.Length +

@@ -314,9 +314,17 @@ public sealed class MailService : IDisposable
     public MailContent Read(string id)
     {
         // Read runs before MarkRead, so a message that fails to open is not marked read.
-        var opened = Store.Read(id);
-        Store.MarkRead(id);
-        return opened;
+        _ops.Wait();
+        try
+        {
+            var opened = Store.Read(id);
+            Store.MarkRead(id);
+            return opened;
+        }
+        finally
+        {
+            _ops.Release();
+        }
     }
 
     private static MailIdentityBundle CloneWithEndpoint(MailIdentityBundle bundle, string endpoint)
@@ -369,10 +377,19 @@ public sealed class MailService : IDisposable
     /// </summary>
     public void Lock()
     {
-        // The listener stops before the store locks, so new deliveries are cut off first.
+        // The listener stops before the store locks, so new deliveries are cut off first; a
+        // delivery or send already under way finishes before the vault key goes.
         _listener?.Stop();
         _listener = null;
-        Store.Lock();
+        _ops.Wait();
+        try
+        {
+            Store.Lock();
+        }
+        finally
+        {
+            _ops.Release();
+        }
     }
 
     /// <summary>

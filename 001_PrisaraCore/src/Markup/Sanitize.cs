@@ -120,7 +120,8 @@ public static class InlineHtml
     private static void SanitizeHtmlElement(HtmlNode node)
     {
         var name = node.Name.ToLowerInvariant();
-        if (name == "img")
+        // Browsers load an "image" tag as img, so the alias gets the same source check.
+        if (name is "img" or "image")
         {
             var src = node.GetAttributeValue("src", "");
             // An img whose src is neither non-SVG image data nor a sealed blob reference becomes

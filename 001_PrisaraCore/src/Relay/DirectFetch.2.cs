@@ -222,7 +222,8 @@ public sealed class DirectPublisher : IDisposable
             throw new DirectFetchException(parseError ?? "Invalid host.");
         // The host was validated as a jttp name first, so the loader only ever receives a name,
         // never an arbitrary path.
-        var document = _load(payload.Host);
+        var document = _load(payload.Host)
+                       ?? throw new DirectFetchException("This device holds no document for that name.");
         // The loaded document must name the requested site, compared case-insensitively.
         if (!string.Equals(document.Site, payload.Host, StringComparison.OrdinalIgnoreCase))
             throw new DirectFetchException("The origin document does not match the requested name.");

@@ -665,7 +665,7 @@ public sealed class BrowserSession : IDisposable
                     "it cannot be bound now.");
             // A throwaway certificate holding only the returned seal asks whether the seal itself
             // carries an owner binding.
-            if (cert.IsShopBound && !OwnerBinding.IsBound(new OwnershipCert { BoundBinding = "x", Seal = seal }))
+            if (cert.IsShopBound && !OwnerBinding.IsBound(new OwnershipCert { Seal = seal }))
                 throw new ClaimException(
                     "The CA sealed this receipt without the owner binding the shop signed. " +
                     "It was discarded.");

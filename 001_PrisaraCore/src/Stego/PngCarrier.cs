@@ -100,7 +100,7 @@ public static class PngCarrier
             var length = BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(offset));
             // Rejects negative lengths and chunks running past the buffer before any span is taken
             // over them.
-            if (length < 0 || offset + 12 + length > png.Length)
+            if (length < 0 || offset + 12L + length > png.Length)
                 throw new StegoException("Corrupt PNG chunk.");
             var type = Encoding.ASCII.GetString(png, offset + 4, 4);
             var data = png.AsSpan(offset + 8, length);
@@ -227,7 +227,7 @@ public static class PngCarrier
         var length = BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(5));
         // Length is bounded by capacity before allocation, so a corrupt length cannot request a
         // huge buffer.
-        if (length < 0 || (HeaderSize + length) * 8 > image.Rgb.Length) throw new StegoException("Corrupt stego payload length.");
+        if (length < 0 || (HeaderSize + (long)length) * 8 > image.Rgb.Length) throw new StegoException("Corrupt stego payload length.");
         var payload = new byte[length];
         for (var i = 0; i < length; i++) payload[i] = ReadByte(HeaderSize + i);
         // A fixed-time comparison of the truncated hash detects payloads read with the wrong key

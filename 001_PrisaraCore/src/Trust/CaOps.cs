@@ -65,6 +65,10 @@ public static class CaOps
                 }
                 else
                 {
+                    // A private seed without its public file is an existing root, never replaced.
+                    if (File.Exists(Path.Combine(rootDir, "ed25519.seed")))
+                        throw new InvalidOperationException(
+                            "The root folder holds a private key but no root-public.json. Refusing to replace it.");
                     // First time on this machine: create the offline root here, once.
                     rootSigner = HybridSigner.Generate();
                     // The offline root is saved without DPAPI wrapping. It has to be readable by
@@ -624,8 +628,11 @@ public static class CaOps
     /// A certificate that is unreadable or null counts as serial 0, so it never raises the next
     /// serial.
     /// </summary>
-    private static long Serial(string certJson) =>
-        JsonSerializer.Deserialize<IssuerCertificate>(certJson, Json)?.Serial ?? 0;
+    private static long Serial(string certJson)
+    {
+        try { return JsonSerializer.Deserialize<IssuerCertificate>(certJson, Json)?.Serial ?? 0; }
+        catch (JsonException) { return 0; }
+    }
 
     private static long NextSerial(CaLayout l)
     {

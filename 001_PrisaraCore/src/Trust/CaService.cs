@@ -56,10 +56,19 @@ public sealed class FileCaStore : ICaStore, IDisposable
         // The ledger is read once, at construction, and Entries is served from memory after that.
         // Empty lines are skipped, so the trailing newline after the last entry does not become a
         // row.
-        if (File.Exists(_ledger))
-            foreach (string line in File.ReadLines(_ledger).Where(l => l.Length > 0))
-                _entries.Add(System.Text.Json.JsonSerializer.Deserialize<LedgerEntry>(line, TrustJson.Options)
-                    ?? throw new InvalidDataException("The CA ledger is corrupt."));
+        // A ledger that fails to read releases the lock, so the directory can be opened again.
+        try
+        {
+            if (File.Exists(_ledger))
+                foreach (string line in File.ReadLines(_ledger).Where(l => l.Length > 0))
+                    _entries.Add(System.Text.Json.JsonSerializer.Deserialize<LedgerEntry>(line, TrustJson.Options)
+                        ?? throw new InvalidDataException("The CA ledger is corrupt."));
+        }
+        catch
+        {
+            _lock.Dispose();
+            throw;
+        }
     }
 
     public IReadOnlyList<LedgerEntry> Entries => _entries;
