@@ -20,7 +20,10 @@ public sealed partial class BrowserWindow : Window
         try
         {
             _newsStatus.Text = $"fetching {uri.Host}…";
+            var profileEpoch = _profileEpoch;
             var fetched = await FetchFeedAsync(url, uri);
+            // A lock or profile switch during the fetch leaves the feed out of the profile now open.
+            if (!_session.IsUnlocked || profileEpoch != _profileEpoch) return;
             // The source is saved only after a successful fetch, so a bad URL is never persisted;
             // the comparison ignores case, so a URL differing only in letter case is not added
             // twice.
@@ -48,8 +51,8 @@ public sealed partial class BrowserWindow : Window
         request.Headers.UserAgent.ParseAdd("PrisaraBrowser/0.1 news-reader");
         using var response = await _http.SendAsync(request);
         response.EnsureSuccessStatusCode();
-        // ContentLength is null when the server sends no length, and then this check passes and
-        // the body is read without a size limit.
+        // ContentLength is null when the server sends no length; the client's 2 MB buffer limit
+        // then stops the read.
         if (response.Content.Headers.ContentLength > 2 * 1024 * 1024) throw new FormatException("Feed is larger than 2 MB.");
         return Prisara.Core.News.NewsFeed.ParseRss(await response.Content.ReadAsStringAsync(), uri.Host);
     }

@@ -96,7 +96,7 @@ public sealed partial class BrowserWindow : Window
     byte[] LoadOrMakeChatSigningKey()
     {
         // Each call makes and saves a new signing key; the caller's ??= keeps it to one per
-        // window, so it only runs when _chatSigningKey is still null.
+        // profile, so it only runs when _chatSigningKey is still null.
         var fresh = FreeChatClient.NewSigningKey();
         SaveChatPrefs(fresh);
         return fresh;

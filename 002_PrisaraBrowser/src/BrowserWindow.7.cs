@@ -390,6 +390,10 @@ public sealed partial class BrowserWindow : Window
             }
             _mailOverlay.IsVisible = false;
             _chatOverlay.IsVisible = false;
+            // The chat client, login, block list, pins and signing key are the old profile's.
+            CloseChat();
+            _chatKeyPins = null;
+            _chatSigningKey = null;
             _mailTimer?.Stop(); _mailTimer = null;
             _mail?.Dispose(); _mail = null;
             _session.Dispose();

@@ -368,8 +368,8 @@ public sealed partial class BrowserWindow
         tab.Draft = NewDraft(host);
         tab.Page = null;
         tab.Error = null;
-        tab.Address = "jttp://" + host + "/";
-        tab.Title = tab.Draft.IsRss ? "next story · " + host : "create · " + host;
+        tab.Address = "jttp://" + tab.Draft.Host + "/";
+        tab.Title = tab.Draft.IsRss ? "next story · " + tab.Draft.Host : "create · " + tab.Draft.Host;
         // The new draft replaces the page, so unlocked text, bitmaps and inline visuals from the
         // previous page are dropped and their memory released or wiped.
         tab.Unlocked.Clear(); tab.Texts.Clear(); ClearImages(tab);

@@ -293,7 +293,7 @@ public sealed partial class BrowserWindow
                 if (loaded != null)
                     _sources.AddRange(loaded.Where(s => !string.IsNullOrWhiteSpace(s.Url) || !string.IsNullOrWhiteSpace(s.FilePath)));
             }
-            catch (Exception) { }
+            catch (Exception ex) { _newsStatus.Text = "could not read sources · " + ex.Message; }
         }
         else if (_session.Paths.ProfileId == "local"
             && File.Exists(LegacySourcesPath))
@@ -305,9 +305,9 @@ public sealed partial class BrowserWindow
                 {
                     _sources.AddRange(loaded.Where(s => !string.IsNullOrWhiteSpace(s.Url)));
                     SaveSources();
-                    // The plaintext file is deleted after SaveSources returns; SaveSources reports
-                    // its own errors and does not throw.
-                    File.Delete(LegacySourcesPath);
+                    // SaveSources reports its own errors and does not throw, so the plaintext file
+                    // is deleted only once the sealed copy exists.
+                    if (File.Exists(SourcesPath)) File.Delete(LegacySourcesPath);
                 }
             }
             catch (Exception) { }

@@ -58,7 +58,7 @@ public sealed partial class BrowserWindow : Window
     private readonly string? _screenshotPath;
     private readonly bool _exitAfterScreenshot;
     private readonly bool _demoMode;
-    private readonly HttpClient _http = new();
+    private readonly HttpClient _http = Prisara.Core.Util.HttpLimits.Limit(new(), 2 * 1024 * 1024);
     private readonly IWebSurfaceEngine _sealedSurface = new AvaloniaSealedSurfaceEngine();
     private readonly List<BrowserTab> _tabs = new();
     private readonly List<NewsItem> _siteNews = new();

@@ -90,7 +90,8 @@ internal static class HtmlBlockView
         if (node.NodeType == HtmlNodeType.Text)
         {
             var content = Normalize(node.InnerText, ctx.Pre);
-            return content.Length == 0 ? null : new TextBlock
+            // Whitespace between block elements collapses to a space, which draws no text.
+            return string.IsNullOrWhiteSpace(content) ? null : new TextBlock
             {
                 Text = content,
                 Foreground = ctx.Text,
@@ -171,7 +172,8 @@ internal static class HtmlBlockView
             TextAlignment = ctx.Center ? TextAlignment.Center : TextAlignment.Left,
             LineHeight = Math.Round(size * 1.45, 1),
         };
-        AddInlines(block.Inlines, node, ctx, new InlineStyle(Bold: bold, Code: mono), preserveWhitespace: ctx.Pre);
+        // Runs take the block's size, so headings and pre keep theirs.
+        AddInlines(block.Inlines, node, ctx with { Size = size }, new InlineStyle(Bold: bold, Code: mono), preserveWhitespace: ctx.Pre);
         return block;
     }
 
@@ -183,12 +185,23 @@ internal static class HtmlBlockView
 
     private static void AddInlines(InlineCollection inlines, HtmlNode node, Ctx ctx, InlineStyle style, bool preserveWhitespace)
     {
+        // The element's own style applies to its text, whether it is a block's root or nested.
+        style = node.Name.ToLowerInvariant() switch
+        {
+            "strong" or "b" => style with { Bold = true },
+            "em" or "i" => style with { Italic = true },
+            "u" => style with { Underline = true },
+            "strike" or "del" or "s" => style with { Strike = true },
+            "code" => style with { Code = true },
+            "a" => style with { Link = true, Underline = true },
+            _ => style,
+        };
         foreach (var child in node.ChildNodes)
         {
             switch (child.NodeType)
             {
                 case HtmlNodeType.Text:
-                    var text = preserveWhitespace ? child.InnerText : Normalize(child.InnerText, false);
+                    var text = Normalize(child.InnerText, preserveWhitespace);
                     if (text.Length == 0) break;
                     var inline = new Run
                     {
@@ -215,19 +228,9 @@ internal static class HtmlBlockView
                     // Block-level children have no inline form, so inside running text they and
                     // their content are dropped.
                     if (child_name is "svg" or "img" or "table" or "ul" or "ol" or "div") break;
-                    var nested = child_name switch
-                    {
-                        "strong" or "b" => style with { Bold = true },
-                        "em" or "i" => style with { Italic = true },
-                        "u" => style with { Underline = true },
-                        "strike" or "del" or "s" => style with { Strike = true },
-                        "code" => style with { Code = true },
-                        "a" => style with { Link = true, Underline = true },
-                        _ => style,
-                    };
                     // Text under a pre element keeps its whitespace, and so does everything nested
                     // below it.
-                    AddInlines(inlines, child, ctx, nested, preserveWhitespace || child_name == "pre");
+                    AddInlines(inlines, child, ctx, style, preserveWhitespace || child_name == "pre");
                     break;
             }
         }

@@ -28,10 +28,10 @@ static class MailBodyImage
 
         var lines = Wrap(pageText, body);
         var subjectLines = Wrap(subject, body);
-        // Example: 2 subject lines and 10 body lines give 26 + 18 + 40 + 12 + 180 + 34 = 310
-        // pixels.
+        // Example: 2 subject lines and 10 body lines give 26 + 18 + 40 + 12 + 180 + 44 = 320
+        // pixels, which keeps the last line's baseline 30 pixels above the bottom.
         int height = Padding + 18 + subjectLines.Count * 20 + 12
-                   + lines.Count * LineHeight + 34;  // footer band
+                   + lines.Count * LineHeight + 44;  // footer band
         // Height is capped at 1600, so lines past the cap are dropped by the draw loop; callers
         // must split long bodies into pages.
         height = Math.Clamp(height, 220, 1600);
@@ -46,7 +46,8 @@ static class MailBodyImage
         foreach (var line in subjectLines) { canvas.DrawText(line, Padding, y, SKTextAlign.Left, body, textPaint); y += 20; }
 
         y += 10;
-        canvas.DrawLine(Padding, y, Width - Padding, y, new SKPaint { Color = SKColor.Parse("#26374a"), StrokeWidth = 1f });
+        using var rulePaint = new SKPaint { Color = SKColor.Parse("#26374a"), StrokeWidth = 1f };
+        canvas.DrawLine(Padding, y, Width - Padding, y, rulePaint);
         y += 20;
 
         foreach (var line in lines)

@@ -308,7 +308,9 @@ public sealed partial class BrowserWindow
                 _mailAuthHint.Text = "Generating RSA-3072 + ML-DSA-65 keys and publishing the public bundle…";
                 await _mail.SetupAsync(password, handle);
                 ShowMailMain();
-                _mailStatus.Text = "identity published · direct listener ready on " + _mail.Endpoint;
+                // ShowMailMain has already said why when the listener did not start.
+                if (_mail.ListeningPort is not null)
+                    _mailStatus.Text = "identity published · direct listener ready on " + _mail.Endpoint;
             }
             else
             {

@@ -19,13 +19,13 @@ public class BrowserUiTests
     static BrowserUiTests() => GameRegistryClient.BaseUrl = "http://127.0.0.1:" + MailEndpoint.PickFreePort() + "/games";
 
     /// <summary>A profile "alice" with a site published by the core, as a first run would leave it.</summary>
-    private static void PublishSite(string dataRoot, string host, string title, string tags)
+    private static void PublishSite(string dataRoot, string host, string title, string tags, string html = "")
     {
         var paths = new DataPaths(dataRoot, "alice");
         if (!Keystore.Exists(paths)) Keystore.Create(paths, Key);
         DocumentStore.PublishMarkup(paths, host, $"""
             <kml v="1"><head><title>{title}</title><meta name="headline" content="{title} headline"/><meta name="tags" content="{tags}"/></head>
-            <body><h1>{title}</h1><p>Hello from {host}.</p></body></kml>
+            <body><h1>{title}</h1><p>Hello from {host}.</p>{html}</body></kml>
             """, Keystore.Unlock(paths, Key));
     }
 
@@ -65,7 +65,8 @@ public class BrowserUiTests
     public void PublishedSiteOpensFromTheOmnibox()
     {
         using var dir = new TempDir();
-        PublishSite(dir.Path, "quiet.custom", "Quiet Lab", "svg demo");
+        PublishSite(dir.Path, "quiet.custom", "Quiet Lab", "svg demo",
+            "<html><![CDATA[<h1>Big</h1><p><b>Bold</b></p><pre>a &amp; b</pre>]]></html>");
         var window = SignedIn(dir.Path).Window;
 
         window.Type("jttp://name.tld/path or search", "quiet.custom");
@@ -73,6 +74,12 @@ public class BrowserUiTests
 
         Assert.True(window.Shows("Hello from quiet.custom."));
         Assert.Equal("jttp://quiet.custom/", window.Box("jttp://name.tld/path or search").Text);
+        // The inline html block: a heading keeps its size, bold its weight, pre its decoded text.
+        var runs = Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(window).OfType<Avalonia.Controls.TextBlock>()
+            .SelectMany(t => t.Inlines?.OfType<Avalonia.Controls.Documents.Run>() ?? []).ToDictionary(r => r.Text ?? "");
+        Assert.True(runs["Big"].FontSize > runs["Bold"].FontSize);
+        Assert.Equal(Avalonia.Media.FontWeight.Bold, runs["Bold"].FontWeight);
+        Assert.Contains("a & b", runs.Keys);
     }
 
     [AvaloniaFact]

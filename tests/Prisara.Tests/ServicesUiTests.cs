@@ -88,13 +88,21 @@ public sealed class ServicesUiTests : IAsyncLifetime
         window.Click("COMPOSE");
         window.Type("eight-digit PFS id", identity[7..16]);
         window.Type("subject", "Note to self");
-        window.Type("write the message…", "Remember the milk.");
+        window.Type("write the message…", string.Concat(Enumerable.Repeat("Remember the milk. ", 130)));
         window.Click("SEND DIRECT");
         await window.WaitFor("delivered directly");
 
         Assert.True(window.Shows("TO @alice") && window.Shows("FROM @alice"));
         window.ClickRow("FROM @alice");
-        Assert.True(window.Shows("page 1 / 1"));
+        Assert.True(window.Shows("page 1 / 2"));
+        // The first page is a slice of one long line; its last wrapped line is drawn too, with its
+        // baseline 30 pixels above the bottom.
+        using var png = new MemoryStream();
+        ((Avalonia.Media.Imaging.Bitmap)window.Shown<Image>().Single(i => i.Width == 620).Source!).Save(png);
+        using var page = SkiaSharp.SKBitmap.Decode(png.ToArray());
+        var lowestText = Enumerable.Range(0, page.Height).Last(y => Enumerable.Range(0, page.Width)
+            .Any(x => page.GetPixel(x, y) is { Red: > 180, Green: > 180, Blue: > 180 }));
+        Assert.True(lowestText > page.Height - 35, $"lowest text row {lowestText} of {page.Height}");
         window.Close();
     }
 
@@ -113,7 +121,28 @@ public sealed class ServicesUiTests : IAsyncLifetime
         window.Click("SEND");
         await window.WaitFor("✓ SIGNED");
         Assert.Contains("@alice", window.Texts());
+
+        // Another profile signs in to chat under its own signing key, not alice's.
+        window.Click("LOCK");
+        window.Click("CREATE NEW PROFILE");
+        window.CreateProfileAndSignIn("Bob", Key);
+        window.Click("CHAT");
+        window.Type("freechat username", "bob");
+        window.Type("freechat PIN", "4321");
+        window.Click("CREATE ACCOUNT");
+        await window.WaitFor("@bob · FREECHAT ID #");
         window.Close();
+        Assert.NotEqual(ChatSigningKey("alice"), ChatSigningKey("bob"));
+    }
+
+    /// <summary>The chat signing key saved in <paramref name="profile"/>'s sealed chat preferences.</summary>
+    private string ChatSigningKey(string profile)
+    {
+        using var session = new BrowserSession(_dir.Path, profile);
+        session.Unlock(Key);
+        var prefs = session.OpenProfileData("freechat-prefs",
+            File.ReadAllBytes(Path.Combine(session.Paths.ProfileRoot, "private", "freechat-prefs.kpf")));
+        return System.Text.Json.JsonDocument.Parse(prefs).RootElement.GetProperty("SigningKey").GetString()!;
     }
 
     [AvaloniaFact]
