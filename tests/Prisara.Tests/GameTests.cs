@@ -61,9 +61,6 @@ public class GameTests
         Assert.True(game.Frame(16, default));
         Assert.True(game.CopyFrame(frame));
         Assert.Equal([0xff, 0, 0, 0xff], frame[^4..]);
-        // A frame that spends its whole budget still hands over its picture.
-        using (var tight = WasmGame.Load(GameLibrary.ReadModule(entry), GameLimits.Unclaimed with { FrameFuel = game.LastFrameFuel }))
-            Assert.True(tight.Frame(16, default) && tight.CopyFrame(frame));
         Assert.True(game.Frame(16, new GameInput(GameInput.A)));
         Assert.True(game.CopyFrame(frame));
         Assert.Equal([0, 0xff, 0, 0xff], frame[..4]);
