@@ -54,14 +54,14 @@ public static class CaOps
                 if (File.Exists(Path.Combine(rootDir, "root-public.json")) &&
                     File.Exists(Path.Combine(rootDir, "ed25519.seed")))
                 {
-                    rootSigner = HybridSigner.LoadFrom(rootDir, requireBothHalves: false);
+                    rootSigner = HybridSigner.LoadFrom(rootDir);
                     root = ReadKey(Path.Combine(rootDir, "root-public.json"));
                     // The private seed and the public file are loaded separately, so they must be
                     // checked as one pair. A mismatched pair would certify issuers under a root
                     // the CA does not pin.
                     if (rootSigner.Public.Fingerprint != root.Fingerprint)
                         throw new InvalidOperationException(
-                            $"The root's private and public files do not belong together.");
+                            "The root's private and public files do not belong together.");
                 }
                 else
                 {
@@ -196,7 +196,7 @@ public static class CaOps
     /// <summary>Run on the root machine: certifies a request with the offline root.</summary>
     public static IssuerCertificate SignRenewal(string rootDir, string requestPath, DateTimeOffset now)
     {
-        using var root = HybridSigner.LoadFrom(rootDir, requireBothHalves: false);
+        using var root = HybridSigner.LoadFrom(rootDir);
         var text = File.ReadAllText(requestPath);
         var request = JsonSerializer.Deserialize<RenewalRequest>(text, Json)
             ?? throw new FormatException("The renewal request is unreadable.");
@@ -222,15 +222,15 @@ public static class CaOps
                 "There is no pending issuing key. Create a renewal request first.");
         // This proves the certificate belongs to the key that is actually waiting. Installing a
         // certificate for a different key would leave an issuer that cannot sign under it.
-        using (var pending = HybridSigner.LoadFrom(l.PendingKeys, requireBothHalves: false))
+        using (var pending = HybridSigner.LoadFrom(l.PendingKeys))
             if (pending.Public.Fingerprint != cert.Key.Fingerprint)
                 throw new InvalidOperationException(
                     "That certificate is for a different key than the pending one.");
 
         // The certificate is verified against the pinned root before any files are moved, so a
         // rejected certificate changes nothing.
-        var seal = CaTrust.VerifyIssuer(root, cert, now);
-        if (!seal.Verified) throw new InvalidOperationException($"The certificate is not acceptable: {seal.Reason}");
+        var check = CaTrust.VerifyIssuer(root, cert, now);
+        if (!check.Verified) throw new InvalidOperationException($"The certificate is not acceptable: {check.Reason}");
 
         // The unix-seconds suffix gives each retired directory a name that is unique per second.
         var retired = l.IssuerDir + ".swap-" + now.ToUnixTimeSeconds();
@@ -249,7 +249,7 @@ public static class CaOps
             // If the new key was moved into place, it goes back to pending first, so the old key
             // can return to IssuerDir. With no old key this step is skipped and the new key stays
             // installed.
-            if (Directory.Exists(l.IssuerDir) & hadOldKey) Directory.Move(l.IssuerDir, l.PendingKeys);
+            if (Directory.Exists(l.IssuerDir) && hadOldKey) Directory.Move(l.IssuerDir, l.PendingKeys);
             if (hadOldKey && Directory.Exists(retired)) Directory.Move(retired, l.IssuerDir);
             // The previous certificate text is restored byte for byte, so it keeps matching the
             // old key that was moved back.
@@ -294,12 +294,12 @@ public static class CaOps
             return KeyProtection.Machine;
         }
 
-        var seed = Path.Combine(l.IssuerDir, "ed25519.seed");
-        var ml = Path.Combine(l.IssuerDir, "mldsa65.pkcs8");
+        var seedPath = Path.Combine(l.IssuerDir, "ed25519.seed");
+        var mlDsaPath = Path.Combine(l.IssuerDir, "mldsa65.pkcs8");
         // The raw bytes are kept in memory so the unwrapped files can be rewritten if wrapping or
         // reading back fails.
-        var seedBytes = File.ReadAllBytes(seed);
-        var mlBytes = File.ReadAllBytes(ml);
+        var seedBytes = File.ReadAllBytes(seedPath);
+        var mlBytes = File.ReadAllBytes(mlDsaPath);
         try
         {
             string fingerprint;
@@ -310,9 +310,9 @@ public static class CaOps
             KeyProtection applied;
             try
             {
-                using var wrapping = HybridSigner.LoadFrom(l.IssuerDir, requireBothHalves: false);
+                using var wrapping = HybridSigner.LoadFrom(l.IssuerDir);
                 applied = wrapping.SaveTo(l.IssuerDir, KeyProtection.Machine);
-                using var after = HybridSigner.LoadFrom(l.IssuerDir, requireBothHalves: false);
+                using var after = HybridSigner.LoadFrom(l.IssuerDir);
                 // DPAPI output is different every time, so the only useful check is that the key's
                 // public fingerprint survived the round trip.
                 if (after.Public.Fingerprint != fingerprint)
@@ -321,12 +321,12 @@ public static class CaOps
             }
             catch
             {
-                File.WriteAllBytes(seed, seedBytes);
-                File.WriteAllBytes(ml, mlBytes);
+                File.WriteAllBytes(seedPath, seedBytes);
+                File.WriteAllBytes(mlDsaPath, mlBytes);
                 // Removing the partial .dpapi files on failure leaves only the unwrapped form.
                 // Otherwise a load might prefer a half-written wrapped copy.
-                FileProtection.Shred(seed + ".dpapi");
-                FileProtection.Shred(ml + ".dpapi");
+                FileProtection.Shred(seedPath + ".dpapi");
+                FileProtection.Shred(mlDsaPath + ".dpapi");
                 throw;
             }
 
@@ -380,7 +380,7 @@ public static class CaOps
             try
             {
                 cert = JsonSerializer.Deserialize<IssuerCertificate>(File.ReadAllText(l.IssuerCert), Json);
-                using var key = HybridSigner.LoadFrom(l.IssuerDir, requireBothHalves: false);
+                using var key = HybridSigner.LoadFrom(l.IssuerDir);
                 // A key that does not match its certificate is reported as Bad before any
                 // verification. Signatures made with it would not verify under the certificate.
                 if (key.Public.Fingerprint != cert!.Key.Fingerprint)
@@ -423,11 +423,11 @@ public static class CaOps
         if (ledgerError != null) report.Add("ledger", HealthLevel.Bad, ledgerError);
         else
         {
-            var entries = CaService.AuditEntries(ledger);
-            report.Add("ledger", entries.Count == 0 ? HealthLevel.Ok : HealthLevel.Bad,
-                entries.Count == 0
+            var problems = CaService.AuditEntries(ledger);
+            report.Add("ledger", problems.Count == 0 ? HealthLevel.Ok : HealthLevel.Bad,
+                problems.Count == 0
                     ? $"{ledger.Count} entr{(ledger.Count == 1 ? "y" : "ies")}, consistent"
-                    : $"AUDIT FAILED: {entries[0]} (+{entries.Count - 1} more)");
+                    : $"AUDIT FAILED: {problems[0]} (+{problems.Count - 1} more)");
         }
 
         // Alerts only count as new if they are later than the last status write. Maintenance
@@ -654,7 +654,7 @@ public static class CaOps
         {
             cert = JsonSerializer.Deserialize<IssuerCertificate>(File.ReadAllText(l.IssuerCert), Json);
             if (cert == null) return false;
-            using var key = HybridSigner.LoadFrom(l.IssuerDir, requireBothHalves: false);
+            using var key = HybridSigner.LoadFrom(l.IssuerDir);
             return key.Public.Fingerprint == cert.Key.Fingerprint &&
                    CaTrust.VerifyIssuer(root, cert, now).Verified;
         }

@@ -189,15 +189,15 @@ public sealed class CaService
         string kdf = bound ? receipt.BoundKdf : receipt.OwnerKdf ?? "";
         // A binding counts as present if either the salt or the binding is non-empty. A receipt
         // with neither gets a seal whose three owner fields are all empty.
-        bool viaShop = binding.Length > 0 || salt.Length > 0;
-        if (viaShop && !OwnerBinding.IsWellFormed(salt, binding, kdf))
+        bool hasBinding = binding.Length > 0 || salt.Length > 0;
+        if (hasBinding && !OwnerBinding.IsWellFormed(salt, binding, kdf))
             throw new CaRejectedException("bad-receipt", "The owner binding is malformed.");
 
         var seal = new CaSeal
         {
-            OwnerSalt = viaShop ? salt : "",
-            OwnerBinding = viaShop ? binding : "",
-            OwnerKdf = viaShop ? kdf : "",
+            OwnerSalt = hasBinding ? salt : "",
+            OwnerBinding = hasBinding ? binding : "",
+            OwnerKdf = hasBinding ? kdf : "",
             Issuer = _issuer,
             Site = receipt.Site,
             Seq = receipt.Seq,
@@ -316,7 +316,7 @@ public sealed class CaService
         {
             Number = (previous?.Number ?? 0) + 1,
             GeneratedAt = now.ToUnixTimeSeconds(),
-            RevokedIssuerSerials = (previous?.RevokedIssuerSerials ?? []).Union(issuerSerials).Distinct().ToList(),
+            RevokedIssuerSerials = (previous?.RevokedIssuerSerials ?? []).Union(issuerSerials).ToList(),
             RevokedSeals = previous?.RevokedSeals.ToList() ?? [],
             SignedBy = "root",
             SignerFingerprint = root.Public.Fingerprint,

@@ -41,8 +41,8 @@ public static class CaTrust
             // The root signature is checked before the certificate's key is validated. Either
             // failure in the format or argument family is reported as malformed instead of being
             // thrown.
-            using var root2 = Verifier(root);
-            if (!root2.Verify("prisara/v1/ca-issuer-cert", issuer.Payload(), issuer.Sig))
+            using var rootVerifier = Verifier(root);
+            if (!rootVerifier.Verify("prisara/v1/ca-issuer-cert", issuer.Payload(), issuer.Sig))
                 return SealCheck.No("the issuer certificate is not signed by the pinned CA root");
             issuer.Key.Validate();
         }
@@ -96,8 +96,8 @@ public static class CaTrust
             // Match the signer the list names, not just whichever key is to hand.
             if (!string.Equals(list.SignerFingerprint, issuer.Key.Fingerprint, StringComparison.Ordinal))
                 return false;
-            using var v2 = Verifier(issuer.Key);
-            return v2.Verify("prisara/v1/ca-revocations", list.Payload(), list.Sig);
+            using var issuerVerifier = Verifier(issuer.Key);
+            return issuerVerifier.Verify("prisara/v1/ca-revocations", list.Payload(), list.Sig);
         }
         catch (Exception ex) when (ex is FormatException or ArgumentException) { return false; }
     }
@@ -125,9 +125,9 @@ public static class CaTrust
 
         // Judged at the moment of issue, not at verification, so a seal outlives its issuing
         // certificate's expiry.
-        var issuer = VerifyIssuer(root, seal.Issuer, now, revocations, DateTimeOffset.FromUnixTimeSeconds(seal.IssuedAt));
+        var issuerCheck = VerifyIssuer(root, seal.Issuer, now, revocations, DateTimeOffset.FromUnixTimeSeconds(seal.IssuedAt));
         // The issuer check's own reason is passed through unchanged.
-        if (!issuer.Verified) return issuer;
+        if (!issuerCheck.Verified) return issuerCheck;
 
         // Ownership ends when the receipt expires, even if the issuing key is still valid.
         if (seal.ReceiptExpires <= now.ToUnixTimeSeconds())

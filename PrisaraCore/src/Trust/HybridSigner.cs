@@ -70,7 +70,7 @@ public sealed class HybridSigner : IDisposable
         var message = HybridMessage.Build(domain, payload);
         // 3373 is the 64-byte Ed25519 signature plus the 3309-byte ML-DSA-65 signature, so the
         // ML-DSA part starts at offset 64 and exactly fills the rest of the buffer.
-        var raw = new byte[3373];
+        var raw = new byte[HybridSnapshotVerifier.HybridSignatureSize];
         try
         {
             var ed25519 = new Ed25519Signer();
@@ -80,7 +80,7 @@ public sealed class HybridSigner : IDisposable
             var quantum = _mlDsa.SignData(message);
 
             classical.CopyTo(raw, 0);
-            quantum.CopyTo(raw, 64);
+            quantum.CopyTo(raw, HybridSnapshotVerifier.Ed25519SignatureSize);
             return B64u.Encode(raw);
         }
         finally
@@ -155,9 +155,8 @@ public sealed class HybridSigner : IDisposable
     /// Opens the machine-wrapped key (written by <see cref="SaveTo"/> on Windows), or the older
     /// plain one. <paramref name="upgrade"/> rewrites a plain key under machine protection, which
     /// is how an already-built CA picks the protection up without becoming a new authority.
-    /// Both halves are always read; <paramref name="requireBothHalves"/> is accepted as callers pass it.
     /// </summary>
-    public static HybridSigner LoadFrom(string dir, bool upgrade = false, bool requireBothHalves = false)
+    public static HybridSigner LoadFrom(string dir, bool upgrade = false)
     {
         // The protection state is taken before reading, so the upgrade fires only for a key that
         // was plain when it was opened.

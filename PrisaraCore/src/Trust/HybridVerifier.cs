@@ -48,7 +48,7 @@ public sealed class HybridVerifier : IDisposable
         }
         // Any other length is rejected before signing work is done, which also fixes the split
         // point at byte 64.
-        if (raw.Length != 3373)
+        if (raw.Length != HybridSnapshotVerifier.HybridSignatureSize)
             return false;
 
         var message = HybridMessage.Build(domain, payload);
@@ -59,9 +59,9 @@ public sealed class HybridVerifier : IDisposable
             ed25519.BlockUpdate(message, 0, message.Length);
             // Both checks always run and are combined after, so no result depends on which part
             // failed.
-            var classicalOk = ed25519.VerifySignature(raw.AsSpan(0, 64).ToArray());
+            var classicalOk = ed25519.VerifySignature(raw.AsSpan(0, HybridSnapshotVerifier.Ed25519SignatureSize).ToArray());
 
-            var quantumOk = _mlDsa.VerifyData(message, raw.AsSpan(64));
+            var quantumOk = _mlDsa.VerifyData(message, raw.AsSpan(HybridSnapshotVerifier.Ed25519SignatureSize));
             return classicalOk && quantumOk;
         }
         finally
