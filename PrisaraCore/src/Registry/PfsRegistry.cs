@@ -21,7 +21,7 @@ internal static class LookupKdf
     /// sends in its hello.
     /// </summary>
     public static byte[] Derive(ReadOnlySpan<byte> rawSecret, ReadOnlySpan<byte> salt) =>
-        HKDF.DeriveKey(HashAlgorithmName.SHA384, rawSecret.ToArray(), 32, salt.ToArray(), Utf8.B(Info));
+        HKDF.DeriveKey(HashAlgorithmName.SHA384, rawSecret.ToArray(), Aead.KeySize, salt.ToArray(), Utf8.B(Info));
 
     /// <summary>
     /// Every message's AAD names the session, the direction and that direction's counter, so a
@@ -432,9 +432,9 @@ public static class Phonebook
         }
         // The limit of 8 here must agree with the count stated in the summary and in the message
         // below.
-        if (tags.Count > 8)
+        if (tags.Count > Kml.MaxTags)
         {
-            throw new KmlException($"A site may declare at most {8} tags.");
+            throw new KmlException($"A site may declare at most {Kml.MaxTags} tags.");
         }
         // The first invalid tag throws, so only one bad tag is reported per attempt.
         foreach (string tag in tags)

@@ -99,7 +99,7 @@ public static class RegistryMirror
         pin.OwnerFingerprint = pin.PendingFingerprint;
         pin.PendingFingerprint = null;
         pin.PinnedUtc = now;
-        // Clearing ChangedUtc lets the next change start a fresh timestamp at line 240.
+        // Clearing ChangedUtc lets the next change start a fresh timestamp in EvaluatePins.
         pin.ChangedUtc = null;
         return true;
     }

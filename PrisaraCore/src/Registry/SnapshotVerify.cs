@@ -43,7 +43,7 @@ public sealed class RegistrySigningKey
         var ml = B64u.Decode(MlDsa65PublicKey);
         // An Ed25519 public key is 32 bytes and an ML-DSA-65 public key is 1952 bytes; any other
         // size means the file does not describe a usable pair.
-        if (ed.Length != 32 || ml.Length != 1952) throw new FormatException("The registry signing key file has the wrong key sizes.");
+        if (ed.Length != HybridSnapshotVerifier.Ed25519PublicKeySize || ml.Length != HybridSnapshotVerifier.MlDsa65PublicKeySize) throw new FormatException("The registry signing key file has the wrong key sizes.");
         // Recomputing the fingerprint from the decoded keys makes a key swapped into the file
         // without a new fingerprint fail here.
         if (!string.Equals(HybridSnapshotVerifier.FingerprintOf(ed, ml), Fingerprint, StringComparison.Ordinal))
@@ -106,7 +106,7 @@ public sealed class RegistrySigningKeyPair : IDisposable
         var message = HybridSnapshotVerifier.SignedMessage(payload);
         // Fixed layout: bytes 0..63 hold the Ed25519 signature and bytes 64..3372 hold the
         // 3309-byte ML-DSA-65 signature, 3373 bytes in all.
-        var sig = new byte[64 + 3309];
+        var sig = new byte[HybridSnapshotVerifier.HybridSignatureSize];
         try
         {
             var ed = new Ed25519Signer();
@@ -114,7 +114,7 @@ public sealed class RegistrySigningKeyPair : IDisposable
             ed.BlockUpdate(message, 0, message.Length);
             ed.GenerateSignature().CopyTo(sig, 0);
 
-            _mlDsa.SignData(message).CopyTo(sig, 64);
+            _mlDsa.SignData(message).CopyTo(sig, HybridSnapshotVerifier.Ed25519SignatureSize);
             return B64u.Encode(sig);
         }
         finally

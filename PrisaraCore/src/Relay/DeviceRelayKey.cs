@@ -51,7 +51,7 @@ public static class DeviceRelayKey
         var salt = RandomNumberGenerator.GetBytes(16);
         // The fresh salt per file means the same master never yields the same wrapping key for two
         // relay files.
-        var key = Hkdf.Derive(master, salt, Info, 32);
+        var key = Hkdf.Derive(master, salt, Info, Aead.KeySize);
         // The device id is bound as additional data, so editing DeviceId in the file makes Load
         // fail authentication rather than accept the key under another id.
         var (nonce, wrapped) = Aead.Seal(key, privatePkcs8, Utf8.B($"prisara/v1/relay-key|{deviceId}"));
@@ -117,7 +117,7 @@ public static class DeviceRelayKey
         {
             throw new InvalidOperationException("The device relay key is missing or damaged.");
         }
-        var key = Hkdf.Derive(master, file.Salt, Info, 32);
+        var key = Hkdf.Derive(master, file.Salt, Info, Aead.KeySize);
         byte[] privatePkcs8;
         try
         {

@@ -40,7 +40,7 @@ public sealed class DirectFetchException : Exception
 public sealed record DirectFetchResult(SealedDocument Document, string Transport, string Fingerprint);
 
 /// <summary>
-/// Browser side of direct fetch (OVERVIEW "Direct Peer Connections"): ask a host for its profile's
+/// Browser side of direct fetch: ask a host for its profile's
 /// own published document today, before any relay can reach it.
 ///
 /// The request carries a fresh RSA-OAEP-wrapped AES key, so the intermediary relaying it over HTTP
@@ -81,8 +81,8 @@ public static class DirectFetchClient
         var wrappedKey = recipient.Encrypt(secret, RSAEncryptionPadding.OaepSHA256);
         // Separate info labels give distinct request and response keys from one secret and salt,
         // so one direction's ciphertext cannot be opened as the other.
-        var requestKey = Hkdf.Derive(secret, salt, "prisara/v1/direct/request", 32);
-        var responseKey = Hkdf.Derive(secret, salt, "prisara/v1/direct/response", 32);
+        var requestKey = Hkdf.Derive(secret, salt, "prisara/v1/direct/request", Aead.KeySize);
+        var responseKey = Hkdf.Derive(secret, salt, "prisara/v1/direct/response", Aead.KeySize);
 
         var payload = new DirectRequestPayload { RequestId = requestId, Host = host, CreatedUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
         var inner = JsonSerializer.SerializeToUtf8Bytes(payload);

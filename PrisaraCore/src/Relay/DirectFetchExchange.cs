@@ -38,11 +38,11 @@ public sealed class DirectFetchExchange : IDisposable
             throw new DirectFetchException("The direct-fetch response belongs to another request.");
         // This caps the ciphertext at 64 MiB (64 * 1024 * 1024 = 67,108,864 bytes) before any
         // decryption or JSON parsing is attempted.
-        if (response.Ciphertext.Length > 64 * 1024 * 1024)
+        if (response.Ciphertext.Length > DocumentStore.MaxDocumentBytes)
             throw new DirectFetchException("The direct-fetch response is larger than any site package may be.");
         // The nonce must be exactly 12 bytes, the same length the publisher's request check
         // demands. An empty ciphertext cannot carry a payload.
-        if (response.Ciphertext.Length == 0 || response.Nonce.Length != 12)
+        if (response.Ciphertext.Length == 0 || response.Nonce.Length != Aead.NonceSize)
             throw new DirectFetchException("The direct-fetch response is incomplete.");
 
         byte[] plain;
@@ -109,7 +109,7 @@ public sealed class DirectFetchExchange : IDisposable
         // followed by the UTF-8 request id. It therefore differs per request even for the same
         // device.
         var fingerprint = Convert.ToHexString(
-                System.Security.Cryptography.SHA256.HashData(_peer.PublicKeySpki.Concat(Encoding.UTF8.GetBytes(Request.RequestId)).ToArray()))
+                SHA256.HashData(_peer.PublicKeySpki.Concat(Encoding.UTF8.GetBytes(Request.RequestId)).ToArray()))
             .ToLowerInvariant()[..16];
         return new DirectFetchResult(payload.Document, "direct origin device · RSA-OAEP + AES-256-GCM", fingerprint);
     }

@@ -38,15 +38,15 @@ public sealed class DirectPublisher : IDisposable
         // The salt must be 16 bytes and the nonce 12. These shape checks run before any RSA
         // private-key operation.
         if (request.WrappedKey.Length == 0 || request.Salt.Length != 16 ||
-            request.Nonce.Length != 12 || request.Ciphertext.Length == 0)
+            request.Nonce.Length != Aead.NonceSize || request.Ciphertext.Length == 0)
             throw new DirectFetchException("The direct-fetch request is incomplete.");
 
-        byte[] requestKey;
+        byte[] secret;
         try
         {
             // This step unwraps the asker's random key with RSA-OAEP-SHA256. Any failure is
             // reported as a DirectFetchException rather than a raw CryptographicException.
-            requestKey = _identity.Rsa.Decrypt(request.WrappedKey, RSAEncryptionPadding.OaepSHA256);
+            secret = _identity.Rsa.Decrypt(request.WrappedKey, RSAEncryptionPadding.OaepSHA256);
         }
         catch (CryptographicException ex)
         {
@@ -55,17 +55,17 @@ public sealed class DirectPublisher : IDisposable
 
         // Request and response keys come from the same unwrapped secret and salt, separated only
         // by the HKDF info label. The two directions never share a key.
-        var k = Hkdf.Derive(requestKey, request.Salt, "prisara/v1/direct/request", 32);
-        var responseKey = Hkdf.Derive(requestKey, request.Salt, "prisara/v1/direct/response", 32);
+        var requestKey = Hkdf.Derive(secret, request.Salt, "prisara/v1/direct/request", Aead.KeySize);
+        var responseKey = Hkdf.Derive(secret, request.Salt, "prisara/v1/direct/response", Aead.KeySize);
         // The unwrapped secret is cleared once both keys are derived; only the derived keys are
         // used after this point.
-        Array.Clear(requestKey);
+        Array.Clear(secret);
         if (request.Ciphertext.Length > 65536)
             throw new DirectFetchException("The direct-fetch request is larger than any request may be.");
         byte[] plain;
         try
         {
-            plain = Aead.Open(k, request.Nonce, request.Ciphertext,
+            plain = Aead.Open(requestKey, request.Nonce, request.Ciphertext,
                 DirectFetchClient.Aad(request.RequestId, "request"));
         }
         catch (CryptographicException ex)
@@ -74,7 +74,7 @@ public sealed class DirectPublisher : IDisposable
         }
         finally
         {
-            Array.Clear(k);
+            Array.Clear(requestKey);
         }
 
         DirectFetchClient.DirectRequestPayload payload;

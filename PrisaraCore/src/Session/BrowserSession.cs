@@ -587,11 +587,11 @@ public sealed class BrowserSession : IDisposable
 
         // The record in hand decides which title a seal must speak for; without it
         // any sealed title would answer, and a superseded one would look current.
-        var held  = SiteClaims.ActiveTitle(Paths, host);
+        var title = SiteClaims.ActiveTitle(Paths, host);
         // When no title is active, the expected sequence is null, and VerifySeal decides what that
         // means.
         var check = CaTrust.VerifySeal(root, seal, host, DateTimeOffset.UtcNow,
-                                       CaPins.CachedRevocations(Paths), held?.Seq);
+                                       CaPins.CachedRevocations(Paths), title?.Seq);
         // Under the test root, say so rather than let a green ✓ pass for the real one.
         if (check.Verified && CaPins.TestRootInUse)
             return new SealCheck(true, "TEST CA: sealed by a throwaway test CA, not the real Prisara CA");
@@ -600,15 +600,15 @@ public sealed class BrowserSession : IDisposable
 
     /// <summary>Fetch the CA's revocation notice, if there is one. Soft-failing.</summary>
     public async Task RefreshCaRevocationsAsync(
-        System.Net.Http.HttpClient? http = null, CancellationToken ct = default)
+        HttpClient? http = null, CancellationToken ct = default)
     {
         // Only a client created here is disposed. A caller's client stays open.
         var own = http is null;
         http ??= CaPins.NewClient(TimeSpan.FromSeconds(15));
         try { await CaPins.RefreshRevocationsAsync(Paths, http, DateTimeOffset.UtcNow, ct); }
         catch (Exception ex) when (ex is
-            System.Net.Http.HttpRequestException
-            or TaskCanceledException or System.Text.Json.JsonException) { }
+            HttpRequestException
+            or TaskCanceledException or JsonException) { }
         finally
         {
             if (own) http.Dispose();
@@ -620,7 +620,7 @@ public sealed class BrowserSession : IDisposable
     /// seal, and keep it with the certificate and the document.
     /// </summary>
     public async Task<SealCheck> SubmitToCaAsync(
-        string host, System.Net.Http.HttpClient? http = null, CancellationToken ct = default,
+        string host, HttpClient? http = null, CancellationToken ct = default,
         // Optional: binds the name to an owner passphrase, unless the shop already
         // bound the certificate.
         string? ownerPassphrase = null)
@@ -821,7 +821,7 @@ public sealed class BrowserSession : IDisposable
             $"This profile holds no certificate for jttp://{host}/."), passphrase);
 
     public async Task<OwnershipCert> ImportCertAsync(string host, byte[] file,
-        System.Net.Http.HttpClient? http = null, CancellationToken ct = default,
+        HttpClient? http = null, CancellationToken ct = default,
         string? passphrase = null)
     {
         if (!IsUnlocked) throw new InvalidOperationException("Unlock the profile first.");

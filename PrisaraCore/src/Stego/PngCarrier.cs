@@ -183,23 +183,23 @@ public static class PngCarrier
         // Parses and re-encodes the carrier, so existing text chunks survive but the output bytes
         // are regenerated.
         var image = Read(png);
-        var payloadHeader = new byte[HeaderSize + payload.Length];
-        Magic.CopyTo(payloadHeader, 0);
-        payloadHeader[4] = Version;
-        BinaryPrimitives.WriteInt32BigEndian(payloadHeader.AsSpan(5), payload.Length);
-        SHA256.HashData(payload).AsSpan(0, 16).CopyTo(payloadHeader.AsSpan(9));
-        payload.CopyTo(payloadHeader, HeaderSize);
+        var framed = new byte[HeaderSize + payload.Length];
+        Magic.CopyTo(framed, 0);
+        framed[4] = Version;
+        BinaryPrimitives.WriteInt32BigEndian(framed.AsSpan(5), payload.Length);
+        SHA256.HashData(payload).AsSpan(0, 16).CopyTo(framed.AsSpan(9));
+        payload.CopyTo(framed, HeaderSize);
         var capacity = image.Rgb.Length;
         // One bit per colour byte, e.g. a 100-byte payload needs (25 + 100) × 8 = 1000 channel
         // bytes.
-        if (payloadHeader.Length * 8 > capacity)
-            throw new StegoException($"Payload needs {payloadHeader.Length * 8} bits; carrier holds {capacity}.");
+        if (framed.Length * 8 > capacity)
+            throw new StegoException($"Payload needs {framed.Length * 8} bits; carrier holds {capacity}.");
         // The same key and capacity must be used by Extract to reproduce this bit order.
         var order = Permutation(capacity, permutationKey);
-        for (var bit = 0; bit < payloadHeader.Length * 8; bit++)
+        for (var bit = 0; bit < framed.Length * 8; bit++)
         {
             // Bits are taken most significant first within each byte.
-            var value = (payloadHeader[bit >> 3] >> (7 - (bit & 7))) & 1;
+            var value = (framed[bit >> 3] >> (7 - (bit & 7))) & 1;
             var index = order[bit];
             image.Rgb[index] = (byte)((image.Rgb[index] & 0xFE) | value);
         }

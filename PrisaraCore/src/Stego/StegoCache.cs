@@ -99,9 +99,9 @@ public sealed class StegoCache
             sealed_ = PngCarrier.Extract(png, permutationKey);
             // The sealed blob is a 12-byte nonce followed by ciphertext with at least a 16-byte
             // tag.
-            if (sealed_.Length < 12 + 16) throw new StegoException("The cache payload is too short.");
-            var nonce = sealed_.AsSpan(0, 12);
-            var cipher = sealed_.AsSpan(12);
+            if (sealed_.Length < Aead.NonceSize + Aead.TagSize) throw new StegoException("The cache payload is too short.");
+            var nonce = sealed_.AsSpan(0, Aead.NonceSize);
+            var cipher = sealed_.AsSpan(Aead.NonceSize);
             var plain = Aead.Open(payloadKey, nonce, cipher, Utf8.B("prisara/v1/stego"));
             try { return JsonSerializer.Deserialize<CacheEnvelope>(plain, Json) ?? throw new StegoException("The cache envelope is unreadable."); }
             finally { CryptographicOperations.ZeroMemory(plain); }
@@ -126,18 +126,18 @@ public sealed class StegoCache
         var material = new byte[seed.Length + System.Text.Encoding.UTF8.GetByteCount(site)];
         seed.CopyTo(material, 0);
         System.Text.Encoding.UTF8.GetBytes(site).CopyTo(material, seed.Length);
-        var material2 = SHA256.HashData(material);
+        var digest = SHA256.HashData(material);
         var output = new byte[512 * 384 * 3];
         // Pattern cell size ranges from 28 to 79 pixels.
-        var spacing = 28 + material2[0] % 52;
+        var spacing = 28 + digest[0] % 52;
         for (var y = 0; y < 384; y++)
         for (var x = 0; x < 512; x++)
         {
             var offset = (y * 512 + x) * 3;
-            var r = (byte)(((x * 255 / 512) + material2[1]) & 0xFF);
-            var g = (byte)(((y * 255 / 384) + material2[2]) & 0xFF);
-            var b = (byte)((((x * y) / 31) + material2[3]) & 0xFF);
-            if (((x / spacing + y / spacing + material2[4]) % 3) == 0)
+            var r = (byte)(((x * 255 / 512) + digest[1]) & 0xFF);
+            var g = (byte)(((y * 255 / 384) + digest[2]) & 0xFF);
+            var b = (byte)((((x * y) / 31) + digest[3]) & 0xFF);
+            if (((x / spacing + y / spacing + digest[4]) % 3) == 0)
             {
                 r = (byte)((r / 3) + 32);
                 g = (byte)((g / 2) + 48);
