@@ -104,12 +104,12 @@ public static class Kml
         // The upper bound reuses MaxProducts (24), not MaxTags; uppercase letters fail because
         // only a–z count.
         return tag.Length is >= 2 and <= MaxProducts
-            && IsAsciiLetterOrDigit(tag[0])
-            && IsAsciiLetterOrDigit(tag[^1])
-            && tag.All(c => IsAsciiLetterOrDigit(c) || c == '-');
+            && IsLowerAsciiLetterOrDigit(tag[0])
+            && IsLowerAsciiLetterOrDigit(tag[^1])
+            && tag.All(c => IsLowerAsciiLetterOrDigit(c) || c == '-');
     }
 
-    private static bool IsAsciiLetterOrDigit(this char c)
+    private static bool IsLowerAsciiLetterOrDigit(char c)
     {
         return c is >= 'a' and <= 'z' or >= '0' and <= '9';
     }
@@ -297,9 +297,9 @@ public static class Kml
 
             // NumberStyles.None rejects signs, spaces and separators; the top bound is 21 million
             // BTC at 100,000,000 satoshis each.
-            if (!long.TryParse((string?)child.Attribute("price") ?? throw new KmlException("Product " + id + " needs a price in satoshis."), NumberStyles.None, CultureInfo.InvariantCulture, out var price) || price is < 1 or > 2_100_000_000_000_000)
+            if (!long.TryParse((string?)child.Attribute("price") ?? throw new KmlException("Product " + id + " needs a price in satoshis."), NumberStyles.None, CultureInfo.InvariantCulture, out var price) || price is < 1 or > BtcAmount.MaxSats)
             {
-                throw new KmlException($"Product {id}: the price must be a whole number of satoshis between 1 and {2_100_000_000_000_000:N0}.");
+                throw new KmlException($"Product {id}: the price must be a whole number of satoshis between 1 and {BtcAmount.MaxSats:N0}.");
             }
 
             var description = TextOf(child);

@@ -41,7 +41,7 @@ public sealed class PageView
     {
         var sb = new System.Text.StringBuilder();
         sb.AppendLine($"jttp://{Site}/");
-        sb.AppendLine($"{Title}");
+        sb.AppendLine(Title);
         // The rule is Title length plus 12, clamped to 24–72. For example, a 5-character title
         // gives 24, and a 40-character title gives 52.
         sb.AppendLine(new string('─', Math.Min(72, Math.Max(24, Title.Length + 12))));

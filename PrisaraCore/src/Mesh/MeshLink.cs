@@ -127,7 +127,7 @@ public sealed class MeshDevice : IDisposable
 /// </summary>
 public sealed class MeshLink : IDisposable
 {
-    private const string OfferInfo = "prisara/v1/mesh-link";
+    private const string LinkInfo = "prisara/v1/mesh-link";
     private const string OfferDomain = "prisara/v1/mesh-offer";
     private const string AcceptDomain = "prisara/v1/mesh-accept";
 
@@ -195,8 +195,8 @@ public sealed class MeshLink : IDisposable
         // Both sides must build this transcript string byte-for-byte identically, with ids in
         // initiator/responder order, or the derived keys differ.
         var transcript = SHA256.HashData(Utf8.B(
-            $"{OfferInfo}|{initiatorId}|{responderId}|{Convert.ToBase64String(initiatorEphemeral)}|{Convert.ToBase64String(responderEphemeral)}|{Convert.ToBase64String(nonce)}"));
-        var keyMaterial = Hkdf.Derive(rawSecret, transcript, OfferInfo, 64);
+            $"{LinkInfo}|{initiatorId}|{responderId}|{Convert.ToBase64String(initiatorEphemeral)}|{Convert.ToBase64String(responderEphemeral)}|{Convert.ToBase64String(nonce)}"));
+        var keyMaterial = Hkdf.Derive(rawSecret, transcript, LinkInfo, 64);
         var lower = keyMaterial[..32];
         var higher = keyMaterial[32..];
         // Wipes only the 64-byte buffer; the two range slices are fresh copies and remain live as
@@ -394,8 +394,7 @@ public sealed class MeshLink : IDisposable
     {
         // The counter is written as decimal text, so frame 7 from the initiator gives
         // "prisara/v1/mesh-frame|initiator|7".
-        var buf = Utf8.B($"prisara/v1/mesh-frame|{senderSide}|{counter}");
-        return buf;
+        return Utf8.B($"prisara/v1/mesh-frame|{senderSide}|{counter}");
     }
 
     /// <summary>Encrypts and seals one frame to the peer.</summary>

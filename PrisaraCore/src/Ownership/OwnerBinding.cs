@@ -91,10 +91,10 @@ public static class OwnerBinding
         if (passphrase.Length == 0) return false;
         try
         {
-            var key = Utf8.B(Compute(passphrase, B64u.Decode(seal.OwnerSalt), seal.Site, seal.Seq, seal.TokenCommitment, seal.OwnerKdf));
+            var computed = Utf8.B(Compute(passphrase, B64u.Decode(seal.OwnerSalt), seal.Site, seal.Seq, seal.TokenCommitment, seal.OwnerKdf));
             // Compute yields lowercase hex and the comparison is on text bytes, so a stored
             // binding in uppercase hex never matches.
-            return CryptographicOperations.FixedTimeEquals(key, Utf8.B(seal.OwnerBinding));
+            return CryptographicOperations.FixedTimeEquals(computed, Utf8.B(seal.OwnerBinding));
         }
         catch (Exception e) when (e is FormatException or ArgumentException) { return false; }
     }
@@ -114,8 +114,8 @@ public static class OwnerBinding
                 var tokenHash = Convert.ToHexString(SHA256.HashData(Utf8.B(cert.Token))).ToLowerInvariant();
                 // Only the site goes into the shop-scheme message, so tokenHash and Seq do not
                 // affect this result. Parse has already required BoundKdf to be the shop tag.
-                var key = Utf8.B(Compute(passphrase, B64u.Decode(cert.BoundSalt), cert.Site, cert.Seq, tokenHash, cert.BoundKdf));
-                return CryptographicOperations.FixedTimeEquals(key, Utf8.B(cert.BoundBinding));
+                var computed = Utf8.B(Compute(passphrase, B64u.Decode(cert.BoundSalt), cert.Site, cert.Seq, tokenHash, cert.BoundKdf));
+                return CryptographicOperations.FixedTimeEquals(computed, Utf8.B(cert.BoundBinding));
             }
             catch (Exception e) when (e is FormatException or ArgumentException) { return false; }
         }

@@ -25,9 +25,9 @@ public static class OwnershipAuthority
     public static string PublicPath(DataPaths paths, string site) => Path.Combine(SharedDir(paths), SafeNames.RequireHost(site) + ".pub.json");
     public static string TitlePath(DataPaths paths, string site) => Path.Combine(SharedDir(paths), SafeNames.RequireHost(site) + ".title.json");
 
-    /// -----------------------------------------------------------------------------
-    /// Owner key material (on the USB)
-    /// -----------------------------------------------------------------------------
+    // -----------------------------------------------------------------------------
+    // Owner key material (on the USB)
+    // -----------------------------------------------------------------------------
 
     public static OwnershipPublic Create(DataPaths paths, string site, string usbDir, string passphrase, string displayName = "")
     {
@@ -43,7 +43,7 @@ public static class OwnershipAuthority
         byte[] pkcs8 = rsa.ExportPkcs8PrivateKey();
         byte[] spki = rsa.ExportSubjectPublicKeyInfo();
         byte[] token = RandomNumberGenerator.GetBytes(32);
-        byte[] wrapKey = RandomNumberGenerator.GetBytes(32);
+        byte[] wrapKey = RandomNumberGenerator.GetBytes(Aead.KeySize);
         // The AAD here must match the string Prove rebuilds from secret.Site, or the token can
         // never be opened again.
         byte[] tokenAad = Utf8.B("prisara/v1/owner-token|" + site);
@@ -129,17 +129,17 @@ public static class OwnershipAuthority
         // nonce of 12 bytes and at least 16 bytes of ciphertext are the minimum an AEAD tag needs;
         // any other length is refused rather than passed to Aead.Open.
         if (outer.V != 2 || outer.Kdf != "argon2id-v19-p4" || outer.Salt.Length != 16
-            || outer.Nonce.Length != 12 || outer.Ciphertext.Length < 16)
+            || outer.Nonce.Length != Aead.NonceSize || outer.Ciphertext.Length < Aead.TagSize)
             throw new InvalidOperationException("Unsupported or malformed owner-key envelope.");
         if (!string.Equals(outer.Site, site, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("This USB key belongs to a different name.");
 
-        byte[] wrapped = PinKdf.Derive(passphrase, outer.Salt);
+        byte[] passKey = PinKdf.Derive(passphrase, outer.Salt);
         try
         {
             // The site is in the associated data, so a key file renamed to another site fails to
             // open even with the right passphrase.
-            byte[] payload = Aead.Open(wrapped, outer.Nonce, outer.Ciphertext, Utf8.B("prisara/v2/owner-key|" + site));
+            byte[] payload = Aead.Open(passKey, outer.Nonce, outer.Ciphertext, Utf8.B("prisara/v2/owner-key|" + site));
             try
             {
                 var secret = JsonSerializer.Deserialize<OwnerSecret>(payload, Json)
@@ -154,7 +154,7 @@ public static class OwnershipAuthority
             }
             finally { CryptographicOperations.ZeroMemory(payload); }
         }
-        finally { CryptographicOperations.ZeroMemory(wrapped); }
+        finally { CryptographicOperations.ZeroMemory(passKey); }
     }
 
     /// Creates a new RSA identity for a paired receiver.
@@ -305,8 +305,8 @@ public static class OwnershipAuthority
                 ?? throw new InvalidOperationException("Paired receiver identity is unreadable.");
             var pin = JsonSerializer.Deserialize<PairedDonglePin>(File.ReadAllText(pinPath), Json)
                 ?? throw new InvalidOperationException("Paired receiver public pin is unreadable.");
-            if (env.V != 1 || env.Kdf != "argon2id-v19-p4" || env.Salt.Length != 16 || env.Nonce.Length != 12
-                || env.Ciphertext.Length < 16 || pin.V != 1 || pin.Id != env.Id || pin.RsaPublicKeySpki != env.RsaPublicKeySpki)
+            if (env.V != 1 || env.Kdf != "argon2id-v19-p4" || env.Salt.Length != 16 || env.Nonce.Length != Aead.NonceSize
+                || env.Ciphertext.Length < Aead.TagSize || pin.V != 1 || pin.Id != env.Id || pin.RsaPublicKeySpki != env.RsaPublicKeySpki)
                 throw new CryptographicException("Paired receiver identity does not match its pinned public key.");
             byte[] k = PinKdf.Derive(passphrase, env.Salt);
             try
@@ -357,7 +357,7 @@ public static class OwnershipAuthority
     /// Ownership proof sealed for one paired receiver; only the receiver's key can open it.
     public static PairedDonglePacket SealForPairedDongle(OwnershipProof proof, string recipientId, string recipientSpki)
     {
-        byte[] contentKey = RandomNumberGenerator.GetBytes(32);
+        byte[] contentKey = RandomNumberGenerator.GetBytes(Aead.KeySize);
         byte[] payload = JsonSerializer.SerializeToUtf8Bytes(proof, Json);
         try
         {
@@ -386,7 +386,7 @@ public static class OwnershipAuthority
     public static OwnershipProof OpenAtPairedDongle(PairedDonglePacket packet, PairedDongleIdentity identity)
     {
         if (packet.V != 1 || packet.RecipientId != identity.Id
-            || packet.Nonce.Length != 12 || packet.Ciphertext.Length < 16)
+            || packet.Nonce.Length != Aead.NonceSize || packet.Ciphertext.Length < Aead.TagSize)
             throw new CryptographicException("Paired-dongle packet is malformed or addressed to another receiver.");
         using var rsa = RSA.Create();
         rsa.ImportPkcs8PrivateKey(Convert.FromBase64String(identity.RsaPrivateKeyPkcs8), out _);
@@ -440,9 +440,9 @@ public static class OwnershipAuthority
     static string PairedAckPayload(PairedDongleAck ack)
         => $"prisara/v1/paired-ack|{ack.ReceiverId}|{ack.Site}|{ack.Challenge}|{ack.Accepted}";
 
-    /// -----------------------------------------------------------------------------
-    /// Public records, challenges, proof-of-possession
-    /// -----------------------------------------------------------------------------
+    // -----------------------------------------------------------------------------
+    // Public records, challenges, proof-of-possession
+    // -----------------------------------------------------------------------------
 
     public static OwnershipPublic LoadPublic(DataPaths paths, string site)
         => JsonSerializer.Deserialize<OwnershipPublic>(File.ReadAllText(PublicPath(paths, site)), Json)
@@ -499,9 +499,9 @@ public static class OwnershipAuthority
             HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
     }
 
-    /// -----------------------------------------------------------------------------
-    /// Issue the first title
-    /// -----------------------------------------------------------------------------
+    // -----------------------------------------------------------------------------
+    // Issue the first title
+    // -----------------------------------------------------------------------------
 
     /// <summary>Verify the owner's proof against the public record, then record the first title.</summary>
     public static TitleRecord Issue(DataPaths paths, OwnershipPublic pub, OwnershipProof proof)
@@ -528,9 +528,9 @@ public static class OwnershipAuthority
         return title;
     }
 
-    /// -----------------------------------------------------------------------------
-    /// Transfer
-    /// -----------------------------------------------------------------------------
+    // -----------------------------------------------------------------------------
+    // Transfer
+    // -----------------------------------------------------------------------------
 
     static string TransferPayload(TransferStatement s) =>
         $"prisara/v1/ownership-transfer|{s.Site}|{s.FromOwnerId}|{s.ToOwnerId}|{s.ToRsaPublicKeySpki}|{s.ToTokenCommitment}|{s.Seq}|{s.Price}|{s.CreatedUtc}";
@@ -634,9 +634,9 @@ public static class OwnershipAuthority
         ApplyToRegistry(paths, title);
     }
 
-    /// -----------------------------------------------------------------------------
-    /// Title cache + registry
-    /// -----------------------------------------------------------------------------
+    // -----------------------------------------------------------------------------
+    // Title cache + registry
+    // -----------------------------------------------------------------------------
 
     public static void SaveTitle(DataPaths paths, TitleRecord title)
     {
@@ -681,9 +681,9 @@ public static class OwnershipAuthority
         return [.. Directory.EnumerateFiles(dir, "*.title.json").Select(f => JsonSerializer.Deserialize<TitleRecord>(File.ReadAllText(f), Json)).Where(t => t is not null).Cast<TitleRecord>().OrderBy(t => t.Site, StringComparer.Ordinal)];
     }
 
-    /// -----------------------------------------------------------------------------
-    /// internals
-    /// -----------------------------------------------------------------------------
+    // -----------------------------------------------------------------------------
+    // internals
+    // -----------------------------------------------------------------------------
 
     static string TokenCommitmentFor(string tokenB64) => Convert.ToHexString(SHA256.HashData(Utf8.B("prisara/v1/token|" + tokenB64))).ToLowerInvariant();
 

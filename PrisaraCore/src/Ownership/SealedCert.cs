@@ -67,7 +67,7 @@ public static class SealedCert
         // A fresh 16-byte salt per seal gives two copies sealed under the same passphrase
         // different keys.
         var salt = System.Security.Cryptography.RandomNumberGenerator.GetBytes(16);
-        var key = PinKdf.Derive(passphrase, salt, 32);
+        var key = PinKdf.Derive(passphrase, salt, Aead.KeySize);
         var plaintext = cert.ToBytes();
         try
         {
@@ -114,7 +114,7 @@ public static class SealedCert
         byte[]? key = null;
         try
         {
-            key = PinKdf.Derive(passphrase, B64u.Decode(w.Salt), 32);
+            key = PinKdf.Derive(passphrase, B64u.Decode(w.Salt), Aead.KeySize);
             return Aead.Open(key, B64u.Decode(w.Nonce), B64u.Decode(w.Ct), Aad(w.Site));
         }
         catch (Exception e) when (e is System.Security.Cryptography.CryptographicException

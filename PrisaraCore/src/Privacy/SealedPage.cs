@@ -43,7 +43,7 @@ public sealed class SealedPage : IDisposable
     {
         var seed = RandomNumberGenerator.GetBytes(32);
         // A fresh seed per page gives each page its own region key under the same session key.
-        var regionKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, session.Key.ToArray(), 32, seed, Utf8.B("prisara/v1/regions"));
+        var regionKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, session.Key.ToArray(), Aead.KeySize, seed, Utf8.B("prisara/v1/regions"));
         try
         {
             var regions = new List<SealedRegion>();
@@ -97,7 +97,7 @@ public sealed class SealedPage : IDisposable
             ?? throw new KeyNotFoundException($"No region {regionIndex}.");
         // Rebuilt from the stored seed, so only the same live session can reveal the region; after
         // Dispose the seed is zero.
-        var regionKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, session.Key.ToArray(), 32, _seed, Utf8.B("prisara/v1/regions"));
+        var regionKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, session.Key.ToArray(), Aead.KeySize, _seed, Utf8.B("prisara/v1/regions"));
         try
         {
             // Kind was stored lowercased; parsing it back gives the same enum, whose lowercase

@@ -43,7 +43,7 @@ public sealed class SessionSecret : IDisposable
     {
         var salt = RandomNumberGenerator.GetBytes(32);
         // A fresh 32-byte salt gives each session its own key even under the same master secret.
-        var key = Hkdf.Derive(master, salt, "prisara/v1/session", 32);
+        var key = Hkdf.Derive(master, salt, "prisara/v1/session", Aead.KeySize);
         // The ID is the first 16 bytes of SHA-256 over the key. It is bound into the AAD, so
         // ciphertext from one session fails to open under another.
         var id = SHA256.HashData(key)[..16];
