@@ -62,7 +62,7 @@ public sealed partial class GameCard
     /// Length-prefixing keeps the concatenation unambiguous: with it, ("ab","c") gives "2:ab1:c"
     /// and ("a","bc") gives "1:a2:bc".
     /// </summary>
-    private static string F(string value) => value.Length + ":" + value;
+    private static string LengthPrefixed(string value) => value.Length + ":" + value;
 
     /// <summary>
     /// The field order and the "prisara/v1/game-card|" prefix are part of the signed bytes, so
@@ -71,8 +71,8 @@ public sealed partial class GameCard
     /// </summary>
     public byte[] Canonical() =>
         Encoding.UTF8.GetBytes(
-            "prisara/v1/game-card|" + F(Id) + F(Title) + F(Tagline) + F(Author) + F(Accent) +
-            F(Sha256) + F(Size.ToString()) + F(Version.ToString()) + F(PublisherId) + F(Created.ToString()));
+            "prisara/v1/game-card|" + LengthPrefixed(Id) + LengthPrefixed(Title) + LengthPrefixed(Tagline) + LengthPrefixed(Author) + LengthPrefixed(Accent) +
+            LengthPrefixed(Sha256) + LengthPrefixed(Size.ToString()) + LengthPrefixed(Version.ToString()) + LengthPrefixed(PublisherId) + LengthPrefixed(Created.ToString()));
 
     /// <summary>Creates and signs a card.</summary>
     public static GameCard Create(MLDsa publisher, string id, string title, string tagline,
@@ -208,12 +208,12 @@ public sealed partial class GameCard
     /// <summary>
     /// The first character cannot be a hyphen, and the whole id is 1 to 40 characters.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex("^[a-z0-9][a-z0-9-]{0,39}$")]
+    [GeneratedRegex("^[a-z0-9][a-z0-9-]{0,39}$")]
     private static partial Regex IdPattern();
 
-    [System.Text.RegularExpressions.GeneratedRegex("^#[0-9a-fA-F]{6}$")]
+    [GeneratedRegex("^#[0-9a-fA-F]{6}$")]
     private static partial Regex ColorPattern();
 
-    [System.Text.RegularExpressions.GeneratedRegex("^[0-9a-f]{64}$")]
+    [GeneratedRegex("^[0-9a-f]{64}$")]
     private static partial Regex Sha256Pattern();
 }

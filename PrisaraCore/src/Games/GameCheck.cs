@@ -107,7 +107,7 @@ public static class GameCheck
         int frames = 0;
         // The buffer holds 153600 bytes of RGBA, four bytes per pixel. CopyFrame fills it whether
         // or not any frame ran.
-        var picture = new byte[153600];
+        var picture = new byte[WasmGame.FrameBytes];
         foreach (var step in script)
         {
             // Frames stop at the first halt, and later steps are skipped too. FramesRun then

@@ -39,8 +39,8 @@ public static class GameImport
         if (wasm.Length == 0) return GameInspection.Failed("That file is empty.");
         // The fixed 2 MB cap applies before the per-limits cap, so even a generous GameLimits
         // cannot admit a larger module.
-        if (wasm.Length > 2 * 1024 * 1024)
-            return GameInspection.Failed($"That file is {wasm.Length / 1024:N0} KB; a game can be at most {2048:N0} KB.", wasm.Length);
+        if (wasm.Length > GameCard.MaxGameBytes)
+            return GameInspection.Failed($"That file is {wasm.Length / 1024:N0} KB; a game can be at most {GameCard.MaxGameBytes / 1024:N0} KB.", wasm.Length);
         if (wasm.Length > limits.MaxModuleBytes)
             return GameInspection.Failed($"That file is {wasm.Length / 1024:N0} KB; the limit for a game here is {limits.MaxModuleBytes / 1024:N0} KB.", wasm.Length);
 

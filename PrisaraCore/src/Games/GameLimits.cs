@@ -21,5 +21,5 @@ public sealed record GameLimits(
     /// </summary>
     public static GameLimits Claimed { get; } = new(
         MaxModuleBytes: 2 * 1024 * 1024, MaxMemoryBytes: 32 * 1024 * 1024,
-        InitFuel: 100_000_000 * 4, FrameFuel: 40_000_000, MaxSaveBytes: 4096);
+        InitFuel: 400_000_000, FrameFuel: 40_000_000, MaxSaveBytes: 4096);
 }

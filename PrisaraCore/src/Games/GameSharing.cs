@@ -7,7 +7,6 @@ using System.Text.Json.Nodes;
 using Prisara.Core.Mail;
 using Prisara.Core.Session;
 using Prisara.Core.Util;
-using B64u = Prisara.Core.Util.B64u;
 
 namespace Prisara.Core.Games;
 
@@ -153,10 +152,10 @@ public sealed partial class GameSharing : IDisposable
             if (have.Contains(card.Sha256)) continue;
             // Matched by publisher and id, not title, so a game of the same name from someone else
             // is offered as new rather than as an update.
-            var local1 = local.FirstOrDefault(g => g.Card is { } c && c.PublisherId == card.PublisherId && c.Id == card.Id);
+            var localGame = local.FirstOrDefault(g => g.Card is { } c && c.PublisherId == card.PublisherId && c.Id == card.Id);
             // Offer it if we have nothing by this publisher and id, or theirs is newer than ours.
-            if (local1?.Card is not { } mine || mine.Version < card.Version)
-                missing.Add(new RemoteGame(card, local1 is not null));
+            if (localGame?.Card is not { } mine || mine.Version < card.Version)
+                missing.Add(new RemoteGame(card, localGame is not null));
         }
         return missing;
     }

@@ -105,7 +105,7 @@ public sealed class WasmGame : IDisposable
     {
         // Defaults, in order: 1 MiB module, 16 MiB memory, 200M init fuel, 20M frame fuel, 4096
         // save bytes, 512 KiB stack.
-        limits ??= new GameLimits(1024 * 1024, 16L * 1024 * 1024, 200_000_000, 20_000_000, 4096, 512 * 1024);
+        limits ??= new GameLimits();
         if (wasm.Length == 0)
         {
             throw new GameRejectedException("The game is empty.");
@@ -139,7 +139,7 @@ public sealed class WasmGame : IDisposable
     /// <summary>Testing door for WAT, with the same engine config and vetting and no size cap.</summary>
     internal static WasmGame LoadText(string wat, GameLimits? limits = null)
     {
-        limits ??= new GameLimits(1024 * 1024, 16L * 1024 * 1024, 200_000_000, 20_000_000, 4096, 512 * 1024);
+        limits ??= new GameLimits();
         Engine engine = NewEngine(limits);
         try
         {

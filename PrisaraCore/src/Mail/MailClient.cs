@@ -104,14 +104,14 @@ namespace Prisara.Core.Mail
         public async Task DeliverAsync(MailIdentityBundle recipient, MailEnvelope envelope, byte[] image, CancellationToken cancellationToken = default)
         {
             // The limit is 4 MiB of raw bytes; Base64 makes the body about a third larger.
-            if (image.Length > 4 * 1024 * 1024) throw new ArgumentException("The sealed mail image is too large.", nameof(image));
+            if (image.Length > MailCrypto.MaxImageBytes) throw new ArgumentException("The sealed mail image is too large.", nameof(image));
             if (string.IsNullOrWhiteSpace(recipient.Endpoint)) throw new MailServiceException("The recipient has not advertised a direct mail endpoint.");
-            Uri endpointBase; string pinnedHost;
-            try { (endpointBase, pinnedHost) = MailEndpoint.Secure(recipient.Endpoint); }
+            Uri endpointBase; string pin;
+            try { (endpointBase, pin) = MailEndpoint.Secure(recipient.Endpoint); }
             catch (FormatException exception) { throw new MailServiceException(exception.Message, inner: exception); }
             // A fresh client per delivery, pinned to the endpoint host and capped at 64 KiB of
             // response; this call is not retried.
-            using var http = PinnedHttp.Create(pinnedHost, TimeSpan.FromSeconds(30), 64 * 1024);
+            using var http = PinnedHttp.Create(pin, TimeSpan.FromSeconds(30), 64 * 1024);
             // The leading slash resolves from the endpoint root, dropping any path in the
             // endpoint.
             using var response = await PostJsonAsync(http, new Uri(endpointBase, "/v1/mail/deliver"),

@@ -39,7 +39,7 @@ public sealed class MailService : IDisposable
     public DateTimeOffset? LastSyncUtc { get; private set; }
 
     /// <summary>Messages delivered to this device since it was unlocked.</summary>
-    public int LastDelivered { get; private set; }
+    public int DeliveredCount { get; private set; }
 
     /// <summary>Is the vault unlocked?</summary>
     public bool IsUnlocked => Store.IsUnlocked;
@@ -301,7 +301,7 @@ public sealed class MailService : IDisposable
         }
 
         // These counters change only for a newly stored message, never for a duplicate.
-        LastDelivered++;
+        DeliveredCount++;
         LastSyncUtc = DateTimeOffset.UtcNow;
         return true;
     }

@@ -107,8 +107,7 @@ public sealed class MailStore : IDisposable
     {
         RequireUnlocked();
         if (Identity is not null) return;
-        var identity = MailIdentity.Create(handle);
-        Identity = identity;
+        Identity = MailIdentity.Create(handle);
         SaveIdentity(registered: false);
     }
 
@@ -218,8 +217,7 @@ public sealed class MailStore : IDisposable
 
     private void SaveIdentity(bool registered)
     {
-        var identity = Identity!;
-        var exported = identity.Export();
+        var exported = Identity!.Export();
         try
         {
             var (nonce, secret) = Aead.Seal(RequireUnlocked(), exported, Utf8.B(IdentityAad));
