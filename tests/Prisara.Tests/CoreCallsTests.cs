@@ -248,7 +248,7 @@ public class CoreCallsTests
 
         var protectedKey = DocumentStore.OpenAccessKey(loaded, "ABCDE FGHJK");
         var blob = loaded.Blobs["secret"];
-        var plain = Prisara.Core.Crypto.Aead.Open(protectedKey, blob.Nonce, blob.Ciphertext, Utf8.B("prisara/v1/blob|notes.example|secret"));
+        var plain = Prisara.Core.Crypto.Aead.Open(protectedKey, blob.Nonce, blob.Ciphertext, Utf8.Bytes("prisara/v1/blob|notes.example|secret"));
         Assert.Equal("the treasure", System.Text.Encoding.UTF8.GetString(plain));
         Assert.True(DocumentStore.BlobPlaintextMatches(loaded, blob, plain));
         Assert.ThrowsAny<CryptographicException>(() => DocumentStore.OpenAccessKey(loaded, "ABCDE-FGHJX"));

@@ -257,7 +257,7 @@ public static class Nickles
         // tick 2000 and 1,200,600 gives 2001, which is when the creative rotates.
         var tick = (now ?? DateTimeOffset.UtcNow).ToUnixTimeSeconds() / 600;
         var key = AdKey(master);
-        var mac = HMACSHA256.HashData(key, Utf8.B(placement.Token + "|" + tick));
+        var mac = HMACSHA256.HashData(key, Utf8.Bytes(placement.Token + "|" + tick));
         // Taking the first four bytes of the MAC modulo the pool size picks a creative; with four
         // creatives a leading value of 0x0000000A selects index 2. The same token and tick always
         // give the same creative, so every render within one ten-minute window agrees.
@@ -271,7 +271,7 @@ public static class Nickles
 
         // The slot signature binds the tick to the creative hash, so a signed slot cannot be
         // replayed with a different creative or in a different window.
-        var sig = B64u.Encode(HMACSHA256.HashData(key, Utf8.B(tick + "|" + creative.Hash)));
+        var sig = B64u.Encode(HMACSHA256.HashData(key, Utf8.Bytes(tick + "|" + creative.Hash)));
         return new NicklesSlot(tick, creative, sig);
     }
 
@@ -284,7 +284,7 @@ public static class Nickles
         var tick = (now ?? DateTimeOffset.UtcNow).ToUnixTimeSeconds() / 600;
         // The home slot has no per-publisher token, so the pick depends only on the fixed label
         // and the tick; every profile sees the same home creative in the same window.
-        var digest = SHA256.HashData(Utf8.B("prisara/v1/nckl/home.sidebar.lowerleft|" + tick));
+        var digest = SHA256.HashData(Utf8.Bytes("prisara/v1/nckl/home.sidebar.lowerleft|" + tick));
         var idx = (int)(BinaryPrimitives.ReadUInt32BigEndian(digest) % (uint)Creatives.Count);
         var creative = Creatives[idx];
         var recompute = HashCreative(creative.Id, creative.Headline, creative.Support,
@@ -293,7 +293,7 @@ public static class Nickles
             throw new KmlException("NCKL creative hash mismatch; the home slot was not rendered.");
         // The label is included in the signed text so a home slot signature cannot be mistaken for
         // a publisher slot signature over the same tick and creative.
-        var sig = B64u.Encode(HMACSHA256.HashData(AdKey(master), Utf8.B($"home.sidebar.lowerleft|{tick}|{creative.Hash}")));
+        var sig = B64u.Encode(HMACSHA256.HashData(AdKey(master), Utf8.Bytes($"home.sidebar.lowerleft|{tick}|{creative.Hash}")));
         return new NicklesSlot(tick, creative, sig);
     }
 
@@ -351,16 +351,16 @@ public static class Nickles
 
     private static string Decode(string value) => WebUtility.HtmlDecode(value ?? "").Trim();
     private static string Sign(byte[] master, string id, string site, string space) =>
-        B64u.Encode(HMACSHA256.HashData(AdKey(master), Utf8.B("prisara/v1/nckl/publisher|" + id + "|" + site + "|" + space)));
+        B64u.Encode(HMACSHA256.HashData(AdKey(master), Utf8.Bytes("prisara/v1/nckl/publisher|" + id + "|" + site + "|" + space)));
     /// <summary>
     /// Every signature in this class uses this one derived key, so changing the salt, label or
     /// length invalidates all stored tokens.
     /// </summary>
-    private static byte[] AdKey(byte[] master) => Hkdf.Derive(master, Utf8.B("prisara/v1/nckl"), "nckl-publisher-key", 32);
+    private static byte[] AdKey(byte[] master) => Hkdf.Derive(master, Utf8.Bytes("prisara/v1/nckl"), "nckl-publisher-key", 32);
     /// <summary>
     /// Fields are joined with "|", so the hash depends on field order; reordering the arguments
     /// changes every creative hash.
     /// </summary>
     private static string HashCreative(string id, string headline, string support, string dest, string alt, string accent) =>
-        Hashing.Hex(Hashing.Sha256(Utf8.B(string.Join("|", [id, headline, support, dest, alt, accent]))));
+        Hashing.Hex(Hashing.Sha256(Utf8.Bytes(string.Join("|", [id, headline, support, dest, alt, accent]))));
 }

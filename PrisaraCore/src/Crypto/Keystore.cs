@@ -69,7 +69,7 @@ public static class Keystore
         finally { CryptographicOperations.ZeroMemory(key); }
     }
 
-    private static byte[] Aad(DataPaths paths) => Utf8.B("prisara/v1/keystore|" + paths.ProfileId);
+    private static byte[] Aad(DataPaths paths) => Utf8.Bytes("prisara/v1/keystore|" + paths.ProfileId);
 }
 
 /// <summary>
@@ -87,7 +87,7 @@ public static class ProfileDataCipher
         var key = KeyFor(master, salt, purpose);
         try
         {
-            var (nonce, sealedBytes) = Aead.Seal(key, plaintext, Utf8.B(purpose));
+            var (nonce, sealedBytes) = Aead.Seal(key, plaintext, Utf8.Bytes(purpose));
             return [Version, .. salt, .. nonce, .. sealedBytes];
         }
         finally { CryptographicOperations.ZeroMemory(key); }
@@ -102,7 +102,7 @@ public static class ProfileDataCipher
         var key = KeyFor(master, salt, purpose);
         try
         {
-            return Aead.Open(key, envelope.Slice(1 + SaltSize, Aead.NonceSize), envelope[(1 + SaltSize + Aead.NonceSize)..], Utf8.B(purpose));
+            return Aead.Open(key, envelope.Slice(1 + SaltSize, Aead.NonceSize), envelope[(1 + SaltSize + Aead.NonceSize)..], Utf8.Bytes(purpose));
         }
         finally { CryptographicOperations.ZeroMemory(key); }
     }

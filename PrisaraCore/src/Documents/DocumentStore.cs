@@ -129,10 +129,10 @@ public static class DocumentStore
         byte[] masterKey,
         IReadOnlyDictionary<string, PendingBlob>? extraBlobs = null, string? accessKey = null)
     {
-        var raw = Path.Combine(siteDir, "site.kml");
-        if (!File.Exists(raw))
-            throw new FileNotFoundException("site.kml is required.", raw);
-        var markupText = File.ReadAllText(raw);
+        var markupPath = Path.Combine(siteDir, "site.kml");
+        if (!File.Exists(markupPath))
+            throw new FileNotFoundException("site.kml is required.", markupPath);
+        var markupText = File.ReadAllText(markupPath);
         var sourceFiles = new Dictionary<string, PendingBlob>(StringComparer.Ordinal);
         var sourceDir = Path.Combine(siteDir, "blobs");
         if (Directory.Exists(sourceDir))
@@ -175,8 +175,8 @@ public static class DocumentStore
         IReadOnlyDictionary<string, PendingBlob>? blobs = null, string? accessKey = null,
         Trust.CaSeal? seal = null)
     {
-        var page = Markup.Kml.Parse(markup, host);
-        Registry.Phonebook.ValidateMetadata(page.Headline, page.Tags);
+        var page = Kml.Parse(markup, host);
+        Phonebook.ValidateMetadata(page.Headline, page.Tags);
         // A block the author sealed names its content.
         var protectedBlobs = page.Blocks
             .Where(b => b.Protected && b.Id is not null)
@@ -185,10 +185,10 @@ public static class DocumentStore
 
         // Each publication gets a fresh 256-bit document key, which is zeroed in the finally
         // block.
-        var docKey = RandomNumberGenerator.GetBytes(32);
+        var docKey = RandomNumberGenerator.GetBytes(Aead.KeySize);
         // The protected key exists only when some protected block names an id. Otherwise no
         // Protected section is written and no access key is issued.
-        var protectedKey = protectedBlobs.Count > 0 ? RandomNumberGenerator.GetBytes(32) : null;
+        var protectedKey = protectedBlobs.Count > 0 ? RandomNumberGenerator.GetBytes(Aead.KeySize) : null;
         try
         {
             var doc = new SealedDocument { Site = host, Path = "/", Title = page.Title, Version = 1,
@@ -322,10 +322,10 @@ public static class DocumentStore
         var w = doc.Protected ?? throw new InvalidOperationException("This site has no protected content.");
         var key = PinKdf.Derive(NormalizeAccessKey(accessKey), w.Kdf, w.Salt);
         try { return Aead.Open(key, w.Nonce, w.Ciphertext, Encoding.UTF8.GetBytes(AccessAad(doc.Site))); }
-        catch (System.Security.Cryptography.CryptographicException)
+        catch (CryptographicException)
         {
             // A wrong key and a damaged wrap both surface as this one message.
-            throw new System.Security.Cryptography.CryptographicException("That access key does not open this site's protected content.");
+            throw new CryptographicException("That access key does not open this site's protected content.");
         }
         finally { CryptographicOperations.ZeroMemory(key); }
     }
@@ -360,7 +360,7 @@ public static class DocumentStore
     /// are the host and a salt stored in the document, so anyone holding the address can derive it.
     /// </summary>
     private static byte[] PublicKek(string host, byte[] salt) =>
-        HKDF.DeriveKey(HashAlgorithmName.SHA256, Encoding.UTF8.GetBytes(host.ToLowerInvariant()), 32, salt,
+        HKDF.DeriveKey(HashAlgorithmName.SHA256, Encoding.UTF8.GetBytes(host.ToLowerInvariant()), Aead.KeySize, salt,
             Encoding.UTF8.GetBytes("prisara/v1/public-content"));
 
     /// <summary>
@@ -393,7 +393,7 @@ public static class DocumentStore
         if (doc.PublicWrap.Ciphertext.Length == 0 || doc.PublicSalt.Length == 0) return null;
         var kek = PublicKek(doc.Site, doc.PublicSalt);
         try { return Aead.Open(kek, doc.PublicWrap.Nonce, doc.PublicWrap.Ciphertext, Encoding.UTF8.GetBytes(DocKeyAad(doc.Site) + "|public")); }
-        catch (System.Security.Cryptography.CryptographicException) { return null; }
+        catch (CryptographicException) { return null; }
         finally { CryptographicOperations.ZeroMemory(kek); }
     }
 
@@ -415,7 +415,7 @@ public static class DocumentStore
         if (doc.SealedMarkup is null) return;
         var dk = PublicKeyOf(doc) ?? throw new IntegrityException("The sealed page cannot be opened.");
         try { doc.Markup = Encoding.UTF8.GetString(Aead.Open(dk, doc.SealedMarkup.Nonce, doc.SealedMarkup.Ciphertext, Encoding.UTF8.GetBytes(MarkupAad(doc.Site)))); }
-        catch (System.Security.Cryptography.CryptographicException) { throw new IntegrityException("The sealed page failed authentication."); }
+        catch (CryptographicException) { throw new IntegrityException("The sealed page failed authentication."); }
         finally { CryptographicOperations.ZeroMemory(dk); }
     }
 

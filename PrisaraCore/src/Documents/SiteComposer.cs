@@ -80,11 +80,11 @@ public static class SiteComposer
             var hasImage = false;
             if (!string.IsNullOrWhiteSpace(draft.ImagePath))
             {
-                var image = Path.GetFullPath(draft.ImagePath!);
-                if (!File.Exists(image)) throw new FileNotFoundException("Story image not found.", image);
-                var extension = Path.GetExtension(image).ToLowerInvariant();
+                var imagePath = Path.GetFullPath(draft.ImagePath!);
+                if (!File.Exists(imagePath)) throw new FileNotFoundException("Story image not found.", imagePath);
+                var extension = Path.GetExtension(imagePath).ToLowerInvariant();
                 if (!ImageExtensions.Contains(extension)) throw new KmlException("Story image must be PNG, JPEG, GIF, WebP, or SVG.");
-                var bytes = File.ReadAllBytes(image);
+                var bytes = File.ReadAllBytes(imagePath);
                 // This assignment replaces any inline image that had the id "image". The replaced
                 // buffer is still in temporaryImages and gets wiped.
                 blobs[ImageBlobId] = new PendingBlob(DocumentStore.MimeFor(extension), bytes);

@@ -61,9 +61,9 @@ public static class ChatSignature
         ms.Write(lengths);
         ms.Write(publicKey);
         ms.Write(signature);
-        int body = (int)(ms.Position - bodyStart);
+        int bodyLength = (int)(ms.Position - bodyStart);
         byte[] length = new byte[4];
-        BinaryPrimitives.WriteInt32BigEndian(length, body);
+        BinaryPrimitives.WriteInt32BigEndian(length, bodyLength);
         ms.Write(length);
         ms.Write(End);
         return ms.ToArray();
@@ -82,20 +82,20 @@ public static class ChatSignature
         {
             return null;
         }
-        int body = BinaryPrimitives.ReadInt32BigEndian(payload.AsSpan(payload.Length - 8, 4));
+        int bodyLength = BinaryPrimitives.ReadInt32BigEndian(payload.AsSpan(payload.Length - 8, 4));
         // The body must hold kemHash plus both lengths (36), stay within 16 KiB, and fit in the
         // payload. The 16 KiB cap keeps body + 8 far from overflow.
-        if (body < 36 || body > MaxTrailer || body + 8 > payload.Length)
+        if (bodyLength < 36 || bodyLength > MaxTrailer || bodyLength + 8 > payload.Length)
         {
             return null;
         }
-        int bodyStart = payload.Length - 8 - body;
-        ReadOnlySpan<byte> section = payload.AsSpan(bodyStart, body);
+        int bodyStart = payload.Length - 8 - bodyLength;
+        ReadOnlySpan<byte> section = payload.AsSpan(bodyStart, bodyLength);
         byte[] kemHash = section[..32].ToArray();
         ushort keyLength = BinaryPrimitives.ReadUInt16BigEndian(section[32..]);
         ushort signatureLength = BinaryPrimitives.ReadUInt16BigEndian(section[34..]);
         // The lengths must exactly fill the body, so no stray bytes can hide in the trailer.
-        if (36 + keyLength + signatureLength != body)
+        if (36 + keyLength + signatureLength != bodyLength)
         {
             return null;
         }
@@ -109,7 +109,7 @@ public static class ChatSignature
     /// <summary>
     /// Verify <paramref name="parsed"/> against what must have been signed.
     /// </summary>
-    public static bool Verify(ChatSignature.Parsed parsed, int session, int epoch, int index, int userId, string username)
+    public static bool Verify(Parsed parsed, int session, int epoch, int index, int userId, string username)
     {
         try
         {

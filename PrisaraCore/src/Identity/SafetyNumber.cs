@@ -33,8 +33,8 @@ public static partial class SafetyNumber
         var addrHigh = addrLow == a ? b : a;
 
         var domain = Encoding.UTF8.GetBytes(Domain);
-        // The 20s are the decoded address digests; TryDecode always yields exactly 20 bytes.
-        var input = new byte[domain.Length + 20 + 20 + keyLow.Length + keyHigh.Length];
+        // The decoded address digests; TryDecode always yields exactly DigestSize bytes.
+        var input = new byte[domain.Length + IdentityAddress.DigestSize + IdentityAddress.DigestSize + keyLow.Length + keyHigh.Length];
         var offset = 0;
         domain.CopyTo(input, offset); offset += domain.Length;
         addrLow.CopyTo(input, offset); offset += addrLow.Length;

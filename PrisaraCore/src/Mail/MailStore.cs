@@ -58,7 +58,7 @@ public sealed class MailStore : IDisposable
         var key = PinKdf.Derive(password, salt);
         try
         {
-            var (nonce, wrapped) = Aead.Seal(key, vaultKey, Utf8.B(VaultAad));
+            var (nonce, wrapped) = Aead.Seal(key, vaultKey, Utf8.Bytes(VaultAad));
             using var db = Open();
             Execute(db, "INSERT INTO vault (id, kdf, salt, nonce, wrapped_key) VALUES (1, $kdf, $salt, $nonce, $wrapped)",
                 ("$kdf", PinKdf.Tag), ("$salt", salt), ("$nonce", nonce), ("$wrapped", wrapped));
@@ -79,7 +79,7 @@ public sealed class MailStore : IDisposable
         {
             read.Read();
             var key = PinKdf.Derive(password, read.GetString(0), (byte[])read[1]);
-            try { vaultKey = Aead.Open(key, (byte[])read[2], (byte[])read[3], Utf8.B(VaultAad)); }
+            try { vaultKey = Aead.Open(key, (byte[])read[2], (byte[])read[3], Utf8.Bytes(VaultAad)); }
             catch (CryptographicException) { throw new CryptographicException("The mail password is wrong or the vault is damaged."); }
             finally { CryptographicOperations.ZeroMemory(key); }
         }
@@ -87,7 +87,7 @@ public sealed class MailStore : IDisposable
         _vaultKey = vaultKey;
         using var identity = Query(db, "SELECT nonce, secret, registered FROM identity WHERE id = 1");
         if (!identity.Read()) return;
-        var exported = Aead.Open(vaultKey, (byte[])identity[0], (byte[])identity[1], Utf8.B(IdentityAad));
+        var exported = Aead.Open(vaultKey, (byte[])identity[0], (byte[])identity[1], Utf8.Bytes(IdentityAad));
         try { Identity = MailIdentity.Import(exported); }
         finally { CryptographicOperations.ZeroMemory(exported); }
         _registered = identity.GetInt64(2) != 0;
@@ -220,7 +220,7 @@ public sealed class MailStore : IDisposable
         var exported = Identity!.Export();
         try
         {
-            var (nonce, secret) = Aead.Seal(RequireUnlocked(), exported, Utf8.B(IdentityAad));
+            var (nonce, secret) = Aead.Seal(RequireUnlocked(), exported, Utf8.Bytes(IdentityAad));
             using var db = Open();
             Execute(db, "INSERT OR REPLACE INTO identity (id, nonce, secret, registered) VALUES (1, $nonce, $secret, $registered)",
                 ("$nonce", nonce), ("$secret", secret), ("$registered", registered));

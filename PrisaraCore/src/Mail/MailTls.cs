@@ -20,7 +20,7 @@ public static class MailTls
         using var owned = certificate as X509Certificate2 is null
             ? X509CertificateLoader.LoadCertificate(certificate.GetRawCertData()) : null;
         var actual = PinOf(owned ?? (X509Certificate2)certificate);
-        return CryptographicOperations.FixedTimeEquals(Utf8.B(actual), Utf8.B(pin));
+        return CryptographicOperations.FixedTimeEquals(Utf8.Bytes(actual), Utf8.Bytes(pin));
     }
 
     /// <summary>A fresh P-256 certificate with its private key, usable by a TLS server.</summary>

@@ -84,13 +84,13 @@ public sealed class MeshDevice : IDisposable
     public string DeviceId => IdFor(PublicKeySpki);
 
     internal byte[] Sign(string payload) =>
-        _rsa.SignData(Utf8.B(payload), HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
+        _rsa.SignData(Utf8.Bytes(payload), HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
 
     internal static bool Verify(byte[] rsaSpki, string payload, byte[] signature)
     {
         using var rsa = RSA.Create();
         rsa.ImportSubjectPublicKeyInfo(rsaSpki, out _);
-        return rsa.VerifyData(Utf8.B(payload), signature, HashAlgorithmName.SHA256,
+        return rsa.VerifyData(Utf8.Bytes(payload), signature, HashAlgorithmName.SHA256,
             RSASignaturePadding.Pss);
     }
 
@@ -194,7 +194,7 @@ public sealed class MeshLink : IDisposable
     {
         // Both sides must build this transcript string byte-for-byte identically, with ids in
         // initiator/responder order, or the derived keys differ.
-        var transcript = SHA256.HashData(Utf8.B(
+        var transcript = SHA256.HashData(Utf8.Bytes(
             $"{LinkInfo}|{initiatorId}|{responderId}|{Convert.ToBase64String(initiatorEphemeral)}|{Convert.ToBase64String(responderEphemeral)}|{Convert.ToBase64String(nonce)}"));
         var keyMaterial = Hkdf.Derive(rawSecret, transcript, LinkInfo, 64);
         var lower = keyMaterial[..32];
@@ -394,7 +394,7 @@ public sealed class MeshLink : IDisposable
     {
         // The counter is written as decimal text, so frame 7 from the initiator gives
         // "prisara/v1/mesh-frame|initiator|7".
-        return Utf8.B($"prisara/v1/mesh-frame|{senderSide}|{counter}");
+        return Utf8.Bytes($"prisara/v1/mesh-frame|{senderSide}|{counter}");
     }
 
     /// <summary>Encrypts and seals one frame to the peer.</summary>

@@ -10,10 +10,6 @@ namespace Prisara.Core.News;
 /// </summary>
 public sealed class NewsItem
 {
-    /// <summary>
-    /// Kind defaults to "site", so an item deserialized without a kind counts as a site addition in
-    /// IsSiteAddition.
-    /// </summary>
     public string Id { get; set; } = "";
     /// <summary>Who announced it -- a configured [news] feed name, or "daemon".</summary>
     public string Source { get; set; } = "";
@@ -23,9 +19,6 @@ public sealed class NewsItem
     public string Kind { get; set; } = "site";
     /// <summary>The site host this item names, when it names one; empty otherwise.</summary>
     public string Host { get; set; } = "";
-    /// <summary>
-    /// Published maps a PublishedUtc of zero or below to MinValue, so undated items sort last.
-    /// </summary>
     public string Title { get; set; } = "";
     /// <summary>The body text: whole lines separated by '\n', rendered as listed bullets.</summary>
     public string Summary { get; set; } = "";

@@ -35,7 +35,7 @@ public static class OwnerBinding
     /// <summary>What the binding authenticates: the site, the claim sequence, and the commitment, so a valid
     /// binding cannot be lifted onto another site, an older claim, or another token.</summary>
     private static byte[] Message(string site, int seq, string commitment) =>
-        Utf8.B($"prisara/v1/owner-binding|{site.ToLowerInvariant()}|{seq}|{commitment}");
+        Utf8.Bytes($"prisara/v1/owner-binding|{site.ToLowerInvariant()}|{seq}|{commitment}");
 
     /// <summary>
     /// Derives a fresh salt and the binding for a passphrase over this seal's own scope.
@@ -74,7 +74,7 @@ public static class OwnerBinding
             : PinKdf.Derive(passphrase, salt, 32);
         // The shop-bound scheme binds only the site; every other scheme binds site, sequence and commitment.
         var message = kdf == WebKdfShop
-            ? Utf8.B("prisara/v1/owner-binding-shop|" + site.ToLowerInvariant())
+            ? Utf8.Bytes("prisara/v1/owner-binding-shop|" + site.ToLowerInvariant())
             : Message(site, seq, commitment);
         try { return Convert.ToHexString(HMACSHA256.HashData(key, message)).ToLowerInvariant(); }
         finally { CryptographicOperations.ZeroMemory(key); }
@@ -91,10 +91,10 @@ public static class OwnerBinding
         if (passphrase.Length == 0) return false;
         try
         {
-            var computed = Utf8.B(Compute(passphrase, B64u.Decode(seal.OwnerSalt), seal.Site, seal.Seq, seal.TokenCommitment, seal.OwnerKdf));
+            var computed = Utf8.Bytes(Compute(passphrase, B64u.Decode(seal.OwnerSalt), seal.Site, seal.Seq, seal.TokenCommitment, seal.OwnerKdf));
             // Compute yields lowercase hex and the comparison is on text bytes, so a stored
             // binding in uppercase hex never matches.
-            return CryptographicOperations.FixedTimeEquals(computed, Utf8.B(seal.OwnerBinding));
+            return CryptographicOperations.FixedTimeEquals(computed, Utf8.Bytes(seal.OwnerBinding));
         }
         catch (Exception e) when (e is FormatException or ArgumentException) { return false; }
     }
@@ -111,11 +111,11 @@ public static class OwnerBinding
             if (passphrase.Length == 0) return false;
             try
             {
-                var tokenHash = Convert.ToHexString(SHA256.HashData(Utf8.B(cert.Token))).ToLowerInvariant();
+                var tokenHash = Convert.ToHexString(SHA256.HashData(Utf8.Bytes(cert.Token))).ToLowerInvariant();
                 // Only the site goes into the shop-scheme message, so tokenHash and Seq do not
                 // affect this result. Parse has already required BoundKdf to be the shop tag.
-                var computed = Utf8.B(Compute(passphrase, B64u.Decode(cert.BoundSalt), cert.Site, cert.Seq, tokenHash, cert.BoundKdf));
-                return CryptographicOperations.FixedTimeEquals(computed, Utf8.B(cert.BoundBinding));
+                var computed = Utf8.Bytes(Compute(passphrase, B64u.Decode(cert.BoundSalt), cert.Site, cert.Seq, tokenHash, cert.BoundKdf));
+                return CryptographicOperations.FixedTimeEquals(computed, Utf8.Bytes(cert.BoundBinding));
             }
             catch (Exception e) when (e is FormatException or ArgumentException) { return false; }
         }

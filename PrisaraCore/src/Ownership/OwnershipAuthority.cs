@@ -46,7 +46,7 @@ public static class OwnershipAuthority
         byte[] wrapKey = RandomNumberGenerator.GetBytes(Aead.KeySize);
         // The AAD here must match the string Prove rebuilds from secret.Site, or the token can
         // never be opened again.
-        byte[] tokenAad = Utf8.B("prisara/v1/owner-token|" + site);
+        byte[] tokenAad = Utf8.Bytes("prisara/v1/owner-token|" + site);
         try
         {
             string tokenB64 = Convert.ToBase64String(token);
@@ -82,7 +82,7 @@ public static class OwnershipAuthority
                 byte[] payload = JsonSerializer.SerializeToUtf8Bytes(inner, Json);
                 try
                 {
-                    var (nonce, cipher) = Aead.Seal(passKey, payload, Utf8.B("prisara/v2/owner-key|" + site));
+                    var (nonce, cipher) = Aead.Seal(passKey, payload, Utf8.Bytes("prisara/v2/owner-key|" + site));
                     var outer = new OwnerKeyEnvelope
                     {
                         Site = site,
@@ -139,7 +139,7 @@ public static class OwnershipAuthority
         {
             // The site is in the associated data, so a key file renamed to another site fails to
             // open even with the right passphrase.
-            byte[] payload = Aead.Open(passKey, outer.Nonce, outer.Ciphertext, Utf8.B("prisara/v2/owner-key|" + site));
+            byte[] payload = Aead.Open(passKey, outer.Nonce, outer.Ciphertext, Utf8.Bytes("prisara/v2/owner-key|" + site));
             try
             {
                 var secret = JsonSerializer.Deserialize<OwnerSecret>(payload, Json)
@@ -185,7 +185,7 @@ public static class OwnershipAuthority
         using var rsa = RSA.Create();
         rsa.ImportPkcs8PrivateKey(Convert.FromBase64String(identity.RsaPrivateKeyPkcs8), out _);
         hello.Signature = Convert.ToBase64String(rsa.SignData(
-            Utf8.B(PairedHelloPayload(hello)), HashAlgorithmName.SHA256, RSASignaturePadding.Pss));
+            Utf8.Bytes(PairedHelloPayload(hello)), HashAlgorithmName.SHA256, RSASignaturePadding.Pss));
         return hello;
     }
 
@@ -198,7 +198,7 @@ public static class OwnershipAuthority
             throw new CryptographicException("Paired receiver hello challenge or identity is invalid.");
         using var rsa = RSA.Create();
         rsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(hello.RsaPublicKeySpki), out _);
-        if (!rsa.VerifyData(Utf8.B(PairedHelloPayload(hello)), Convert.FromBase64String(hello.Signature),
+        if (!rsa.VerifyData(Utf8.Bytes(PairedHelloPayload(hello)), Convert.FromBase64String(hello.Signature),
             HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
             throw new CryptographicException("Paired receiver hello signature is invalid.");
         // The fingerprint is the lowercase hex SHA-256 of the raw SPKI bytes, which gives 64
@@ -279,7 +279,7 @@ public static class OwnershipAuthority
     /// </summary>
     static string PairedDonglePinPath(string directory, string transportKey)
         => Path.Combine(directory, "receiver-pin-" +
-            Convert.ToHexString(SHA256.HashData(Utf8.B(transportKey))).ToLowerInvariant() + ".json");
+            Convert.ToHexString(SHA256.HashData(Utf8.Bytes(transportKey))).ToLowerInvariant() + ".json");
     /// <summary>
     /// A challenge must be exactly 32 bytes of hex, that is 64 hex characters. Malformed hex
     /// returns false instead of throwing.
@@ -313,7 +313,7 @@ public static class OwnershipAuthority
             {
                 // The receiver id is in the AAD, so an envelope whose Id was changed does not
                 // decrypt.
-                byte[] secret = Aead.Open(k, env.Nonce, env.Ciphertext, Utf8.B("prisara/v1/paired-identity|" + env.Id));
+                byte[] secret = Aead.Open(k, env.Nonce, env.Ciphertext, Utf8.Bytes("prisara/v1/paired-identity|" + env.Id));
                 try
                 {
                     string b64 = Convert.ToBase64String(secret);
@@ -335,7 +335,7 @@ public static class OwnershipAuthority
         byte[] secretBytes = Convert.FromBase64String(identity.RsaPrivateKeyPkcs8);
         try
         {
-            var (nonce, cipher) = Aead.Seal(wrap, secretBytes, Utf8.B("prisara/v1/paired-identity|" + identity.Id));
+            var (nonce, cipher) = Aead.Seal(wrap, secretBytes, Utf8.Bytes("prisara/v1/paired-identity|" + identity.Id));
             var outer = new PairedDongleIdentityEnvelope { Id = identity.Id,
                 RsaPublicKeySpki = identity.RsaPublicKeySpki, Salt = salt, Nonce = nonce, Ciphertext = cipher };
             // The identity file is written before the pin. If the process stops between the two
@@ -365,7 +365,7 @@ public static class OwnershipAuthority
             recipient.ImportSubjectPublicKeyInfo(Convert.FromBase64String(recipientSpki), out _);
             // Site and recipient id are bound as AAD, so a packet relabelled for another site or
             // receiver fails to decrypt.
-            byte[] aad = Utf8.B("prisara/v1/paired-proof|" + proof.Site + "|" + recipientId);
+            byte[] aad = Utf8.Bytes("prisara/v1/paired-proof|" + proof.Site + "|" + recipientId);
             var (nonce, cipher) = Aead.Seal(contentKey, payload, aad);
             return new PairedDonglePacket
             {
@@ -394,7 +394,7 @@ public static class OwnershipAuthority
         try
         {
             byte[] payload = Aead.Open(contentKey, packet.Nonce, packet.Ciphertext,
-                Utf8.B("prisara/v1/paired-proof|" + packet.Site + "|" + packet.RecipientId));
+                Utf8.Bytes("prisara/v1/paired-proof|" + packet.Site + "|" + packet.RecipientId));
             try
             {
                 var proof = JsonSerializer.Deserialize<OwnershipProof>(payload, Json)
@@ -420,7 +420,7 @@ public static class OwnershipAuthority
         rsa.ImportPkcs8PrivateKey(Convert.FromBase64String(identity.RsaPrivateKeyPkcs8), out _);
         // The accepted flag is in the signed payload, rendered as "True" or "False". A rejection
         // cannot be turned into an approval without breaking the signature.
-        ack.Signature = Convert.ToBase64String(rsa.SignData(Utf8.B(PairedAckPayload(ack)), HashAlgorithmName.SHA256, RSASignaturePadding.Pss));
+        ack.Signature = Convert.ToBase64String(rsa.SignData(Utf8.Bytes(PairedAckPayload(ack)), HashAlgorithmName.SHA256, RSASignaturePadding.Pss));
         return ack;
     }
 
@@ -433,7 +433,7 @@ public static class OwnershipAuthority
         // Verification uses the caller's pinned key, not any key carried in the ack. ReceiverId is
         // signed but not compared to a pin here.
         rsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(pinnedPublicKeySpki), out _);
-        return rsa.VerifyData(Utf8.B(PairedAckPayload(ack)), Convert.FromBase64String(ack.Signature),
+        return rsa.VerifyData(Utf8.Bytes(PairedAckPayload(ack)), Convert.FromBase64String(ack.Signature),
             HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
     }
 
@@ -464,7 +464,7 @@ public static class OwnershipAuthority
         byte[] wrap = rsa.Decrypt(Convert.FromBase64String(secret.WrappedKey), RSAEncryptionPadding.OaepSHA256);
         try
         {
-            byte[] token = Aead.Open(wrap, secret.TokenNonce, secret.TokenCiphertext, Utf8.B("prisara/v1/owner-token|" + secret.Site));
+            byte[] token = Aead.Open(wrap, secret.TokenNonce, secret.TokenCiphertext, Utf8.Bytes("prisara/v1/owner-token|" + secret.Site));
             try
             {
                 return new OwnershipProof
@@ -472,7 +472,7 @@ public static class OwnershipAuthority
                     Site = secret.Site,
                     Challenge = challenge,
                     Token = Convert.ToBase64String(token),
-                    RsaSignature = Convert.ToBase64String(rsa.SignData(Utf8.B(ProofPayload(secret.Site, challenge)),
+                    RsaSignature = Convert.ToBase64String(rsa.SignData(Utf8.Bytes(ProofPayload(secret.Site, challenge)),
                         HashAlgorithmName.SHA256, RSASignaturePadding.Pss)),
                     CreatedUtc = DateTimeOffset.UtcNow.ToString("O"),
                 };
@@ -495,7 +495,7 @@ public static class OwnershipAuthority
         rsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(pub.RsaPublicKeySpki), out _);
         // The signed payload is rebuilt from pub.Site, not proof.Site. The two can differ only in
         // letter case, and a difference in case makes the signature fail.
-        return rsa.VerifyData(Utf8.B(ProofPayload(pub.Site, proof.Challenge)), Convert.FromBase64String(proof.RsaSignature),
+        return rsa.VerifyData(Utf8.Bytes(ProofPayload(pub.Site, proof.Challenge)), Convert.FromBase64String(proof.RsaSignature),
             HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
     }
 
@@ -566,7 +566,7 @@ public static class OwnershipAuthority
         };
         using var rsa = RSA.Create();
         rsa.ImportPkcs8PrivateKey(Convert.FromBase64String(seller.RsaPrivateKeyPkcs8), out _);
-        st.SellerSignature = Convert.ToBase64String(rsa.SignData(Utf8.B(TransferPayload(st)), HashAlgorithmName.SHA256, RSASignaturePadding.Pss));
+        st.SellerSignature = Convert.ToBase64String(rsa.SignData(Utf8.Bytes(TransferPayload(st)), HashAlgorithmName.SHA256, RSASignaturePadding.Pss));
         return st;
     }
 
@@ -597,7 +597,7 @@ public static class OwnershipAuthority
         // changed after signing.
         using var rsa = RSA.Create();
         rsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(current.RsaPublicKeySpki), out _);
-        if (!rsa.VerifyData(Utf8.B(TransferPayload(statement)), Convert.FromBase64String(statement.SellerSignature),
+        if (!rsa.VerifyData(Utf8.Bytes(TransferPayload(statement)), Convert.FromBase64String(statement.SellerSignature),
             HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
             throw new CryptographicException("The seller signature is invalid.");
 
@@ -685,7 +685,7 @@ public static class OwnershipAuthority
     // internals
     // -----------------------------------------------------------------------------
 
-    static string TokenCommitmentFor(string tokenB64) => Convert.ToHexString(SHA256.HashData(Utf8.B("prisara/v1/token|" + tokenB64))).ToLowerInvariant();
+    static string TokenCommitmentFor(string tokenB64) => Convert.ToHexString(SHA256.HashData(Utf8.Bytes("prisara/v1/token|" + tokenB64))).ToLowerInvariant();
 
     /// <summary>
     /// The owner id is "kb1" plus the first 20 hex characters, that is 10 bytes, of SHA-256 over
@@ -698,7 +698,7 @@ public static class OwnershipAuthority
     /// new 20-character id: "kb1b" plus 16 hex characters.
     /// </summary>
     static string BadgeIdFor(string site, string ownerId, int seq, DateTimeOffset now) =>
-        "kb1b" + Convert.ToHexString(SHA256.HashData(Utf8.B($"{site}|{ownerId}|{seq}|{now:O}"))).ToLowerInvariant()[..16];
+        "kb1b" + Convert.ToHexString(SHA256.HashData(Utf8.Bytes($"{site}|{ownerId}|{seq}|{now:O}"))).ToLowerInvariant()[..16];
 
     static void RestrictToOwner(string path) => FileProtection.Restrict(path);
 }

@@ -127,5 +127,5 @@ public static class SealedCert
         finally { if (key != null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(key); }
     }
 
-    private static byte[] Aad(string site) => Utf8.B($"prisara/v1/sealed-cert|{site.ToLowerInvariant()}");
+    private static byte[] Aad(string site) => Utf8.Bytes($"prisara/v1/sealed-cert|{site.ToLowerInvariant()}");
 }

@@ -64,7 +64,7 @@ public static class SiteClaims
             using var rsa = RSA.Create();
             // Any malformed key or signature returns false instead of throwing.
             rsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(shopSpkiB64), out _);
-            return rsa.VerifyData(Utf8.B(cert.Payload()), Convert.FromBase64String(cert.Sig),
+            return rsa.VerifyData(Utf8.Bytes(cert.Payload()), Convert.FromBase64String(cert.Sig),
                 HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         }
         catch (Exception e) when (e is FormatException or CryptographicException) { return false; }
@@ -154,7 +154,7 @@ public static class SiteClaims
     /// Cosmetic badge only; not used as an authority.
     /// </summary>
     private static string BadgeIdFor(string site, string ownerId, int seq, DateTimeOffset issued) =>
-        "kb1b" + Convert.ToHexString(SHA256.HashData(Utf8.B($"{site}|{ownerId}|{seq}|{issued:O}"))).ToLowerInvariant()[..16];
+        "kb1b" + Convert.ToHexString(SHA256.HashData(Utf8.Bytes($"{site}|{ownerId}|{seq}|{issued:O}"))).ToLowerInvariant()[..16];
 
     /// <summary>
     /// Verifies a paid-btc ownership certificate and records its title, refusing one older than the title
@@ -181,7 +181,7 @@ public static class SiteClaims
             throw new ClaimException("This certificate is out of date: the name has been claimed again since.");
 
         // Only the SHA-256 hash of the token is kept in the title, never the token itself.
-        var commitment = Convert.ToHexString(SHA256.HashData(Utf8.B(cert.Token))).ToLowerInvariant();
+        var commitment = Convert.ToHexString(SHA256.HashData(Utf8.Bytes(cert.Token))).ToLowerInvariant();
         var issued = DateTimeOffset.FromUnixTimeSeconds(cert.PaidAt);
         var ownerId = OwnerIdFor(commitment);
         var title = new TitleRecord

@@ -41,7 +41,7 @@ public sealed class KeystrokeShield : IDisposable
     public int Length => _cells.Count;
     public IReadOnlyList<KeyCell> Cells => _cells;
 
-    private byte[] Aad(ulong counter) => Utf8.B($"prisara/v1/keystroke|{_session.IdHex}|{_fieldId}|{counter}");
+    private byte[] Aad(ulong counter) => Utf8.Bytes($"prisara/v1/keystroke|{_session.IdHex}|{_fieldId}|{counter}");
 
     public void Append(char c)
     {

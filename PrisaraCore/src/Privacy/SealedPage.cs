@@ -43,7 +43,7 @@ public sealed class SealedPage : IDisposable
     {
         var seed = RandomNumberGenerator.GetBytes(32);
         // A fresh seed per page gives each page its own region key under the same session key.
-        var regionKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, session.Key.ToArray(), Aead.KeySize, seed, Utf8.B("prisara/v1/regions"));
+        var regionKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, session.Key.ToArray(), Aead.KeySize, seed, Utf8.Bytes("prisara/v1/regions"));
         try
         {
             var regions = new List<SealedRegion>();
@@ -70,7 +70,7 @@ public sealed class SealedPage : IDisposable
                 // Site, index, kind and level are bound into the AAD, so a region that is moved,
                 // relabelled or taken from another page does not open.
                 var aad = Aad(page.Site, idx, block.Kind, block.Level);
-                var (nonce, sealed_) = Aead.Seal(regionKey, Utf8.B(block.Text), aad);
+                var (nonce, sealed_) = Aead.Seal(regionKey, Utf8.Bytes(block.Text), aad);
                 regions.Add(new SealedRegion
                 {
                     Index = idx, BlockIndex = blockIndex, Kind = block.Kind.ToString().ToLowerInvariant(),
@@ -88,7 +88,7 @@ public sealed class SealedPage : IDisposable
     }
 
     private static byte[] Aad(string site, int index, BlockKind kind, int level) =>
-        Utf8.B($"prisara/v1/region|{site}|{index}|{kind.ToString().ToLowerInvariant()}|{level}");
+        Utf8.Bytes($"prisara/v1/region|{site}|{index}|{kind.ToString().ToLowerInvariant()}|{level}");
 
     public string Reveal(int regionIndex, SessionSecret session)
     {
@@ -97,7 +97,7 @@ public sealed class SealedPage : IDisposable
             ?? throw new KeyNotFoundException($"No region {regionIndex}.");
         // Rebuilt from the stored seed, so only the same live session can reveal the region; after
         // Dispose the seed is zero.
-        var regionKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, session.Key.ToArray(), Aead.KeySize, _seed, Utf8.B("prisara/v1/regions"));
+        var regionKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, session.Key.ToArray(), Aead.KeySize, _seed, Utf8.Bytes("prisara/v1/regions"));
         try
         {
             // Kind was stored lowercased; parsing it back gives the same enum, whose lowercase

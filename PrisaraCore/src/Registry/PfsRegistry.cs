@@ -21,7 +21,7 @@ internal static class LookupKdf
     /// sends in its hello.
     /// </summary>
     public static byte[] Derive(ReadOnlySpan<byte> rawSecret, ReadOnlySpan<byte> salt) =>
-        HKDF.DeriveKey(HashAlgorithmName.SHA384, rawSecret.ToArray(), Aead.KeySize, salt.ToArray(), Utf8.B(Info));
+        HKDF.DeriveKey(HashAlgorithmName.SHA384, rawSecret.ToArray(), Aead.KeySize, salt.ToArray(), Utf8.Bytes(Info));
 
     /// <summary>
     /// Every message's AAD names the session, the direction and that direction's counter, so a
@@ -30,7 +30,7 @@ internal static class LookupKdf
     /// "prisara/v1/jttp-lookup|ab12|query|3".
     /// </summary>
     public static byte[] Aad(string sessionId, string direction, uint counter) =>
-        Utf8.B($"{Info}|{sessionId}|{direction}|{counter}");
+        Utf8.Bytes($"{Info}|{sessionId}|{direction}|{counter}");
 }
 
 /// <summary>

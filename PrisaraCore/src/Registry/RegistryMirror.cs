@@ -113,7 +113,7 @@ public static class RegistryMirror
         var basis = !string.IsNullOrWhiteSpace(record.OwnerId) ? "owner:" + record.OwnerId
                   : !string.IsNullOrWhiteSpace(record.DirectPublicKey) ? "direct:" + record.DirectPublicKey
                   : "";
-        return basis.Length == 0 ? "" : Hashing.Hex(SHA256.HashData(Utf8.B(basis)));
+        return basis.Length == 0 ? "" : Hashing.Hex(SHA256.HashData(Utf8.Bytes(basis)));
     }
 
     private static List<PinChange> EvaluatePins(MirrorState state, IEnumerable<RegistryRecord> records, long now)

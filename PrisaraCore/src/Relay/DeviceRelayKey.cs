@@ -54,7 +54,7 @@ public static class DeviceRelayKey
         var key = Hkdf.Derive(master, salt, Info, Aead.KeySize);
         // The device id is bound as additional data, so editing DeviceId in the file makes Load
         // fail authentication rather than accept the key under another id.
-        var (nonce, wrapped) = Aead.Seal(key, privatePkcs8, Utf8.B($"prisara/v1/relay-key|{deviceId}"));
+        var (nonce, wrapped) = Aead.Seal(key, privatePkcs8, Utf8.Bytes($"prisara/v1/relay-key|{deviceId}"));
         CryptographicOperations.ZeroMemory(key);
         CryptographicOperations.ZeroMemory(privatePkcs8);
 
@@ -123,7 +123,7 @@ public static class DeviceRelayKey
         {
             // The additional data must match the string used in Ensure exactly, or every existing
             // key stops opening.
-            privatePkcs8 = Aead.Open(key, file.Nonce, file.WrappedPrivateKey, Utf8.B($"prisara/v1/relay-key|{file.DeviceId}"));
+            privatePkcs8 = Aead.Open(key, file.Nonce, file.WrappedPrivateKey, Utf8.Bytes($"prisara/v1/relay-key|{file.DeviceId}"));
         }
         catch (CryptographicException)
         {

@@ -40,7 +40,7 @@ public sealed class DirectFetchException : Exception
 public sealed record DirectFetchResult(SealedDocument Document, string Transport, string Fingerprint);
 
 /// <summary>
-/// Browser side of direct fetch: ask a host for its profile's
+/// Browser side of direct fetch (OVERVIEW "Direct Peer Connections"): ask a host for its profile's
 /// own published document today, before any relay can reach it.
 ///
 /// The request carries a fresh RSA-OAEP-wrapped AES key, so the intermediary relaying it over HTTP
@@ -108,7 +108,7 @@ public static class DirectFetchClient
     /// <summary>
     /// Both sides must build this string byte for byte the same, including the direction word.
     /// </summary>
-    internal static byte[] Aad(string requestId, string direction) => Utf8.B($"prisara/v1/direct|{requestId}|{direction}");
+    internal static byte[] Aad(string requestId, string direction) => Utf8.Bytes($"prisara/v1/direct|{requestId}|{direction}");
 
     /// <summary>The bytes the origin's relay key signs: the fetched host, the fingerprint of the exact
     /// sealed bytes returned, the exchange's request id and time, and the signing device. Binding the
@@ -119,7 +119,7 @@ public static class DirectFetchClient
     /// cannot be substituted under a sibling device's, and the version marker keeps the signature
     /// from being usable under any future signing scheme.</summary>
     internal static byte[] SigningBytes(string host, string integrity, string requestId, long createdUtc, string deviceId)
-        => Utf8.B($"prisara/v1/direct-sign|{host}|{integrity}|{requestId}|{createdUtc}|{deviceId}");
+        => Utf8.Bytes($"prisara/v1/direct-sign|{host}|{integrity}|{requestId}|{createdUtc}|{deviceId}");
 
     internal sealed record DirectRequestPayload
     {

@@ -635,7 +635,7 @@ public sealed class BrowserSession : IDisposable
         {
             // The binding is tied to the token's SHA-256 as lowercase hex, along with the host and
             // sequence, so it cannot be moved to another title.
-            var tokenHash = Convert.ToHexString(SHA256.HashData(Utf8.B(cert.Token))).ToLowerInvariant();
+            var tokenHash = Convert.ToHexString(SHA256.HashData(Utf8.Bytes(cert.Token))).ToLowerInvariant();
             (cert.OwnerSalt, cert.OwnerBinding) =
                 OwnerBinding.Create(ownerPassphrase, host, cert.Seq, tokenHash);
         }

@@ -38,7 +38,7 @@ public sealed class StegoCache
     /// per-carrier seed.
     /// </summary>
     private static byte[] Subkey(SessionSecret session, byte[] seed, string info) =>
-        HKDF.DeriveKey(HashAlgorithmName.SHA256, session.Key.ToArray(), 32, seed, Utf8.B(info));
+        HKDF.DeriveKey(HashAlgorithmName.SHA256, session.Key.ToArray(), 32, seed, Utf8.Bytes(info));
 
     public string Store(SessionSecret session, CacheEnvelope envelope, string? path = null)
     {
@@ -51,7 +51,7 @@ public sealed class StegoCache
         byte[] sealed_ = [];
         try
         {
-            var (nonce, cipher) = Aead.Seal(payloadKey, plain, Utf8.B("prisara/v1/stego"));
+            var (nonce, cipher) = Aead.Seal(payloadKey, plain, Utf8.Bytes("prisara/v1/stego"));
             sealed_ = new byte[nonce.Length + cipher.Length];
             nonce.CopyTo(sealed_, 0);
             cipher.CopyTo(sealed_, nonce.Length);
@@ -102,7 +102,7 @@ public sealed class StegoCache
             if (sealed_.Length < Aead.NonceSize + Aead.TagSize) throw new StegoException("The cache payload is too short.");
             var nonce = sealed_.AsSpan(0, Aead.NonceSize);
             var cipher = sealed_.AsSpan(Aead.NonceSize);
-            var plain = Aead.Open(payloadKey, nonce, cipher, Utf8.B("prisara/v1/stego"));
+            var plain = Aead.Open(payloadKey, nonce, cipher, Utf8.Bytes("prisara/v1/stego"));
             try { return JsonSerializer.Deserialize<CacheEnvelope>(plain, Json) ?? throw new StegoException("The cache envelope is unreadable."); }
             finally { CryptographicOperations.ZeroMemory(plain); }
         }

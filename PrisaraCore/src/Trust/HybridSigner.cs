@@ -26,7 +26,7 @@ public sealed class HybridSigner : IDisposable
     /// Fixed entropy ties DPAPI blobs to this purpose; changing it makes every existing wrapped CA
     /// key unreadable.
     /// </summary>
-    private static readonly byte[] Entropy = Utf8.B("prisara/v1/ca-key-file");
+    private static readonly byte[] Entropy = Utf8.Bytes("prisara/v1/ca-key-file");
 
     private HybridSigner(byte[] seed, byte[] mlDsaPkcs8)
     {
@@ -113,8 +113,8 @@ public sealed class HybridSigner : IDisposable
         Directory.CreateDirectory(dir);
         var seedPath = Path.Combine(dir, "ed25519.seed");
         var mlDsaPath = Path.Combine(dir, "mldsa65.pkcs8");
-        var hex = Utf8.B(Hashing.Hex(Seed));
-        var b64 = Utf8.B(B64u.Encode(MlDsaPkcs8));
+        var hex = Utf8.Bytes(Hashing.Hex(Seed));
+        var b64 = Utf8.Bytes(B64u.Encode(MlDsaPkcs8));
         var dpapi = false;
         try
         {

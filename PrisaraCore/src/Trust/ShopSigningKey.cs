@@ -19,7 +19,7 @@ public static class ShopSigningKey
     /// Different from the CA entropy, so a shop blob cannot be unwrapped as a CA key or the
     /// reverse.
     /// </summary>
-    private static readonly byte[] Entropy = Utf8.B("prisara/v1/shop-signing-key");
+    private static readonly byte[] Entropy = Utf8.Bytes("prisara/v1/shop-signing-key");
 
     /// <summary>True once a shop key is on disk.</summary>
     public static bool Exists(string dir) =>
