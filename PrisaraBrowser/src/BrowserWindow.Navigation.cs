@@ -1,505 +1,472 @@
-using System.Net.Http;
 using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Collections;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Input;
+using Avalonia.Controls.Documents;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using System.Diagnostics;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using Prisara.Core.News;
-using Prisara.Core.Registry;
-using Prisara.Core.Session;
-using System.Security.Cryptography;
+using Avalonia.Input;
 using System.Text.Json;
+using Prisara.Core.Crypto;
+using Prisara.Core.Documents;
+using Prisara.Core.Markup;
+using Prisara.Core.Names;
+using Prisara.Core.Session;
+using Svg.Skia;
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
 
 namespace Prisara.Browser;
 
-public sealed partial class BrowserWindow
+public sealed partial class BrowserWindow : Window
 {
-    private Control BuildMemoryGame(BrowserTab tab, StackPanel stack)
+    void AcceptOmniboxSuggestion(int index)
     {
-        var deck = tab.MemoryDeck ??= CreateMemoryDeck();
-        tab.MemoryFaceUp ??= new bool[deck.Length];
-        tab.MemoryMatched ??= new bool[deck.Length];
-        // Each matched pair sets two flags, so the pair count is the flag count halved; 16 cards
-        // give 8 pairs.
-        var completedPairs = tab.MemoryMatched.Count(matched => matched) / 2;
-        var complete = completedPairs == deck.Length / 2;
+        if (index < 0 || index >= _omniboxSuggestionUrls.Count) return;
+        _address.Text = _omniboxSuggestionUrls[index];
+        _omniboxSuggestions.IsVisible = false;
+        NavigateOmnibox();
+    }
 
-        stack.Children.Add(T("MEMORY MATCH", 27, Text, bold: true));
-        stack.Children.Add(T(complete
-            ? $"All pairs found in {tab.MemoryMoves} moves."
-            : $"Find all {deck.Length / 2} pairs · {tab.MemoryMoves} move(s) · {completedPairs}/{deck.Length / 2} matched",
-            12, complete ? Green : Muted).WithWrap());
+    void NavigateOmnibox()
+    {
+        var raw = (_address.Text ?? "").Trim();
+        if (raw.Length == 0) return;
+        Prisara.Core.Names.NavigationTarget target = Prisara.Core.Names.InputClassifier.Classify(raw);
+        switch (target.Lane)
+        {
+            case Prisara.Core.Names.InputLane.Jttp:
+                NavigateToActive(target.Url); break;
+            case Prisara.Core.Names.InputLane.OpenWeb:
+                OpenExternal(target.Url); break;
+            case Prisara.Core.Names.InputLane.Search:
+                _searchBox.Text = raw;
+                if (!_searchOverlay.IsVisible) ToggleSearch();
+                RunSearch(raw); break;
+            default:
+                SetStatus(target.Reason ?? "Invalid address."); break;
+        }
+    }
 
-        string[] symbols = ["◆", "●", "▲", "■", "★", "♥", "☀", "☂"];
-        var board = new Grid
+    void NavigateToActive(string address, bool addHistory = true, bool resetScroll = true)
+    {
+        StopAllGames(false);
+        BrowserTab tab = Active;
+        if (tab == null) { NewTab(address); return; }   // no tabs → open this in a fresh one
+        if (!address.StartsWith("jttp://", StringComparison.OrdinalIgnoreCase))
+            address = "jttp://" + address.TrimStart('/');
+        // Every top-level navigation, whether typed, from history or from reload, passes this
+        // check before any built-in, edit or session route is tried.
+        if (!_sealedSurface.IsSecureScheme("jttp") || !_sealedSurface.AllowsTopLevelNavigation(address))
+        { SetStatus("sealed surface blocked navigation outside the secure jttp namespace"); return; }
+
+        // Built-in ad-network routes are matched before the session is consulted, so they open
+        // even when the name is not in the phonebook and carry no hash, ownership or transport.
+        if (TryBuiltInRoute(address, out string builtIn, out string builtInCanonical))
         {
-            ColumnDefinitions = new ColumnDefinitions("76,76,76,76"),
-            RowDefinitions = new RowDefinitions("76,76,76,76"),
-            ColumnSpacing = 7,
-            RowSpacing = 7,
-            HorizontalAlignment = HorizontalAlignment.Left
-        };
-        for (var index = 0; index < deck.Length; index++)
+            OpenBuiltIn(tab, builtIn, builtInCanonical, addHistory, resetScroll);
+            return;
+        }
+
+        // The edit gate is cleared before the edit-route check so that every navigation, including
+        // a repeat of an edit route, starts without the previous gate and RenderAll falls through
+        // to the newer state.
+        tab.EditGate = null;   // any navigation away from an edit route defocuses it
+        if (TryEditRoute(address, out string inner)) { OpenEditRoute(tab, inner, addHistory); return; }
+        try
         {
-            var cardIndex = index;
-            var visible = tab.MemoryFaceUp[cardIndex] || tab.MemoryMatched[cardIndex];
-            var card = new Button
+            PageView page = _session.Open(address, null);
+            string canonical = "jttp://" + page.Site + "/";
+            tab.Page = page; tab.Address = canonical; tab.Title = page.Title;
+            tab.Verified = _session.IsNameVerified(page.Site);
+            tab.Ownership = _session.OwnershipOf(page.Site);
+            tab.ContentHash = _session.Document?.Integrity ?? ""; tab.Transport = _session.LastTransport; tab.TransportFingerprint = _session.LastTransportFingerprint; tab.Error = null; tab.Draft = null; tab.Game = null; tab.BuiltIn = null;
+            // Unlocked items, texts and images belong to the previous page; they are dropped on
+            // every open, and on every failure path too, so nothing from an old site leaks onto
+            // the new one.
+            tab.Unlocked.Clear(); tab.Texts.Clear(); ClearImages(tab);
+            if (addHistory)
             {
-                Content = visible ? symbols[deck[cardIndex]] : "?",
-                Width = 76, Height = 76,
-                FontSize = visible ? 28 : 22, FontWeight = FontWeight.Bold,
-                Background = C(tab.MemoryMatched[cardIndex] ? "#102118" : visible ? "#132b44" : "#111b26"),
-                Foreground = C(tab.MemoryMatched[cardIndex] ? Green : visible ? Accent : Muted),
-                BorderBrush = C(tab.MemoryMatched[cardIndex] ? Green : Line),
-                BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8),
-                IsEnabled = !complete && !tab.MemoryResolving && !visible
+                // Navigating after going back drops the forward entries first, so a history of [a,
+                // b, c] at index 0 followed by opening d becomes [a, d] with index 1, as in any
+                // linear browser history.
+                if (tab.HistoryIndex + 1 < tab.History.Count) tab.History.RemoveRange(tab.HistoryIndex + 1, tab.History.Count - tab.HistoryIndex - 1);
+                // A duplicate of the last entry is not pushed again, so reopening the same
+                // canonical address leaves Count unchanged and the index still points at it.
+                if (tab.History.Count == 0 || tab.History[^1] != canonical) tab.History.Add(canonical);
+                tab.HistoryIndex = tab.History.Count - 1;
+            }
+            _address.Text = canonical;
+            SetStatus($"opened {canonical} · {tab.Transport} · package hash verified before parse");
+            RefreshCaRevocationsSoon();
+            AutoSealIfNeeded(page.Site);
+            RenderAll(resetScroll);
+        }
+        catch (ContentIntegrityException ex)
+        {
+            // An integrity failure keeps the address the user asked for rather than a canonical
+            // one, because no verified page exists to take the site from; the hash is blanked so
+            // the footer cannot show a stale value.
+            tab.Error = ex.Message; tab.Title = "content integrity failure"; tab.Address = address; tab.ContentHash = ""; tab.Draft = null; tab.Unlocked.Clear(); tab.Texts.Clear(); ClearImages(tab);
+            SetStatus($"ATTACK REPORTED · {ex.Count} mismatch(es) on {ex.Host}");
+            RenderAll(resetScroll);
+        }
+        catch (SiteNotFoundException ex)
+        {
+            // Gate, don't fail: the name is simply not in the phonebook. Offer to
+            // fill in its home page rather than a bare "host not found" — the site
+            // comes into existence the moment the owner signs and saves it.
+            tab.Page = null; tab.Error = null;
+            // A missing name becomes a draft rather than an error, and RenderAll then shows the
+            // editor. Page and Error are nulled first so the draft is what gets shown.
+            tab.Draft = NewDraft(ex.Host);
+            tab.Address = "jttp://" + ex.Host + "/";
+            tab.Title = tab.Draft.IsRss ? ("next story · " + ex.Host) : ("create · " + ex.Host);
+            tab.ContentHash = ""; tab.Unlocked.Clear(); tab.Texts.Clear(); ClearImages(tab);
+            _address.Text = tab.Address;
+            SetStatus($"jttp://{ex.Host}/ is not in the phonebook · fill the template to create it");
+            RenderAll(resetScroll);
+        }
+        catch (Exception ex)
+        { tab.Error = ex.Message; tab.Title = "could not open " + address; tab.Address = address; tab.ContentHash = ""; tab.Draft = null; tab.Unlocked.Clear(); tab.Texts.Clear(); ClearImages(tab);
+            SetStatus("open failed · " + ex.Message); RenderAll(resetScroll); }
+    }
+
+    static bool TryBuiltInRoute(string address, out string route, out string canonical)
+    {
+        route = ""; canonical = "";
+        if (!JttpUrl.TryParse(address, out JttpUrl parsed, out _)) return false;
+        if (!string.Equals(parsed.Host, "secupgrade.com", StringComparison.OrdinalIgnoreCase)) return false;
+        // The trailing slash is trimmed and comparison ignores case, so "/AdNetworking/" and
+        // "/adnetworking" reach the same route. Any other path on this host falls through to a
+        // normal open.
+        string path = parsed.Path.TrimEnd('/');
+        if (path.Equals("/adnetworking", StringComparison.OrdinalIgnoreCase))
+        {
+            route = "overview";
+            canonical = "jttp://" + parsed.Host + "/adnetworking";
+            return true;
+        }
+        if (path.Equals("/adnetworking/publisher", StringComparison.OrdinalIgnoreCase))
+        {
+            route = "publisher";
+            canonical = "jttp://" + parsed.Host + "/adnetworking/publisher";
+            return true;
+        }
+        return false;
+    }
+
+    void OpenBuiltIn(BrowserTab tab, string route, string canonical, bool addHistory, bool resetScroll)
+    {
+        tab.BuiltIn = route;
+        tab.EditGate = null;
+        tab.Page = null;
+        tab.Draft = null;
+        tab.Error = null;
+        tab.Game = null;
+        tab.Address = canonical;
+        tab.Title = route == "publisher" ? "NCKL publisher" : "ad networking";
+        tab.Verified = false;
+        tab.Ownership = null;
+        tab.ContentHash = "";
+        tab.Transport = null;
+        tab.TransportFingerprint = null;
+        tab.Unlocked.Clear(); tab.Texts.Clear(); ClearImages(tab);
+        if (addHistory)
+        {
+            if (tab.HistoryIndex + 1 < tab.History.Count) tab.History.RemoveRange(tab.HistoryIndex + 1, tab.History.Count - tab.HistoryIndex - 1);
+            if (tab.History.Count == 0 || tab.History[^1] != canonical) tab.History.Add(canonical);
+            tab.HistoryIndex = tab.History.Count - 1;
+        }
+        _address.Text = canonical;
+        SetStatus(route == "publisher"
+            ? "NCKL publisher · mint a site-bound loader and ad space"
+            : "secupgrade.com ad networking · publisher console");
+        RenderAll(resetScroll);
+    }
+
+    void Back()
+    {
+        // Index 0 is the oldest entry, and an empty history has index at most 0, so Back does
+        // nothing in either case.
+        BrowserTab tab = Active; if (tab == null || tab.HistoryIndex <= 0) return;
+        // NavigateToActive is called with addHistory false, so it neither truncates nor appends;
+        // the index is moved here afterwards instead. If the open throws, the index still moves,
+        // because every failure is caught inside NavigateToActive.
+        int i = tab.HistoryIndex - 1; NavigateToActive(tab.History[i], false); tab.HistoryIndex = i;
+    }
+    void Forward()
+    {
+        BrowserTab tab = Active; if (tab == null || tab.HistoryIndex >= tab.History.Count - 1) return;
+        // This mirrors Back: the history list is left intact and only the index advances, which
+        // keeps the forward entries available for another Forward.
+        int i = tab.HistoryIndex + 1; NavigateToActive(tab.History[i], false); tab.HistoryIndex = i;
+    }
+    void Reload()
+    {
+        BrowserTab tab = Active;
+        if (tab == null) return;
+        // A home or built-in page is synthesized, not a .jttp site — it is only
+        // re-rendered; navigating is only for real sites.
+        if (tab.Page == null) { RenderAll(); return; }
+        NavigateToActive(tab.Address, false);
+    }
+    void LockSession()
+    {
+        StopSharing();
+        CloseChat();
+        _mail?.Lock();
+        _mailOverlay.IsVisible = false;
+        _mailTimer?.Stop();
+        _mailTimer = null;
+        // Bumping the epoch on lock marks any profile work already in progress as belonging to the
+        // old session.
+        _profileEpoch++;
+        StopAllGames();
+        // The session keys are erased before the per-tab caches are cleared below, and both happen
+        // before RenderAll, so nothing decrypted remains to be drawn under the overlay.
+        _session.Lock(); _pinBox.Text = ""; _confirmPinBox.Text = ""; _sources.Clear(); _rssNews.Clear();
+        _ownerPassBox.Text = ""; _certPassBox.Text = "";
+        _homeAdCollapsed = false;
+        _newsSignature = "";
+        foreach (BrowserTab tab in _tabs) { tab.Unlocked.Clear(); tab.Texts.Clear(); ClearImages(tab); }
+        _searchOverlay.IsVisible = false; _confirmOverlay.IsVisible = false; _lockOverlay.IsVisible = true;
+        Dispatcher.UIThread.Post(() => _pinBox.Focus());
+        RefreshNewsView(force: true);
+        SetPill(_sessionPill, "LOCKED", Amber, "#241f0d"); SetStatus("locked · master, session, document and blob keys erased"); RenderAll();
+    }
+
+    void UnlockSession()
+    {
+        try
+        {
+            _session.Unlock(_pinBox.Text ?? "");
+            // Loading the PIN-protected encrypted address book is the real PIN
+            // gate. Restore the local, encrypted preferences immediately so a
+            // successful PIN entry opens the browser rather than leaving the page
+            // behind the overlay.
+            _homeAdCollapsed = LoadHomeAdPreference();
+            LoadSources();
+            if (_sources.Count > 0) RefreshRssSources();
+            _lockOverlay.IsVisible = false;
+            _pinBox.Text = "";
+            _confirmPinBox.Text = "";
+            RefreshProfileGate();
+            SetPill(_sessionPill, "UNLOCKED · PFS", Green, "#102118"); SetStatus("session unlocked · keys live in RAM only");
+            // The active tab is reopened without a history entry because it was opened, or failed
+            // to open, while the keys were absent; opening it again now verifies it with the keys
+            // held. A home or game tab has no address to reopen and is redrawn instead.
+            if (Active is { Address.Length: > 0 }) NavigateToActive(Active.Address, false);   // re-open + verify now that we hold keys
+            else RenderAll();
+        }
+        catch (Exception ex) { SetStatus("unlock failed · " + ex.Message); _pinBox.SelectAll(); }
+    }
+
+    // http(s) rendering is out of step with this project's "own browser" stance,
+    // so legacy web pages are never rendered inside Prisara. They are handed, as an
+    // explicit user gesture, to the operating system's own browser.
+    void OpenExternal(string url)
+    {
+        // Only absolute http or https URLs with a host are passed to the shell; anything else
+        // would be launched by whatever handler the OS registers for it.
+        if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri) ||
+            (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) ||
+            string.IsNullOrEmpty(uri.Host))
+        {
+            SetStatus("refused to open a non-web address in the system browser");
+            return;
+        }
+        try
+        {
+            // UseShellExecute is required for a URL to open in the default browser rather than be
+            // run as a file name.
+            Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+            // Prisara's tab stays exactly where it was — untouched.
+            SetStatus("handed to the system browser · http(s) never renders inside Prisara");
+        }
+        catch (Exception ex)
+        {
+            // No usable handler on this platform — leave the Prisara tab alone.
+            SetStatus("could not open system browser · " + ex.Message);
+        }
+    }
+
+    // ---------------------------------------------------------- rendering
+    void RenderAll(bool resetScroll = false, bool navigated = false, bool fresh = false, bool persist = false)
+    {
+        resetScroll |= navigated || fresh;
+        RenderTabs();
+        BrowserTab tab = Active;
+        if (tab != null)
+        {
+            _address.Text = tab.Address;
+            _titleText.Text = tab.Title;
+            // Precedence matters here: an edit gate wins over a draft, a draft over an error, and
+            // only then is the page itself built. Each open path clears the fields it does not
+            // use, so a stale draft or error does not mask a newer page. The home ad shows only
+            // when BuildPage draws home.
+            _homeAdOverlay.IsVisible = false;
+            _pageHost.Child = tab.EditGate != null ? BuildEditGate(tab) : tab.Draft != null ? BuildEditor(tab) : tab.Error != null ? BuildError(tab) : BuildPage(tab);
+            // Any render while the session is locked brings the lock overlay back, so a tab switch
+            // cannot expose content behind it.
+            if (!_session.IsUnlocked) _lockOverlay.IsVisible = true;
+        }
+        if (resetScroll)
+        {
+            // Scroll the new page back to the top once the dispatcher gets to it.
+            Dispatcher.UIThread.Post(() => _contentScroll.Offset = new Vector(0, 0));
+        }
+    }
+
+    void RenderTabs()
+    {
+        _tabStrip.Children.Clear();
+        for (int i = 0; i < _tabs.Count; i++)
+        {
+            // The loop variable is copied so each click handler captures its own tab index instead
+            // of the final value of i.
+            int idx = i;
+            BrowserTab tab = _tabs[i]; bool on = i == _active;
+            var label = T(tab.Title, 10.5, on ? Text : Muted); label.TextTrimming = TextTrimming.CharacterEllipsis; label.VerticalAlignment = VerticalAlignment.Center; label.MaxWidth = 170;
+            var pick = new Button
+            {
+                Content = label, Background = Brushes.Transparent, BorderThickness = new Thickness(0),
+                Padding = new Thickness(10, 0, 4, 0), Height = 26, HorizontalContentAlignment = HorizontalAlignment.Left,
+                Cursor = new Cursor(StandardCursorType.Hand)
             };
-            card.Click += (_, _) => FlipMemoryCard(tab, cardIndex);
-            board.Children.Add(card);
-            // The board is 4 by 4, so card 6 lands in row 1, column 2.
-            Grid.SetRow(card, index / 4);
-            Grid.SetColumn(card, index % 4);
-        }
-        stack.Children.Add(board);
+            pick.Click += (_, _) => ActivateTab(idx);
+            AutomationProperties.SetName(pick, $"Tab {idx + 1}: {tab.Title}{(on ? ", selected" : "")}");
+            var close = new Button
+            {
+                Content = "×", FontSize = 12, Width = 20, Height = 24, Padding = new Thickness(0),
+                Background = Brushes.Transparent, BorderThickness = new Thickness(0),
+                Foreground = C(Muted), HorizontalContentAlignment = HorizontalAlignment.Center,
+                Cursor = new Cursor(StandardCursorType.Hand)
+            };
+            close.Click += (_, _) => CloseTab(idx);
+            AutomationProperties.SetName(close, $"Close tab {idx + 1}: {tab.Title}");
+            ToolTip.SetTip(close, "Close tab");
 
-        var restart = Btn(complete ? "PLAY AGAIN" : "RESTART", () => { ResetMemoryGame(tab); RenderAll(persist: false); }, primary: true);
-        restart.Height = 32;
-        stack.Children.Add(restart);
-        return new Border { Child = stack };
+            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+            grid.Children.Add(pick);
+            grid.Children.Add(close);
+            Grid.SetColumn(close, 1);
+            var chip = new Border
+            {
+                Background = C(on ? Panel2 : Panel),
+                BorderThickness = new Thickness(0, 0, 0, on ? 2 : 1),
+                BorderBrush = C(on ? Accent : Line),
+                CornerRadius = new CornerRadius(5, 5, 0, 0),
+                Child = grid, Margin = new Thickness(0, 0, 0, 0)
+            };
+            _tabStrip.Children.Add(chip);
+        }
     }
 
-    private static int[] CreateMemoryDeck()
+    Control BuildPage(BrowserTab tab)
     {
-        // Builds each value 0 through 7 twice, then shuffles with Fisher–Yates; the values index
-        // the eight-entry symbol table below.
-        var deck = Enumerable.Range(0, 8).SelectMany(value => new[] { value, value }).ToArray();
-        for (var index = deck.Length - 1; index > 0; index--)
+        // The built-in home is the only page that carries the host-owned ad
+        // overlay; every other page hides and empties it.
+        bool home = tab.Page == null && tab.Game == null && tab.BuiltIn == null;
+        _homeAdOverlay.IsVisible = home;
+        _homeAdOverlay.IsHitTestVisible = home;
+        _homeAdOverlay.Children.Clear();
+        if (home)
+            _homeAdOverlay.Children.Add(BuildHomeAd());
+
+        if (tab.Game != null) return BuildGame(tab);
+        if (tab.BuiltIn != null) return BuildAdNetwork(tab);
+        if (tab.Page == null) return BuildHome(tab);
+        PageView page = tab.Page;
+
+        var doc = new StackPanel { Spacing = 12, MaxWidth = 940, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(42, 34, 42, 70) };
+
+        var meta = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7 };
+        meta.Children.Add(Pill("jttp://" + page.Site + "/", Accent, "#0b1b2c"));
+        meta.Children.Add(Pill(tab.Verified ? "NAME VERIFIED" : "UNVERIFIED NAME",
+            tab.Verified ? Green : Amber, tab.Verified ? "#102118" : "#241f0d"));
+        if (tab.Ownership?.Verified == true)
         {
-            // Next(index + 1) includes the current position, so a card may stay in place, which
-            // keeps every ordering equally likely.
-            var swapIndex = Random.Shared.Next(index + 1);
-            (deck[index], deck[swapIndex]) = (deck[swapIndex], deck[index]);
+            // The prefix compare is ordinal and case-sensitive, so only the exact "TEST CA" marker
+            // gets the amber badge.
+            bool test = tab.Ownership.VerifiedDetail.StartsWith("TEST CA", StringComparison.Ordinal);
+            var badge = test ? Pill("✓ VERIFIED · TEST CA", Amber, "#241f0d")
+                             : Pill("✓ VERIFIED OWNER", Green, "#0d2b1a");
+            ToolTip.SetTip(badge, test
+                ? "Sealed by a throwaway TEST CA. This is not the real Prisara CA."
+                : "Ownership of this name is sealed by the Prisara CA and recorded in its transparency log.");
+            meta.Children.Add(badge);
         }
-        return deck;
-    }
-
-    private static void ResetMemoryGame(BrowserTab tab)
-    {
-        tab.MemoryDeck = CreateMemoryDeck();
-        tab.MemoryFaceUp = new bool[tab.MemoryDeck.Length];
-        tab.MemoryMatched = new bool[tab.MemoryDeck.Length];
-        tab.MemoryFirstCard = -1;
-        tab.MemoryMoves = 0;
-        tab.MemoryResolving = false;
-    }
-
-    private void FlipMemoryCard(BrowserTab tab, int index)
-    {
-        // Repeats the button guards so that a stale click on a card already face up or matched
-        // changes nothing.
-        if (tab.MemoryDeck is null || tab.MemoryFaceUp is null || tab.MemoryMatched is null
-            || tab.MemoryResolving || tab.MemoryMatched[index] || tab.MemoryFaceUp[index]) return;
-        tab.MemoryFaceUp[index] = true;
-        if (tab.MemoryFirstCard < 0)
-        {
-            tab.MemoryFirstCard = index;
-            RenderAll(persist: false);
-            return;
-        }
-
-        var first = tab.MemoryFirstCard;
-        // A move counts only on the second card of a pair, so a perfect game of 8 pairs ends at 8
-        // moves.
-        tab.MemoryMoves++;
-        if (tab.MemoryDeck[first] == tab.MemoryDeck[index])
-        {
-            tab.MemoryMatched[first] = true;
-            tab.MemoryMatched[index] = true;
-            tab.MemoryFirstCard = -1;
-            RenderAll(persist: false);
-            return;
-        }
-
-        // A mismatch locks the board until the timer fires, so a third card cannot be flipped
-        // while two mismatched cards are still showing.
-        tab.MemoryResolving = true;
-        RenderAll(persist: false);
-        var faceUp = tab.MemoryFaceUp;
-        var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(850) };
-        EventHandler? onTick = null;
-        // The handler unsubscribes itself and stops the timer, so each mismatch flips its two
-        // cards back exactly once.
-        onTick = (_, _) =>
-        {
-            timer.Stop(); timer.Tick -= onTick;
-            // A restart during the delay deals a new deck, which this tick leaves alone.
-            if (!ReferenceEquals(tab.MemoryFaceUp, faceUp)) return;
-            faceUp[first] = false;
-            faceUp[index] = false;
-            tab.MemoryFirstCard = -1;
-            tab.MemoryResolving = false;
-            RenderAll(persist: false);
-        };
-        timer.Tick += onTick;
-        timer.Start();
-    }
-
-    private void TicTacToeMove(BrowserTab tab, int index)
-    {
-        var board = tab.TttBoard ??= new char[9];
-        // Ignores taken cells and moves after the game has ended, whether by a win or a full
-        // board.
-        if (board[index] != '\0' || TicTacToeWinner(board) != '\0' || board.All(c => c != '\0')) return;
-        board[index] = 'X';
-        if (TicTacToeWinner(board) == 'X') { tab.TttMessage = "You win."; }
-        else if (board.All(c => c != '\0')) { tab.TttMessage = "Draw."; }
         else
+            meta.Children.Add(Pill(tab.Ownership?.Owned == true ? "OWNED TITLE" : "NO PAID TITLE",
+                tab.Ownership?.Owned == true ? Green : Muted,
+                tab.Ownership?.Owned == true ? "#102118" : "#141d27"));
+        bool direct = tab.Transport?.StartsWith("direct", System.StringComparison.OrdinalIgnoreCase) ?? false;
+        meta.Children.Add(Pill(direct ? "DIRECT FROM ORIGIN" : "LOCAL MIRROR", direct ? Green : Muted, direct ? "#102118" : "#141d27"));
+        if (page.Site.EndsWith(".rss", StringComparison.OrdinalIgnoreCase)) meta.Children.Add(Pill("FEED STORY", Accent, "#0b1b2c"));
+        // The claim button closes over a local copy of the site name.
+        if (tab.Ownership?.Owned != true)
         {
-            // The CPU first completes its own line, then blocks the player's line, then takes the
-            // centre, otherwise the first empty cell.
-            var reply = FindWinningMove(board, 'O') ?? FindWinningMove(board, 'X')
-                ?? (board[4] == '\0' ? 4 : Array.FindIndex(board, c => c == '\0'));
-            // FindIndex returns -1 when no cell is empty; the full-board check above means that
-            // case is not expected here.
-            if (reply >= 0) board[reply] = 'O';
-            tab.TttMessage = TicTacToeWinner(board) == 'O' ? "CPU wins." : board.All(c => c != '\0') ? "Draw." : "Your turn.";
+            string claimSite = page.Site;
+            meta.Children.Add(Btn("CLAIM SITE", () => OpenClaim(claimSite), accent: true));
         }
-        RenderAll(persist: false);
-    }
+        meta.Children.Add(Btn("EDIT", () => NavigateToActive("jttp://" + page.Site + "/edit")));
+        doc.Children.Add(meta);
 
-    private static int? FindWinningMove(char[] board, char mark)
-    {
-        for (var index = 0; index < board.Length; index++)
+        var titleBlock = T(page.Title, 30, Text, bold: true);
+        titleBlock.TextWrapping = TextWrapping.Wrap;
+        titleBlock.Margin = new Thickness(0, 10, 0, 0);
+        doc.Children.Add(titleBlock);
+        string author = string.Join(" · ", new[] { page.Author, page.Published, page.Location }.Where(s => !string.IsNullOrWhiteSpace(s)));
+        if (author.Length > 0) doc.Children.Add(T(author, 11, Muted));
+        // The page decoration sets `title` and `headline`; a document with both
+        // labels equal would show the same words twice -- once bold, once muted.
+        // Treat that as one element.
+        if (!string.IsNullOrWhiteSpace(page.Headline) &&
+            !string.Equals(page.Headline.Trim(), page.Title.Trim(), StringComparison.OrdinalIgnoreCase))
         {
-            if (board[index] != '\0') continue;
-            // The trial mark is always cleared before returning, so the caller's board is left
-            // unchanged.
-            board[index] = mark;
-            var wins = TicTacToeWinner(board) == mark;
-            board[index] = '\0';
-            if (wins) return index;
+            var headlineBlock = T(page.Headline, 14.5, Muted);
+            headlineBlock.TextWrapping = TextWrapping.Wrap;
+            doc.Children.Add(headlineBlock);
         }
-        return null;
-    }
-
-    private static char TicTacToeWinner(char[] board)
-    {
-        // Lists the three rows, the three columns and the two diagonals; '\0' means no winner.
-        foreach (var line in new[] { new[] { 0, 1, 2 }, new[] { 3, 4, 5 }, new[] { 6, 7, 8 },
-            new[] { 0, 3, 6 }, new[] { 1, 4, 7 }, new[] { 2, 5, 8 }, new[] { 0, 4, 8 }, new[] { 2, 4, 6 } })
+        if (page.Site.EndsWith(".rss", StringComparison.OrdinalIgnoreCase))
         {
-            var mark = board[line[0]];
-            if (mark != '\0' && mark == board[line[1]] && mark == board[line[2]]) return mark;
+            var publish = Btn("WRITE NEXT STORY", () => OpenStoryEditor(tab, page.Site), accent: true);
+            publish.HorizontalAlignment = HorizontalAlignment.Left;
+            publish.Margin = new Thickness(0, 3, 0, 0);
+            doc.Children.Add(publish);
         }
-        return '\0';
-    }
-
-    private Control BuildEmpty(string title, string detail)
-    {
-        var stack = new StackPanel { Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center,
-            VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(40, 80, 40, 40) };
-        var head = T(title, 22, Text, bold: true);
-        head.HorizontalAlignment = HorizontalAlignment.Center;
-        stack.Children.Add(head);
-        var body = T(detail, 12, Muted);
-        body.HorizontalAlignment = HorizontalAlignment.Center;
-        stack.Children.Add(body);
-        return stack;
-    }
-
-    private void ToggleSearch()
-    {
-        _searchOverlay.IsVisible = !_searchOverlay.IsVisible;
-        if (_searchOverlay.IsVisible) { _searchBox.Focus(); _searchBox.SelectAll(); }
-    }
-
-    private void RunSearch(string query)
-    {
-        query = (query ?? "").Trim();
-        if (query.Length == 0) return;
-        try
+        if (page.Tags.Count > 0)
         {
-            var result = _session.Search(query);
-            _searchResults.Children.Clear();
-            if (result.Results.Count == 0)
-            {
-                _searchHint.Text = "No active site carries “" + query + "”. Tags are required for search.";
-                return;
-            }
-            _searchHint.Text = $"{result.Results.Count} hit(s) · tag matches rank first · nothing opens until confirmed";
-            foreach (var hit in result.Results) _searchResults.Children.Add(SearchHitCard(hit));
+            var tags = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
+            foreach (string tag in page.Tags) tags.Children.Add(Pill("#" + tag, Muted, "#111b26"));
+            doc.Children.Add(tags);
         }
-        catch (Exception exception) { _searchHint.Text = "search failed · " + exception.Message; }
-    }
 
-    // ---------------- explicit-action prompts ----------------
+        doc.Children.Add(new Border { Height = 1, Background = C(Line), Margin = new Thickness(0, 8, 0, 8) });
+        var blocks = page.Blocks.ToList();
+        // A leading heading equal to the title is dropped, so the title is not shown twice;
+        // comparison trims and ignores case.
+        if (blocks.Count > 0 && blocks[0].Kind == BlockKind.Heading && string.Equals(blocks[0].Text?.Trim(), page.Title.Trim(), StringComparison.OrdinalIgnoreCase))
+            blocks.RemoveAt(0);
+        foreach (PageBlock block in blocks) AddBlock(doc, tab, block);
 
-    private void PromptSite(SiteSummary hit)
-    {
-        // Only one pending action is kept at a time, so opening one prompt clears the other kind.
-        _pendingSite = hit; _pendingExternal = null;
-        _confirmTitle.Text = "DEVICE CONFIRMATION · OPEN SEALED SITE";
-        _confirmOpen.Content = "OPEN ON SCREEN 1";
-        _confirmText.Text = $"jttp://{hit.Host}/\n{hit.Title}\n{hit.Headline}\n\n" +
-            $"tags      {string.Join(", ", hit.Tags)}\n" +
-            $"content   {Short(hit.ContentHash)}\n" +
-            $"owner     {(string.IsNullOrEmpty(hit.BadgeId) ? "no paid title" : hit.BadgeId)}\n" +
-            $"updated   {Stamp(hit.UpdatedUtc)}\n\n" +
-            "Nothing has been opened yet. Confirm to load the package, verify its hash, and render it.";
-        _confirmOverlay.IsVisible = true;
-    }
-
-    private void PromptExternal(NewsItem item)
-    {
-        _pendingSite = null; _pendingExternal = item.Link;
-        _confirmTitle.Text = "LEAVE THE SEALED LANE?";
-        _confirmOpen.Content = "OPEN IN SYSTEM BROWSER";
-        _confirmText.Text = $"{item.Title}\n{item.Host}\n\n{item.Link}\n\n" +
-            "This is an http(s) link. Prisara will hand it to your system browser. The open web sees your IP and normal browser identity; the sealed session is not involved.";
-        _confirmOverlay.IsVisible = true;
-    }
-
-    private void ConfirmPending()
-    {
-        _confirmOverlay.IsVisible = false;
-        // Each pending value is cleared before it is acted on, so the same confirmation cannot be
-        // carried out twice.
-        if (_pendingSite is { } site) { _pendingSite = null; NewTab("jttp://" + site.Host + "/"); return; }
-        if (_pendingExternal is { } link) { _pendingExternal = null; OpenExternal(link); }
-    }
-
-    // ---------------- news ----------------
-
-    private void LoadSources()
-    {
-        if (!_session.IsUnlocked) return;
-        _sources.Clear();
-        var sealedPath = SourcesPath;
-        if (File.Exists(sealedPath))
-        {
-            try
-            {
-                var protectedBytes = File.ReadAllBytes(sealedPath);
-                var plaintext = _session.OpenProfileData("news-sources", protectedBytes);
-                List<FeedSource>? loaded;
-                // The decrypted JSON is wiped even when deserialization throws.
-                try { loaded = JsonSerializer.Deserialize<List<FeedSource>>(plaintext); }
-                finally { CryptographicOperations.ZeroMemory(plaintext); }
-                // Entries with neither a URL nor a local file path are dropped.
-                if (loaded != null)
-                    _sources.AddRange(loaded.Where(s => !string.IsNullOrWhiteSpace(s.Url) || !string.IsNullOrWhiteSpace(s.FilePath)));
-            }
-            catch (Exception ex) { _newsStatus.Text = "could not read sources · " + ex.Message; }
-        }
-        else if (_session.Paths.ProfileId == "local"
-            && File.Exists(LegacySourcesPath))
-        {
-            try
-            {
-                var loaded = JsonSerializer.Deserialize<List<FeedSource>>(File.ReadAllText(LegacySourcesPath));
-                if (loaded != null)
-                {
-                    _sources.AddRange(loaded.Where(s => !string.IsNullOrWhiteSpace(s.Url)));
-                    SaveSources();
-                    // SaveSources reports its own errors and does not throw, so the plaintext file
-                    // is deleted only once the sealed copy exists.
-                    if (File.Exists(SourcesPath)) File.Delete(LegacySourcesPath);
-                }
-            }
-            catch (Exception) { }
-        }
-        // Inserted at the front only when the file exists and is not already listed, compared
-        // case-insensitively, so repeated loads add no duplicate.
-        if (File.Exists(SecupgradeRssFile) && !_sources.Any(source =>
-                string.Equals(source.FilePath, SecupgradeRssFile, StringComparison.OrdinalIgnoreCase)))
-            _sources.Insert(0, new FeedSource { FilePath = SecupgradeRssFile, Name = "dalralio.com" });
-    }
-
-    private string SourcesPath => Path.Combine(_session.Paths.ProfileRoot, "private", "news-sources.kpf");
-    private string LegacySourcesPath => Path.Combine(_dataRoot, "shared", "news-sources.json");
-
-    private void SaveSources()
-    {
-        if (!_session.IsUnlocked) return;
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(SourcesPath)!);
-            var plaintext = JsonSerializer.SerializeToUtf8Bytes(_sources, new JsonSerializerOptions { WriteIndented = true });
-            var protectedBytes = _session.ProtectProfileData("news-sources", plaintext);
-            // The plaintext is wiped as soon as it has been encrypted, before any file I/O.
-            CryptographicOperations.ZeroMemory(plaintext);
-            // A uniquely named temp file is written and then moved over the target, so readers see
-            // either the old file or the new one and never a partial write.
-            var temporary = SourcesPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            try
-            {
-                File.WriteAllBytes(temporary, protectedBytes);
-                File.Move(temporary, SourcesPath, true);
-            }
-            finally
-            {
-                CryptographicOperations.ZeroMemory(protectedBytes);
-                // If the move succeeded the temp file is gone; otherwise this removes the
-                // leftover.
-                if (File.Exists(temporary)) File.Delete(temporary);
-            }
-        }
-        catch (Exception ex) { _newsStatus.Text = "could not save sources · " + ex.Message; }
-    }
-
-    private void RefreshRegistryNews()
-    {
-        var registry = LocalRegistry.LoadOrEmpty(_session.Paths);
-        var fromSites = NewsFeed.FromRegistry(registry, 200);
-        // First load is "baseline": pre-existing sites are not news, so we seed seen-ids silently.
-        var isBaseline = _seenSiteIds.Count == 0;
-        // On a later refresh, HashSet.Add returns true only for an id not seen before, so only
-        // those ids are marked new; on the baseline pass every id is recorded without being
-        // marked.
-        foreach (var item in fromSites)
-            if (!isBaseline && _seenSiteIds.Add(item.Id)) _newIds.Add(item.Id);
-            else _seenSiteIds.Add(item.Id);
-        // An id no item has marks the baseline as taken, so a first site published into an
-        // empty registry still counts as new.
-        _seenSiteIds.Add("");
-        _siteNews.Clear(); _siteNews.AddRange(NewsFeed.Merge(fromSites, _rssNews, 200));
-        RefreshNewsView();
-    }
-
-    private void RefreshNewsView(bool force = false)
-    {
-        // Saved mode reloads from the store on every call, while stream mode uses the merged list
-        // already held.
-        var items = _newsModeSaved ? _savedItems.Load() : _siteNews;
-        var signature = (_newsModeSaved ? "saved|" : "stream|") + items.Count + "|" +
-            string.Join(",", items.Select(i => i.Id + ":" + i.PublishedUtc)) + "|" + _newIds.Count + "|" + _savedItems.Load().Count;
-        // The signature folds in every item id and timestamp, the new-id count and the saved
-        // count, so a save toggle or a newly seen site forces a rebuild while an identical poll
-        // leaves the existing cards untouched.
-        if (!force && signature == _newsSignature) return;   // nothing changed: no re-layout
-        _newsSignature = signature;
-        _newsFeed.Children.Clear();
-        _newsCount.Text = _newsModeSaved ? $"{items.Count} saved" : $"{items.Count} items · {_newIds.Count} new";
-        _newsHeaderDetail.Text = _newsModeSaved ? "saved reading" : "newest first · no ranking";
-        if (items.Count == 0) { _newsFeed.Children.Add(BuildNewsEmpty()); return; }
-        foreach (var item in items) _newsFeed.Children.Add(BuildNewsCard(item));
-    }
-
-    private Control BuildNewsEmpty() => new Border
-    {
-        Padding = new Thickness(18, 24),
-        Child = new StackPanel
-        {
-            Spacing = 7,
-            Children =
-            {
-                T(_newsModeSaved ? "SAVED LIST IS EMPTY" : "WAITING FOR THE STREAM", 10.5, Muted, bold: true),
-                TextBlockExtensions.WithWrap(T(_newsModeSaved
-                    ? "Save a card from the stream and it lands here. No read state, no recommendations."
-                    : "Publishing to the registry puts a site card here within two seconds. Add an RSS/Atom URL above for the wider wire.",
-                    11, Muted))
-            }
-        }
-    };
-
-    private Control BuildNewsCard(NewsItem item)
-    {
-        var isNew = _newIds.Contains(item.Id);
-        var saved = _savedItems.Contains(item.Id);
-        var isSiteAddition = item.IsSiteAddition;
-
-        // --- meta row ---
-        var meta = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-        var source = T(item.IsStory ? "STORY · " + item.Source.ToUpperInvariant() : isSiteAddition ? "SITE ADDITION · PINWHEEL" : "RSS · " + item.Source.ToUpperInvariant(), 8.5,
-            item.IsStory ? Amber : isSiteAddition ? Green : Accent, bold: true);
-        source.TextTrimming = TextTrimming.CharacterEllipsis;
-        meta.Children.Add(source);
-        var time = T(Stamp(item.PublishedUtc), 8.5, Muted, true);
-        time.HorizontalAlignment = HorizontalAlignment.Right;
-        meta.Children.Add(time);
-        Grid.SetColumn(time, 1);
-
-        var title = T(item.Title, 12.5, Text, bold: true);
-        title.TextWrapping = TextWrapping.Wrap;
-        var summary = T(item.Summary, 10.5, Muted);
-        summary.TextWrapping = TextWrapping.Wrap;
-        summary.LineHeight = 15;
-
-        // --- footer: host · visit / save actions ---
-        var otherMeta = string.Join(" · ", new[] { item.Author, item.StoryDate, item.Location }
-            .Where(s => !string.IsNullOrWhiteSpace(s)));
-        var footerHost = T((isSiteAddition ? "jttp://" : "") + item.Host + (otherMeta.Length > 0 ? " · " + otherMeta : ""),
-            8.5, Muted, true);
-        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
-        var visit = Btn(isSiteAddition ? "OPEN" : "VISIT", () => OpenNewsItem(item), true); visit.Height = 24; visit.FontSize = 9;
-        actions.Children.Add(visit);
-        var save = Btn(saved ? "SAVED" : "SAVE", () => ToggleSavedItem(item)); save.Height = 24; save.FontSize = 9;
-        actions.Children.Add(save);
-
-        var body = new StackPanel { Spacing = 5 };
-        body.Children.Add(meta);
-        body.Children.Add(title);
-        if (!string.IsNullOrWhiteSpace(item.Summary)) body.Children.Add(summary);
-        var footer = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 2, 0, 0) };
-        footer.Children.Add(footerHost);
-        footer.Children.Add(actions);
-        Grid.SetColumn(actions, 1);
-        body.Children.Add(footer);
-
-        var card = new Border
-        {
-            Background = C(isNew ? "#12202a" : Panel2),
-            BorderBrush = C(isNew ? "#2d5b6e" : "#1a2838"),
-            BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(7),
-            Padding = new Thickness(10, 8), Margin = new Thickness(9, 3), Focusable = true,
-            Child = body
-        };
-        // The NEW prefix and amber colour are applied after the card is built, so new items
-        // override the source colour.
-        if (isNew) { source.Text = "NEW · " + source.Text; source.Foreground = C(Amber); }
-        card.PointerEntered += (_, _) => { card.Background = C("#131d29"); card.BorderBrush = C("#2b4258"); };
-        // Restores the same colours the card was built with, so new items keep their highlight
-        // after hover.
-        card.PointerExited += (_, _) => { card.Background = C(isNew ? "#12202a" : Panel2); card.BorderBrush = C(isNew ? "#2d5b6e" : "#1a2838"); };
-        card.KeyDown += (_, e) => { if (e.Key is Key.Enter or Key.Return) OpenNewsItem(item); };
-        return card;
-    }
-
-    /// <summary>A site addition or story opens in a new tab; an RSS item goes to the system browser after a confirmation.</summary>
-    private void OpenNewsItem(NewsItem item)
-    {
-        if (item.IsSiteAddition) NewTab("jttp://" + item.Host + "/");
-        else PromptExternal(item);
-    }
-
-    private void ToggleSavedItem(NewsItem item)
-    {
-        if (_savedItems is null || !_session.IsUnlocked) { _lockOverlay.IsVisible = true; return; }
-        var saved = _savedItems.Toggle(item);
-        RefreshNewsView(force: true);
-        SetStatus((saved ? "saved · " : "removed from saved · ") + item.Title);
-    }
-
-    private void SetNewsMode(bool saved)
-    {
-        _newsModeSaved = saved;
-        StyleModeButton(_streamButton, !saved); StyleModeButton(_savedButton, saved);
-        RefreshNewsView(force: true);
-    }
-
-    private void AddRssSource()
-    {
-        var url = (_rssUrl.Text ?? "").Trim();
-        if (url.Length == 0) return;
-        // Anything other than an absolute http or https URI is rejected before the source is
-        // fetched.
-        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) ||
-            (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
-        { _newsStatus.Text = "RSS source must be an http(s) URL"; return; }
-        AddRssSourceAsync(url, uri);
+        var footer = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 12, 0, 0) };
+        var integrity = T("content sha-256 " + Short(tab.ContentHash) + " · verified before parse", 9, Muted, true);
+        integrity.TextWrapping = TextWrapping.Wrap;
+        footer.Children.Add(integrity);
+        var transport = T((tab.Transport ?? "local package") +
+            (string.IsNullOrEmpty(tab.TransportFingerprint) ? "" : " · " + tab.TransportFingerprint), 9, Muted);
+        transport.HorizontalAlignment = HorizontalAlignment.Right;
+        footer.Children.Add(transport);
+        Grid.SetColumn(transport, 1);
+        doc.Children.Add(footer);
+        return new Border { Child = doc };
     }
 }
