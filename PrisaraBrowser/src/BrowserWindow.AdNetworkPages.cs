@@ -29,8 +29,7 @@ public sealed partial class BrowserWindow
         left.Children.Add(T("5 · rotate locally", 13, Text, bold: true));
         left.Children.Add(T("The creative changes on a 10-minute bucket, identical for every reader. No impression is measured.", 10.5, Muted).WithWrap());
         left.Children.Add(Btn("OPEN PUBLISHER", () => NavigateToActive(AdPublisherUrl, true, true), primary: true));
-        Control homeLeft = HomePane(left);
-        grid.Children.Add(homeLeft);
+        grid.Children.Add(HomePane(left));
 
         var right = new StackPanel { Spacing = 7 };
         right.Children.Add(T("SLOT SPEC", 11, Accent, bold: true, mono: true));
@@ -236,7 +235,7 @@ public sealed partial class BrowserWindow
         panel.Children.Add(loaderBox);
         panel.Children.Add(T("The loader is never executed or fetched inside a sealed page. At publish the signature is checked against this host and space, then the loader is replaced with a native <ad> block.", 10, Muted).WithWrap());
 
-        var outer = new Border
+        return new Border
         {
             Background = C("#0b1219"),
             BorderBrush = C("#245437"),
@@ -245,7 +244,6 @@ public sealed partial class BrowserWindow
             Padding = new Thickness(13),
             Child = panel
         };
-        return outer;
     }
 
     private string SuggestedPublisherSite()

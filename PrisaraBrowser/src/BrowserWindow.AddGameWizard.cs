@@ -59,8 +59,8 @@ public sealed partial class BrowserWindow : Window
                 // oversized file still yields more than 2 MiB, enough to show it is too big,
                 // without the whole file going into memory. The buffer can overshoot the cap by up
                 // to one chunk of 16384 bytes.
-                const int cap = 2 * 1024 * 1024 + 1;
-                using var buffer = new System.IO.MemoryStream(65536);
+                const int cap = Prisara.Core.Games.GameCard.MaxGameBytes + 1;
+                using var buffer = new MemoryStream(65536);
                 var chunk = new byte[16384];
                 int n;
                 while ((n = await stream.ReadAsync(chunk, 0, chunk.Length)) > 0)
@@ -175,7 +175,7 @@ public sealed partial class BrowserWindow : Window
                     Width = 26, Height = 26, CornerRadius = new CornerRadius(13),
                     Background = C(c),
                     BorderBrush = C(chosen ? Bg : "#3a4d63"), BorderThickness = new Thickness(chosen ? 2 : 1),
-                    Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand),
+                    Cursor = new Cursor(StandardCursorType.Hand),
                 };
                 ToolTip.SetTip(sw, c);
                 sw.PointerPressed += (_, _) => { w.Accent = c; AddSwatches(); };
@@ -388,14 +388,14 @@ public sealed partial class BrowserWindow : Window
         public string? Transport { get; set; }
         public string? TransportFingerprint { get; set; }
         public StoryDraft? Draft { get; set; }
-        public string? BuiltIn { get; set; }             // name of a built-in card (e.g. tic-tac-toe), else null
+        public string? BuiltIn { get; set; }             // built-in route ("overview" or "publisher"), else null
         public string? EditGate { get; set; }            // a reason this site only shows, never writes
         public NicklesPublisher? PublisherResult { get; set; }
         public string? Game { get; set; }
         /// <summary>
         /// Nine cells in row order, each '.', 'X' or 'O'.
         /// </summary>
-        public char[]? TttBoard { get; set; }             // 9, '.','X'or'O'
+        public char[]? TttBoard { get; set; }             // 9, '\0' (empty), 'X' or 'O'
         /// <summary>
         /// Sixteen cards. Equal numbers form a pair and also pick the colour.
         /// </summary>

@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Prisara.Browser;
 using Prisara.Core;
 
 namespace Prisara.Browser;

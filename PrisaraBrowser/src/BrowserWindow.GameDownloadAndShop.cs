@@ -14,7 +14,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
-using AvImage = Avalonia.Media.Imaging.Bitmap;
 
 namespace Prisara.Browser;
 
@@ -33,20 +32,20 @@ public sealed partial class BrowserWindow : Window
         if (card.Tagline.Length > 0)
             _gameBody.Children.Add(T(card.Tagline, 11.5, Muted, false, false).WithWrap());
 
-        var facts = new Avalonia.Controls.StackPanel { Spacing = 2 };
+        var facts = new StackPanel { Spacing = 2 };
         facts.Children.Add(T($"by @{card.Author}   ·   publisher key {card.PublisherShort}", 10, Text, true, false));
         // Sources is pluralised by hand, e.g. 1 → "1 computer" and 3 → "3 computers".
         facts.Children.Add(T($"{card.Size:N0} bytes   ·   version {card.Version}   ·   {(card.Sources == 1 ? "1 computer" : $"{card.Sources} computers")} can send it right now", 10, Muted, true, false));
         // This assumes Sha256 is at least 16 characters long; a shorter string makes the range
         // throw.
         facts.Children.Add(T($"sha-256 {card.Sha256[..16]}…", 9, Muted, true, false));
-        _gameBody.Children.Add(new Avalonia.Controls.Border
+        _gameBody.Children.Add(new Border
         {
             Background = C("#0a121a"),
             BorderBrush = C(Line),
-            BorderThickness = new Avalonia.Thickness(1),
-            CornerRadius = new Avalonia.CornerRadius(7),
-            Padding = new Avalonia.Thickness(11, 8),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(7),
+            Padding = new Thickness(11, 8),
             Child = facts,
         });
 
@@ -58,15 +57,15 @@ public sealed partial class BrowserWindow : Window
 
         // What the transfer and checks reported, tone intact (red stays red).
         foreach ((string text, string tone) in _gameLog)
-            _gameBody.Children.Add(new Avalonia.Controls.Border
+            _gameBody.Children.Add(new Border
             {
                 BorderBrush = C(tone),
-                BorderThickness = new Avalonia.Thickness(2, 0, 0, 0),
-                Padding = new Avalonia.Thickness(9, 2, 4, 2),
+                BorderThickness = new Thickness(2, 0, 0, 0),
+                Padding = new Thickness(9, 2, 4, 2),
                 Child = T(text, 10.5, tone == Text ? "#c9d6e4" : tone, false, false).WithWrap(),
             });
 
-        var row = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 7, Margin = new Avalonia.Thickness(0, 4, 0, 0) };
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7, Margin = new Thickness(0, 4, 0, 0) };
         if (!downloading)
         {
             // With anything in the log, the previous attempt ended in failure or a stop, so the
@@ -100,7 +99,7 @@ public sealed partial class BrowserWindow : Window
         {
             // The download runs off the UI thread. Each progress line is posted back to the
             // dispatcher because _gameLog and the panel must only be touched on the UI thread.
-            var entry = await Task.Run(() => sharing.DownloadAsync(remote.Card, text => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            var entry = await Task.Run(() => sharing.DownloadAsync(remote.Card, text => Dispatcher.UIThread.Post(() =>
             {
                 // A callback posted before STOP was pressed can still arrive afterwards; this
                 // check keeps it from overwriting the "Stopped." sheet.
@@ -108,7 +107,7 @@ public sealed partial class BrowserWindow : Window
                 _gameLog.Add((text, Muted));
                 RebuildGameSheet(remote, downloading: true);
             }), cts.Token));
-            _gameLog.Add(($"Downloaded and checked. Opening it …", Green));
+            _gameLog.Add(("Downloaded and checked. Opening it …", Green));
             _gameOverlay.IsVisible = false;
             // The list of games this computer lacks is recomputed, so the one just downloaded
             // drops out of it.
@@ -138,14 +137,14 @@ public sealed partial class BrowserWindow : Window
     // ---- <shop>: sell something for Bitcoin ----------
 
     /// <summary>A seller's shop block: its products, the payment details and who holds the name.</summary>
-    private Avalonia.Controls.Control BuildShop(BrowserTab tab, PageBlock block)
+    private Control BuildShop(BrowserTab tab, PageBlock block)
     {
         // A missing address becomes an empty string, so the copy buttons and the payment link
         // still build without a null.
         var address = block.Address ?? "";
-        var panel = new Avalonia.Controls.StackPanel { Spacing = 9 };
+        var panel = new StackPanel { Spacing = 9 };
 
-        var header = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
+        var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         header.Children.Add(T(block.Text ?? "Shop", 15, Text, false, true));
         header.Children.Add(Pill("BITCOIN SHOP", "#58a6ff", "#0b1b2c"));
         if (block.Testnet) header.Children.Add(Pill("TESTNET · NO REAL MONEY", "#f2cc60", "#241f0d"));
@@ -163,41 +162,41 @@ public sealed partial class BrowserWindow : Window
 
         panel.Children.Add(T("Prisara shows the address and amount; it cannot send a payment or see one. When you have paid, the seller confirms it and hands over any goods or access key. Bitcoin payments cannot be reversed.", 9, Muted, false, false).WithWrap());
 
-        return new Avalonia.Controls.Border
+        return new Border
         {
             Background = C("#0f1a14"),
             BorderBrush = C("#245437"),
-            BorderThickness = new Avalonia.Thickness(1),
-            CornerRadius = new Avalonia.CornerRadius(10),
-            Padding = new Avalonia.Thickness(15),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(10),
+            Padding = new Thickness(15),
             Child = panel,
         };
     }
 
-    private Avalonia.Controls.Control BuildProductCard(PageBlock shop, ProductInfo product, string address)
+    private Control BuildProductCard(PageBlock shop, ProductInfo product, string address)
     {
         // The payment details start hidden; BUY only toggles them, and nothing is sent from here.
-        var panel = new Avalonia.Controls.StackPanel { Spacing = 7, IsVisible = false };
-        var card = new Avalonia.Controls.StackPanel { Spacing = 6 };
+        var panel = new StackPanel { Spacing = 7, IsVisible = false };
+        var card = new StackPanel { Spacing = 6 };
 
-        var row = new Avalonia.Controls.Grid { ColumnDefinitions = new Avalonia.Controls.ColumnDefinitions("*,Auto,Auto"), ColumnSpacing = 10 };
-        var left = new Avalonia.Controls.StackPanel { Spacing = 2 };
+        var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"), ColumnSpacing = 10 };
+        var left = new StackPanel { Spacing = 2 };
         left.Children.Add(T(product.Name, 13.5, Text, false, true));
         if (product.Description.Length > 0) left.Children.Add(T(product.Description, 11, "#a9bdd2", false, false).WithWrap());
         if (product.BlobId is not null)
             left.Children.Add(T("includes a sealed file · the seller sends you its access key after payment", 9, "#7ee787", false, false));
         row.Children.Add(left);
 
-        var price = new Avalonia.Controls.StackPanel { Spacing = 1, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
+        var price = new StackPanel { Spacing = 1, HorizontalAlignment = HorizontalAlignment.Right };
         price.Children.Add(T(BtcAmount.Sats(product.PriceSats) + " sats", 13, "#7ee787", false, true));
         price.Children.Add(T(BtcAmount.Btc(product.PriceSats) + " BTC", 9.5, Muted, true, false));
-        Avalonia.Controls.Grid.SetColumn(price, 1);
+        Grid.SetColumn(price, 1);
         row.Children.Add(price);
 
         var buy = Btn("BUY", () => panel.IsVisible = !panel.IsVisible, primary: true);
         buy.Height = 30;
-        buy.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
-        Avalonia.Controls.Grid.SetColumn(buy, 2);
+        buy.VerticalAlignment = VerticalAlignment.Center;
+        Grid.SetColumn(buy, 2);
         row.Children.Add(buy);
 
         card.Children.Add(row);
@@ -209,7 +208,7 @@ public sealed partial class BrowserWindow : Window
             shop.Text ?? "Shop", product.Name);
         panel.Children.Add(T($"Send exactly {amount} BTC ({BtcAmount.Sats(product.PriceSats)} sats) to:", 10.5, Text, false, false));
         panel.Children.Add(Box(address, "#9ecbff", "#0a121a", true));
-        var copies = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 7 };
+        var copies = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7 };
         copies.Children.Add(Btn("COPY ADDRESS", () => CopyText(address, "address"), primary: false));
         copies.Children.Add(Btn("COPY AMOUNT", () => CopyText(amount, "amount"), primary: false));
         copies.Children.Add(Btn("COPY PAYMENT LINK", () => CopyText(uri, "payment link"), primary: true));
@@ -224,25 +223,25 @@ public sealed partial class BrowserWindow : Window
                 9.5, Muted, false, false).WithWrap());
 
         card.Children.Add(panel);
-        return new Avalonia.Controls.Border
+        return new Border
         {
             Background = C("#101a24"),
             BorderBrush = C("#25415c"),
-            BorderThickness = new Avalonia.Thickness(1),
-            CornerRadius = new Avalonia.CornerRadius(8),
-            Padding = new Avalonia.Thickness(12),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8),
+            Padding = new Thickness(12),
             Child = card,
         };
     }
 
     /// <summary>A shop as it would look, right now, from the text in the maker's box.</summary>
-    private Avalonia.Controls.Control ShopPreview(string fragment, string host)
+    private Control ShopPreview(string fragment, string host)
     {
         try
         {
             // The fragment is wrapped in a minimal page so it goes through the same parser as a
             // published page. Parse errors are shown as the reason it will not publish.
-            var document = Prisara.Core.Markup.Kml.Parse(
+            var document = Kml.Parse(
                 $"<kml v=\"1\" site=\"{host}\"><head><title>preview</title></head><body><page>{fragment}</page></body></kml>", host);
             // Only the first <shop> is previewed; any later ones are ignored.
             var shop = document.Blocks.FirstOrDefault(block => block.Kind == BlockKind.Shop);
@@ -250,7 +249,7 @@ public sealed partial class BrowserWindow : Window
                 ? T("No <shop> found.", 11, "#f2cc60", false, false)
                 : BuildShop(null, shop);
         }
-        catch (Prisara.Core.Markup.KmlException ex)
+        catch (KmlException ex)
         { return T("This shop will not publish yet: " + ex.Message, 11, "#ff7b72", false, false).WithWrap(); }
     }
 
@@ -281,7 +280,7 @@ public sealed partial class BrowserWindow : Window
         _gameBody.Children.Clear();
 
         // Progress.
-        var steps = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 6 };
+        var steps = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         steps.Children.Add(T("ADD A GAME", 12, "#58a6ff", false, true));
         // Only three pills are drawn. Steps 3 and above keep the third pill highlighted, because
         // Step is clamped to 2, while the earlier pills show as done.
@@ -309,7 +308,7 @@ public sealed partial class BrowserWindow : Window
             + "to check that it works and to show you what it draws. Nothing is added or sent anywhere yet. "
             + "(New to this? docs/26-game-tutorial.md builds one from scratch.)", 10.5, Muted, false, false).WithWrap());
         var pick = Btn(w.Wasm is null ? "CHOOSE A .WASM FILE…" : "CHOOSE ANOTHER FILE…", () => _ = ChooseGameFileAsync(), primary: w.Wasm is null);
-        pick.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left;
+        pick.HorizontalAlignment = HorizontalAlignment.Left;
         pick.Height = 32;
         _gameBody.Children.Add(pick);
 
@@ -318,7 +317,7 @@ public sealed partial class BrowserWindow : Window
         var look = w.Look;
         if (look is not null)
         {
-            var body = new Avalonia.Controls.StackPanel { Spacing = 5 };
+            var body = new StackPanel { Spacing = 5 };
             body.Children.Add(T(w.FileName ?? "game.wasm", 11, Text, true, true));
             if (look.Ok)
             {
@@ -343,18 +342,18 @@ public sealed partial class BrowserWindow : Window
             {
                 body.Children.Add(T("✗ " + look.Error, 10.5, Red, false, false).WithWrap());
             }
-            _gameBody.Children.Add(new Avalonia.Controls.Border
+            _gameBody.Children.Add(new Border
             {
                 Background = C("#0a121a"),
                 BorderBrush = C(look.Ok ? "#245437" : "#6b2f2f"),
-                BorderThickness = new Avalonia.Thickness(1),
-                CornerRadius = new Avalonia.CornerRadius(8),
-                Padding = new Avalonia.Thickness(12),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(8),
+                Padding = new Thickness(12),
                 Child = body,
             });
         }
 
-        var buttons = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 7, Margin = new Avalonia.Thickness(0, 4, 0, 0) };
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7, Margin = new Thickness(0, 4, 0, 0) };
         // Moving on clears any problem text so it does not carry into the next step.
         var next = Btn("NEXT", () => { w.Step = 1; w.Problem = null; RebuildWizard(); }, primary: true);
         // NEXT stays disabled until a chosen file has passed the sandbox run.
@@ -365,13 +364,13 @@ public sealed partial class BrowserWindow : Window
     }
 
     /// <summary>What a game drew, shown as it would be on screen.</summary>
-    private static Avalonia.Controls.Control PicturePreview(byte[] rgba)
+    private static Control PicturePreview(byte[] rgba)
     {
         const int width = 240, height = 160;
     // The source must hold at least width × height × 4 bytes (240 × 160 × 4 = 153,600); the copy
     // reads from it as tightly packed RGBA rows, and a shorter array makes Marshal.Copy throw.
     var bitmap = new Avalonia.Media.Imaging.WriteableBitmap(
-            new Avalonia.PixelSize(width, height), new Avalonia.Vector(96, 96),
+            new PixelSize(width, height), new Vector(96, 96),
             Avalonia.Platform.PixelFormat.Rgba8888, Avalonia.Platform.AlphaFormat.Opaque);
         using (var locked = bitmap.Lock())
         {
@@ -381,15 +380,15 @@ public sealed partial class BrowserWindow : Window
                 System.Runtime.InteropServices.Marshal.Copy(rgba, y * rowBytes, locked.Address + y * locked.RowBytes, rowBytes);
         }
         // Shown at 1.5× (360 × 240). Uniform stretch keeps the 3:2 shape.
-        var image = new Avalonia.Controls.Image { Source = bitmap, Width = width * 1.5, Height = height * 1.5, Stretch = Avalonia.Media.Stretch.Uniform, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
+        var image = new Image { Source = bitmap, Width = width * 1.5, Height = height * 1.5, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left };
         // With no interpolation each game pixel stays a sharp block when scaled up, rather than
         // being blurred.
-        Avalonia.Media.RenderOptions.SetBitmapInterpolationMode(image, Avalonia.Media.Imaging.BitmapInterpolationMode.None);
-        return new Avalonia.Controls.Border
+        RenderOptions.SetBitmapInterpolationMode(image, Avalonia.Media.Imaging.BitmapInterpolationMode.None);
+        return new Border
         {
             BorderBrush = C(Line),
-            BorderThickness = new Avalonia.Thickness(1),
-            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
+            BorderThickness = new Thickness(1),
+            HorizontalAlignment = HorizontalAlignment.Left,
             Child = image,
         };
     }

@@ -61,10 +61,6 @@ namespace Prisara.Browser
         // anything that ends the game).
         private sealed class GamePlayer : IDisposable
         {
-            /// <summary>
-            /// One 240x160 frame in RGBA, four bytes per pixel: 240 * 160 * 4 = 153,600 bytes,
-            /// reused every tick.
-            /// </summary>
             private readonly BrowserTab _tab;
             private readonly string _blobId, _site;
             private readonly WasmGame _game;
@@ -75,7 +71,11 @@ namespace Prisara.Browser
             private readonly TextBlock _state;
             private readonly DispatcherTimer _timer;
             private readonly Stopwatch _clock = Stopwatch.StartNew();
-            private readonly byte[] _pixels = new byte[240 * 160 * 4];
+            /// <summary>
+            /// One 240x160 frame in RGBA, four bytes per pixel: 240 * 160 * 4 = 153,600 bytes,
+            /// reused every tick.
+            /// </summary>
+            private readonly byte[] _pixels = new byte[WasmGame.FrameBytes];
             private long _lastTick, _lastSaveCheck;
             private byte[] _lastSave;
             private int _buttons;
@@ -94,7 +94,7 @@ namespace Prisara.Browser
                 // Starting from the save the game already holds means an unchanged save is never
                 // written back.
                 _lastSave = game.ReadSave();
-                _bitmap = new WriteableBitmap(new PixelSize(240, 160), new Vector(96, 96),
+                _bitmap = new WriteableBitmap(new PixelSize(WasmGame.Width, WasmGame.Height), new Vector(96, 96),
                                               Avalonia.Platform.PixelFormat.Rgba8888,
                                               Avalonia.Platform.AlphaFormat.Opaque);
                 // 720x480 is exactly three times 240x160, so every game pixel becomes a 3x3 block.
@@ -207,9 +207,9 @@ namespace Prisara.Browser
                 {
                     // Each source row is 960 bytes. If the locked buffer pads its rows, the copy
                     // has to go row by row at the buffer's own stride.
-                    int row = 240 * 4;
+                    int row = WasmGame.Width * 4;
                     if (fb.RowBytes == row) System.Runtime.InteropServices.Marshal.Copy(_pixels, 0, fb.Address, _pixels.Length);
-                    else for (int y = 0; y < 160; y++)
+                    else for (int y = 0; y < WasmGame.Height; y++)
                         System.Runtime.InteropServices.Marshal.Copy(_pixels, y * row, fb.Address + y * fb.RowBytes, row);
                     _view.InvalidateVisual();
                 }
@@ -251,8 +251,8 @@ namespace Prisara.Browser
                 // This maps view coordinates onto the 240x160 game grid. On a 720-wide view, x =
                 // 360 becomes 120. Math.Max avoids dividing by zero before the first layout pass.
                 double w = Math.Max(1, _view.Bounds.Width), h = Math.Max(1, _view.Bounds.Height);
-                _pointerX = (int)(point.Position.X * 240 / w);
-                _pointerY = (int)(point.Position.Y * 160 / h);
+                _pointerX = (int)(point.Position.X * WasmGame.Width / w);
+                _pointerY = (int)(point.Position.Y * WasmGame.Height / h);
                 if (e.RoutedEvent == InputElement.PointerPressedEvent)
                 {
                     // A press also focuses Root, so keys work after the picture has been clicked.

@@ -36,11 +36,11 @@ public sealed partial class BrowserWindow : Window
         x.Width = 22; x.Height = 22; x.FontSize = 11;
         ToolTip.SetTip(x, "Collapse this ad slot");
         meta.Children.Add(x);
-        var grid2 = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 12 };
-        grid2.Children.Add(badge);
-        grid2.Children.Add(copy);
+        var layout = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 12 };
+        layout.Children.Add(badge);
+        layout.Children.Add(copy);
         Grid.SetColumn(copy, 1);
-        grid2.Children.Add(meta);
+        layout.Children.Add(meta);
         Grid.SetColumn(meta, 2);
         var bar = new Border
         {
@@ -52,7 +52,7 @@ public sealed partial class BrowserWindow : Window
             HorizontalAlignment = HorizontalAlignment.Stretch,
             Cursor = new Cursor(StandardCursorType.Hand),
             Focusable = true,
-            Child = grid2
+            Child = layout
         };
         ToolTip.SetTip(bar, creative.Dest);
         bar.PointerPressed += (_, e) =>
@@ -322,8 +322,6 @@ public sealed partial class BrowserWindow : Window
 
     private Control SearchHitCard(SiteSummary hit)
     {
-        // The button action holds this local copy, so each OPEN button opens its own hit.
-        var captured = hit;
         var card = new Border
         {
             Background = new SolidColorBrush(Color.Parse("#111b26")),
@@ -341,7 +339,7 @@ public sealed partial class BrowserWindow : Window
         grid.Children.Add(meta);
         // OPEN goes through PromptSite instead of navigating directly, which keeps the hint's
         // promise that nothing opens until confirmed.
-        var open = Btn("OPEN", () => PromptSite(captured), primary: true);
+        var open = Btn("OPEN", () => PromptSite(hit), primary: true);
         open.Height = 27;
         grid.Children.Add(open);
         Grid.SetColumn(open, 1);

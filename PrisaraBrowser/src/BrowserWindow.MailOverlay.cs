@@ -92,7 +92,7 @@ public sealed partial class BrowserWindow
         sidebar.Children.Add(endpointRow);
         sidebar.Children.Add(actions);
         sidebar.Children.Add(_mailStatus);
-        sidebar.Children.Add(new Avalonia.Controls.Border { Background = C(Line), Height = 1, Margin = new Thickness(0, 4) });
+        sidebar.Children.Add(new Border { Background = C(Line), Height = 1, Margin = new Thickness(0, 4) });
         sidebar.Children.Add(_mailRowsScroll);
 
         _mailReader.Children.Clear();
@@ -125,10 +125,10 @@ public sealed partial class BrowserWindow
         Grid.SetRow(composeActions, 4); _mailComposePanel.Children.Add(composeActions);
         _mailComposePanel.IsVisible = false;
 
-        var readerPane = new Avalonia.Controls.Grid();
+        var readerPane = new Grid();
         readerPane.Children.Add(readerScroll);
         readerPane.Children.Add(_mailComposePanel);
-        var readerBorder = new Avalonia.Controls.Border
+        var readerBorder = new Border
         {
             Background = C("#0b131c"), BorderBrush = C(Line), BorderThickness = new Thickness(1, 0, 0, 0),
             Child = readerPane,
@@ -140,7 +140,7 @@ public sealed partial class BrowserWindow
         _mailMainPanel.Children.Add(readerBorder);
         _mailMainPanel.IsVisible = false;
 
-        var center = new Avalonia.Controls.Grid();
+        var center = new Grid();
         center.Children.Add(_mailAuthPanel);
         center.Children.Add(_mailMainPanel);
 
@@ -155,11 +155,11 @@ public sealed partial class BrowserWindow
         Grid.SetColumn(close, 1);
         header.Children.Add(close);
 
-        var body = new Avalonia.Controls.Grid { RowDefinitions = new RowDefinitions("Auto,*") };
+        var body = new Grid { RowDefinitions = new RowDefinitions("Auto,*") };
         body.Children.Add(header);
         Grid.SetRow(center, 1);
         body.Children.Add(center);
-        var panel = new Avalonia.Controls.Border
+        var panel = new Border
         {
             Background = C(Panel2), BorderBrush = C("#3a5570"), BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(12), Width = 1000, Height = 620,
@@ -168,8 +168,8 @@ public sealed partial class BrowserWindow
         };
         // Starts hidden; OpenMail shows it. The first child is a translucent backdrop drawn behind
         // the centered panel.
-        var overlay = new Avalonia.Controls.Grid { IsVisible = false };
-        overlay.Children.Add(new Avalonia.Controls.Border { Background = C("#dd05070a") });
+        var overlay = new Grid { IsVisible = false };
+        overlay.Children.Add(new Border { Background = C("#dd05070a") });
         overlay.Children.Add(panel);
         return overlay;
     }

@@ -80,7 +80,7 @@ public sealed partial class BrowserWindow : Window
     private static List<string> SplitMailPages(string body)
     {
         var pages = new List<string>();
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         var lines = 0;
         foreach (var raw in body.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n'))
         {
@@ -158,7 +158,7 @@ public sealed partial class BrowserWindow : Window
         var body = _mailBody.Text ?? "";
         if (recipient.Length != 8) { _mailStatus.Text = "recipient PFS id must be eight digits"; return; }
         if (body.Length == 0) { _mailStatus.Text = "write a message first"; return; }
-        if (body.Length > 90000) { _mailStatus.Text = "messages are limited to 90,000 characters"; return; }
+        if (body.Length > MailCrypto.MaxBodyChars) { _mailStatus.Text = "messages are limited to 90,000 characters"; return; }
         _mailStatus.Text = "sealing · looking up " + FormatMailId(recipient) + " on Pinwheel…";
         try
         {

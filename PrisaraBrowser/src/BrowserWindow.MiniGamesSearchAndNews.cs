@@ -66,7 +66,7 @@ public sealed partial class BrowserWindow
         }
         stack.Children.Add(board);
 
-        var restart = Btn(complete ? "PLAY AGAIN" : "RESTART", () => { ResetMemoryGame(tab); RenderAll(persist: false); }, primary: true);
+        var restart = Btn(complete ? "PLAY AGAIN" : "RESTART", () => { ResetMemoryGame(tab); RenderAll(); }, primary: true);
         restart.Height = 32;
         stack.Children.Add(restart);
         return new Border { Child = stack };
@@ -107,7 +107,7 @@ public sealed partial class BrowserWindow
         if (tab.MemoryFirstCard < 0)
         {
             tab.MemoryFirstCard = index;
-            RenderAll(persist: false);
+            RenderAll();
             return;
         }
 
@@ -120,14 +120,14 @@ public sealed partial class BrowserWindow
             tab.MemoryMatched[first] = true;
             tab.MemoryMatched[index] = true;
             tab.MemoryFirstCard = -1;
-            RenderAll(persist: false);
+            RenderAll();
             return;
         }
 
         // A mismatch locks the board until the timer fires, so a third card cannot be flipped
         // while two mismatched cards are still showing.
         tab.MemoryResolving = true;
-        RenderAll(persist: false);
+        RenderAll();
         var faceUp = tab.MemoryFaceUp;
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(850) };
         EventHandler? onTick = null;
@@ -142,7 +142,7 @@ public sealed partial class BrowserWindow
             faceUp[index] = false;
             tab.MemoryFirstCard = -1;
             tab.MemoryResolving = false;
-            RenderAll(persist: false);
+            RenderAll();
         };
         timer.Tick += onTick;
         timer.Start();
@@ -168,7 +168,7 @@ public sealed partial class BrowserWindow
             if (reply >= 0) board[reply] = 'O';
             tab.TttMessage = TicTacToeWinner(board) == 'O' ? "CPU wins." : board.All(c => c != '\0') ? "Draw." : "Your turn.";
         }
-        RenderAll(persist: false);
+        RenderAll();
     }
 
     private static int? FindWinningMove(char[] board, char mark)
@@ -398,10 +398,10 @@ public sealed partial class BrowserWindow
             Children =
             {
                 T(_newsModeSaved ? "SAVED LIST IS EMPTY" : "WAITING FOR THE STREAM", 10.5, Muted, bold: true),
-                TextBlockExtensions.WithWrap(T(_newsModeSaved
+                T(_newsModeSaved
                     ? "Save a card from the stream and it lands here. No read state, no recommendations."
                     : "Publishing to the registry puts a site card here within two seconds. Add an RSS/Atom URL above for the wider wire.",
-                    11, Muted))
+                    11, Muted).WithWrap()
             }
         }
     };

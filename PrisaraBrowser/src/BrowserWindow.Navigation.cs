@@ -38,14 +38,14 @@ public sealed partial class BrowserWindow : Window
     {
         var raw = (_address.Text ?? "").Trim();
         if (raw.Length == 0) return;
-        Prisara.Core.Names.NavigationTarget target = Prisara.Core.Names.InputClassifier.Classify(raw);
+        NavigationTarget target = InputClassifier.Classify(raw);
         switch (target.Lane)
         {
-            case Prisara.Core.Names.InputLane.Jttp:
+            case InputLane.Jttp:
                 NavigateToActive(target.Url); break;
-            case Prisara.Core.Names.InputLane.OpenWeb:
+            case InputLane.OpenWeb:
                 OpenExternal(target.Url); break;
-            case Prisara.Core.Names.InputLane.Search:
+            case InputLane.Search:
                 _searchBox.Text = raw;
                 if (!_searchOverlay.IsVisible) ToggleSearch();
                 RunSearch(raw); break;
@@ -78,7 +78,7 @@ public sealed partial class BrowserWindow : Window
         // a repeat of an edit route, starts without the previous gate and RenderAll falls through
         // to the newer state.
         tab.EditGate = null;   // any navigation away from an edit route defocuses it
-        if (TryEditRoute(address, out string inner)) { OpenEditRoute(tab, inner, addHistory); return; }
+        if (TryEditRoute(address, out string editHost)) { OpenEditRoute(tab, editHost, addHistory); return; }
         try
         {
             PageView page = _session.Open(address, null);
@@ -298,7 +298,7 @@ public sealed partial class BrowserWindow : Window
     }
 
     // ---------------------------------------------------------- rendering
-    void RenderAll(bool resetScroll = false, bool navigated = false, bool fresh = false, bool persist = false)
+    void RenderAll(bool resetScroll = false, bool navigated = false, bool fresh = false)
     {
         resetScroll |= navigated || fresh;
         RenderTabs();
@@ -407,7 +407,7 @@ public sealed partial class BrowserWindow : Window
             meta.Children.Add(Pill(tab.Ownership?.Owned == true ? "OWNED TITLE" : "NO PAID TITLE",
                 tab.Ownership?.Owned == true ? Green : Muted,
                 tab.Ownership?.Owned == true ? "#102118" : "#141d27"));
-        bool direct = tab.Transport?.StartsWith("direct", System.StringComparison.OrdinalIgnoreCase) ?? false;
+        bool direct = tab.Transport?.StartsWith("direct", StringComparison.OrdinalIgnoreCase) ?? false;
         meta.Children.Add(Pill(direct ? "DIRECT FROM ORIGIN" : "LOCAL MIRROR", direct ? Green : Muted, direct ? "#102118" : "#141d27"));
         if (page.Site.EndsWith(".rss", StringComparison.OrdinalIgnoreCase)) meta.Children.Add(Pill("FEED STORY", Accent, "#0b1b2c"));
         // The claim button closes over a local copy of the site name.
@@ -423,8 +423,8 @@ public sealed partial class BrowserWindow : Window
         titleBlock.TextWrapping = TextWrapping.Wrap;
         titleBlock.Margin = new Thickness(0, 10, 0, 0);
         doc.Children.Add(titleBlock);
-        string author = string.Join(" · ", new[] { page.Author, page.Published, page.Location }.Where(s => !string.IsNullOrWhiteSpace(s)));
-        if (author.Length > 0) doc.Children.Add(T(author, 11, Muted));
+        string byline = string.Join(" · ", new[] { page.Author, page.Published, page.Location }.Where(s => !string.IsNullOrWhiteSpace(s)));
+        if (byline.Length > 0) doc.Children.Add(T(byline, 11, Muted));
         // The page decoration sets `title` and `headline`; a document with both
         // labels equal would show the same words twice -- once bold, once muted.
         // Treat that as one element.

@@ -232,7 +232,7 @@ public sealed partial class BrowserWindow : Window
         row.Children.Add(_searchBox); row.Children.Add(run); Grid.SetColumn(run, 1);
         row.Children.Add(close); Grid.SetColumn(close, 2);
         _searchHint.Text = "The query is sealed in a fresh PFS lookup. Hits do not open until you confirm."; _searchHint.FontSize = 9.5; _searchHint.Foreground = C(Muted);
-        _searchHint.TextWrapping = Avalonia.Media.TextWrapping.Wrap;
+        _searchHint.TextWrapping = TextWrapping.Wrap;
         _searchResults.Spacing = 7;
         StackPanel panelContent = new() { Spacing = 10, Children =
             { T("LIVE INDEX · REQUIRED TAGS", 10, Accent, bold: true),

@@ -93,7 +93,7 @@ public sealed partial class BrowserWindow : Window
 
     // Pinwheel chat
 
-    byte[] LoadOrMakeChatSigningKey()
+    byte[] MakeChatSigningKey()
     {
         // Each call makes and saves a new signing key; the caller's ??= keeps it to one per
         // profile, so it only runs when _chatSigningKey is still null.
@@ -107,7 +107,7 @@ public sealed partial class BrowserWindow : Window
     /// share one pinned key.
     /// </summary>
     FreeChatClient NewChatClient() => FreeChatClient.ForProfile(_chatKeyPins,
-        _chatSigningKey ??= LoadOrMakeChatSigningKey(), pins =>
+        _chatSigningKey ??= MakeChatSigningKey(), pins =>
     {
         // The server's keys are pinned once learned.
         _chatKeyPins = pins.ToDictionary(keyValue => keyValue.Key, keyValue => keyValue.Value,
@@ -174,8 +174,6 @@ public sealed partial class BrowserWindow : Window
         // Bootstrap must run before the first tab is opened, since tabs and news rely on the state
         // it prepares.
         Bootstrap();
-        // The value is discarded; only the side effect of reading IsUnlocked is wanted here.
-        _ = _session.IsUnlocked;
         RefreshRegistryNews();
         StartTimers();
 

@@ -262,10 +262,8 @@ public sealed partial class BrowserWindow : Window
     }
     void OnKeyDown(object? sender, KeyEventArgs e)
     {
-        // Ctrl acts as the command modifier and Alt as the control modifier in the shortcuts
-        // below.
-        var command = e.KeyModifiers.HasFlag(KeyModifiers.Control);
-        var control = e.KeyModifiers.HasFlag(KeyModifiers.Alt);
+        var ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control);
+        var alt = e.KeyModifiers.HasFlag(KeyModifiers.Alt);
         var shift = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
         // While locked, every shortcut is ignored; Escape only returns focus to the PIN box.
         if (_lockOverlay.IsVisible)
@@ -273,23 +271,23 @@ public sealed partial class BrowserWindow : Window
             if (e.Key == Key.Escape) { _pinBox.Focus(); e.Handled = true; }
             return;
         }
-        if (command && e.Key == Key.L || control && e.Key == Key.D) { _address.Focus(); _address.SelectAll(); e.Handled = true; return; }
+        if (ctrl && e.Key == Key.L || alt && e.Key == Key.D) { _address.Focus(); _address.SelectAll(); e.Handled = true; return; }
         // Shift variants must be tested before their plain forms, which would otherwise match
         // first.
-        if (command && shift && e.Key == Key.T) { ReopenLastClosedTab(); e.Handled = true; return; }
-        if (command && e.Key == Key.T) { NewTab(); e.Handled = true; return; }
-        if (command && e.Key == Key.W) { CloseTab(_active); e.Handled = true; return; }
-        if (command && shift && e.Key == Key.K) { LockSession(); e.Handled = true; return; }
-        if (command && e.Key == Key.K) { ToggleSearch(); e.Handled = true; return; }
-        if (command && e.Key == Key.Tab) { SelectRelativeTab(shift ? -1 : 1); e.Handled = true; return; }
+        if (ctrl && shift && e.Key == Key.T) { ReopenLastClosedTab(); e.Handled = true; return; }
+        if (ctrl && e.Key == Key.T) { NewTab(); e.Handled = true; return; }
+        if (ctrl && e.Key == Key.W) { CloseTab(_active); e.Handled = true; return; }
+        if (ctrl && shift && e.Key == Key.K) { LockSession(); e.Handled = true; return; }
+        if (ctrl && e.Key == Key.K) { ToggleSearch(); e.Handled = true; return; }
+        if (ctrl && e.Key == Key.Tab) { SelectRelativeTab(shift ? -1 : 1); e.Handled = true; return; }
         // The 9 key goes to SelectTab(9) while 1 to 8 map through their offset from D0, e.g. D3
         // gives 3.
-        if (command && e.Key == Key.D9) { SelectTab(9); e.Handled = true; return; }
-        if (command && e.Key >= Key.D1 && e.Key <= Key.D8) { SelectTab((int)e.Key - (int)Key.D0); e.Handled = true; return; }
+        if (ctrl && e.Key == Key.D9) { SelectTab(9); e.Handled = true; return; }
+        if (ctrl && e.Key >= Key.D1 && e.Key <= Key.D8) { SelectTab((int)e.Key - (int)Key.D0); e.Handled = true; return; }
         if (e.Key == Key.F6) { CycleKeyboardFocus(); e.Handled = true; return; }
-        if (command && e.Key == Key.R || e.Key == Key.F5) { Reload(); e.Handled = true; return; }
-        if (control && e.Key == Key.Left) { Back(); e.Handled = true; return; }
-        if (control && e.Key == Key.Right) { Forward(); e.Handled = true; return; }
+        if (ctrl && e.Key == Key.R || e.Key == Key.F5) { Reload(); e.Handled = true; return; }
+        if (alt && e.Key == Key.Left) { Back(); e.Handled = true; return; }
+        if (alt && e.Key == Key.Right) { Forward(); e.Handled = true; return; }
         if (e.Key == Key.Escape) { _searchOverlay.IsVisible = false; _confirmOverlay.IsVisible = false; e.Handled = true; }
     }
     static SolidColorBrush C(string hex) => new(Color.Parse(hex));

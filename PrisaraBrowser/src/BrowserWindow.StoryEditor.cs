@@ -177,10 +177,10 @@ public sealed partial class BrowserWindow : Window
         // The integrity screen is chosen only by matching "hash mismatch" or "attack counter" in
         // the error text, case-insensitively; rewording those messages elsewhere moves them to the
         // generic error screen.
-        bool hash = tab.Error?.Contains("hash mismatch", StringComparison.OrdinalIgnoreCase) == true || tab.Error?.Contains("attack counter", StringComparison.OrdinalIgnoreCase) == true;
-        p.Children.Add(T(hash ? "CONTENT INTEGRITY FAILURE" : "PAGE COULD NOT OPEN", 21, hash ? Red : Amber, false, true));
+        bool integrityFailure = tab.Error?.Contains("hash mismatch", StringComparison.OrdinalIgnoreCase) == true || tab.Error?.Contains("attack counter", StringComparison.OrdinalIgnoreCase) == true;
+        p.Children.Add(T(integrityFailure ? "CONTENT INTEGRITY FAILURE" : "PAGE COULD NOT OPEN", 21, integrityFailure ? Red : Amber, false, true));
         p.Children.Add(T(tab.Error ?? "unknown error", 13, Text).WithWrap());
-        p.Children.Add(T(hash ? "The package failed the registry SHA-256 check. Nothing was parsed or rendered. The local attack counter was incremented." : "The name may not exist in the phonebook yet, or its sealed package is not in this profile.", 11, Muted).WithWrap());
+        p.Children.Add(T(integrityFailure ? "The package failed the registry SHA-256 check. Nothing was parsed or rendered. The local attack counter was incremented." : "The name may not exist in the phonebook yet, or its sealed package is not in this profile.", 11, Muted).WithWrap());
         // The retry passes true to NavigateToActive, the same flag used after publishing.
         var retry = Btn("RETRY", () => NavigateToActive(tab.Address, true), true); retry.HorizontalAlignment = HorizontalAlignment.Left;
         p.Children.Add(retry);

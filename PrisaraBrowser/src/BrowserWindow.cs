@@ -342,7 +342,7 @@ public sealed partial class BrowserWindow : Window
         _claimLog.Clear();
         Say($"Until it is claimed, anyone can create and edit jttp://{_claimHost}/ for free.");
         Say("Claiming costs Bitcoin. After you pay, the name is yours: only a holder of your ownership certificate can publish to it.");
-        Say($"Step 1 · press OPEN BTC SHOP. The site name is already filled in.", Accent);
+        Say("Step 1 · press OPEN BTC SHOP. The site name is already filled in.", Accent);
         Say("Step 2 · pay the exact amount shown, then press \"download ownership certificate\" on the shop page.", Accent);
         Say($"Step 3 · come back here and press IMPORT CERTIFICATE, or open jttp://{_claimHost}/edit and choose the file.", Accent);
         Say("Step 4 · press SEND TO CA. The Prisara CA checks the receipt, logs it, and countersigns it. Then every visitor sees a VERIFIED OWNER badge on your site.", Accent);

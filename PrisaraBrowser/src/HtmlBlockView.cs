@@ -44,10 +44,10 @@ internal static class HtmlBlockView
             document.LoadHtml(html);
             // Fragments usually have no body element, so the document node's children are used
             // directly.
-            var roots = document.DocumentNode.SelectSingleNode("//body") ?? document.DocumentNode;
+            var root = document.DocumentNode.SelectSingleNode("//body") ?? document.DocumentNode;
             var context = new Ctx(text, muted, accent, body, mono, size, false, false, visuals ?? NoVisuals, unlock);
             var panel = new StackPanel { Spacing = 8 };
-            foreach (var child in roots.ChildNodes)
+            foreach (var child in root.ChildNodes)
             {
                 var control = BuildBlock(child, context);
                 if (control is not null) panel.Children.Add(control);
@@ -219,18 +219,18 @@ internal static class HtmlBlockView
                     inlines.Add(inline);
                     break;
                 case HtmlNodeType.Element:
-                    var child_name = child.Name.ToLowerInvariant();
-                    if (child_name == "br")
+                    var childName = child.Name.ToLowerInvariant();
+                    if (childName == "br")
                     {
                         inlines.Add(new LineBreak());
                         break;
                     }
                     // Block-level children have no inline form, so inside running text they and
                     // their content are dropped.
-                    if (child_name is "svg" or "img" or "table" or "ul" or "ol" or "div") break;
+                    if (childName is "svg" or "img" or "table" or "ul" or "ol" or "div") break;
                     // Text under a pre element keeps its whitespace, and so does everything nested
                     // below it.
-                    AddInlines(inlines, child, ctx, style, preserveWhitespace || child_name == "pre");
+                    AddInlines(inlines, child, ctx, style, preserveWhitespace || childName == "pre");
                     break;
             }
         }
